@@ -1,0 +1,408 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Storage.Pickers;
+using Windows.System;
+using Microsoft.UI;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using RalviTix.Models;
+using RalviTix.Services;
+
+namespace RalviTix
+{
+    public sealed partial class MainWindow : Window
+    {
+        // ---------------------------------------------------------------
+        // Bundle-size estimation. The attachment toggles re-run the estimate whenever they change;
+        // the size of the selected logs and folders is summed off the UI thread.
+        // ---------------------------------------------------------------
+
+        private void OnAttachmentToggleChanged(object sender, RoutedEventArgs e)
+        {
+            UpdateBundleSizeEstimate();
+        }
+
+        private void UpdateBundleSizeEstimate()
+        {
+            var paths = new List<string>();
+            // IsChecked is a nullable bool, so an indeterminate toggle counts as unchecked here,
+            // the same as in the submission request.
+            if (sessionLogToggle.IsChecked.GetValueOrDefault())
+            {
+                var logPath = RalviTix.Services.LogManager.CurrentLogFilePath;
+                if (logPath != null && File.Exists(logPath))
+                    paths.Add(logPath);
+            }
+            if (retrieveLogToggle.IsChecked.GetValueOrDefault())
+                AddLatestSubfolderIfExists(paths, "RetrieveLog");
+            if (hostValidationToggle.IsChecked.GetValueOrDefault())
+                AddLatestSubfolderIfExists(paths, "HostValidation");
+            if (runTestToggle.IsChecked.GetValueOrDefault())
+                AddLatestSubfolderIfExists(paths, "RunTest");
+            if (fullWriteToggle.IsChecked.GetValueOrDefault())
+                AddLatestSubfolderIfExists(paths, "FullWrite");
+            if (firmwareUpgradeToggle.IsChecked.GetValueOrDefault())
+                AddLatestSubfolderIfExists(paths, "FirmwareUpgrade");
+            if (crashReportsToggle.IsChecked.GetValueOrDefault())
+            {
+                var crashDir = Path.Combine(RalviTix.Services.LogManager.LogDirectory, "CrashReports");
+                if (Directory.Exists(crashDir))
+                    paths.Add(crashDir);
+            }
+
+            // Only the path list is built on the UI thread, where the toggles are read. The disk
+            // walk runs on the thread pool and the result is marshalled back through
+            // DispatcherQueue, because sizeEstimateText may only be touched on the UI thread.
+            Task.Run(() =>
+            {
+                long total = 0;
+                foreach (var path in paths)
+                    total += FileOrDirectorySize(path);
+
+                DispatcherQueue.TryEnqueue(() =>
+                {
+                    // A total of zero, from no toggles selected or nothing found on disk, clears
+                    // the label instead of showing a zero-byte estimate.
+                    sizeEstimateText.Text = total > 0
+                        ? string.Format(Loc.Get("EstimatedBundleSizeFormat"), FormatBytes(total))
+                        : "";
+                });
+            });
+        }
+
+        private async void OnSupportPrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        {
+            // Once a result exists the primary button reads Done (see ApplyDialogButtonState), so
+            // returning without setting Cancel lets the dialog close.
+            if (service.LastResult != null)
+            {
+                // Submission complete — allow close, do nothing.
+                return;
+            }
+
+            // Cancel keeps the dialog open while the async work runs. The deferral holds the
+            // button event open until the awaited work finishes, and the finally block always
+            // completes it, even when the retry path returns early.
+            args.Cancel = true;
+            var deferral = args.GetDeferral();
+            try
+            {
+                // A retry is offered only when the service allows one and no submission is in
+                // flight. It reuses the prepared request, so the form is not read again.
+                if (service.CanRetryTicketCreation && !service.IsSubmitting)
+                {
+                    await RunSupportRetryAsync(service, statusText);
+                    return;
+                }
+
+                // Normal submission path.
+                request.Destination = destinationSelectedIndex == 0
+                    ? SupportTicketDestination.New
+                    : SupportTicketDestination.Existing;
+                request.RequesterEmail = destinationSelectedIndex == 0
+                    ? emailBox.Text
+                    : existingEmailBox.Text;
+                request.Subject = subjectBox.Text;
+                request.DescriptionText = descriptionBox.Text;
+                request.ExistingTicketId = ticketIdBox.Text;
+                request.IncludePublicNote = publicNoteToggle.IsChecked.GetValueOrDefault();
+                request.AttachmentSelection = new SupportAttachmentSelection
+                {
+                    IncludeSessionLog = sessionLogToggle.IsChecked.GetValueOrDefault(),
+                    IncludeRetrieveLog = retrieveLogToggle.IsChecked.GetValueOrDefault(),
+                    IncludeHostValidation = hostValidationToggle.IsChecked.GetValueOrDefault(),
+                    IncludeRunTest = runTestToggle.IsChecked.GetValueOrDefault(),
+                    IncludeFullWrite = fullWriteToggle.IsChecked.GetValueOrDefault(),
+                    IncludeFirmwareUpgrade = firmwareUpgradeToggle.IsChecked.GetValueOrDefault(),
+                    IncludeCrashReports = crashReportsToggle.IsChecked.GetValueOrDefault(),
+                    IncludeATTODiagnostics = attoDiagnosticsToggle.IsChecked.GetValueOrDefault(),
+                };
+
+                await RunSupportSubmissionAsync(service, request, statusText);
+                // The email is saved only after the submission await completes, and only when it
+                // is non-blank after trimming, so an empty field never overwrites the stored
+                // value.
+                var sessionEmail = request.RequesterEmail?.Trim();
+                if (!string.IsNullOrEmpty(sessionEmail))
+                    SaveAppSetting("supportEmail", sessionEmail);
+            }
+            finally
+            {
+                deferral.Complete();
+            }
+        }
+
+        private void OnSupportClosing(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        {
+            // Block dismissal while the worker is mid-flight.
+            if (service.IsSubmitting)
+            {
+                args.Cancel = true;
+                if (!service.IsCancelling) service.Cancel();
+            }
+        }
+
+        private void RefreshDialogButtons()
+        {
+            // Service property changes can arrive off the UI thread, so the button update is
+            // always queued onto the dispatcher.
+            DispatcherQueue.TryEnqueue(ApplyDialogButtonState);
+        }
+
+        private void ApplyDialogButtonState()
+        {
+            var submitting = service.IsSubmitting;
+            var cancelling = service.IsCancelling;
+            var hasResult = service.LastResult != null;
+
+            // Priority order: a finished result (Done), then a retry if available while idle, then
+            // the normal Upload state.
+            var hardRetryAvailable = service.CanRetryTicketCreation;
+            if (hasResult)
+            {
+                dialog.PrimaryButtonText = Loc.Get("Done");
+                dialog.IsPrimaryButtonEnabled = true;
+            }
+            else if (hardRetryAvailable && !submitting)
+            {
+                dialog.PrimaryButtonText = Loc.Get("RetryTicketCreation");
+                dialog.IsPrimaryButtonEnabled = true;
+            }
+            else
+            {
+                dialog.PrimaryButtonText = submitting
+                    ? Loc.Get("Uploading")
+                    : Loc.Get("UploadAndSubmit");
+                var existingDestination = destinationSelectedIndex == 1;
+                // For an existing ticket, Submit stays disabled until ownership has been verified
+                // for the current ticket ID and email.
+                var blocked = existingDestination && !ticketVerified;
+                dialog.IsPrimaryButtonEnabled = !submitting && !blocked;
+            }
+            if (cancelling)
+                dialog.CloseButtonText = Loc.Get("Cancelling");
+            else if (submitting)
+                dialog.CloseButtonText = Loc.Get("CancelSubmission");
+            else
+                dialog.CloseButtonText = hasResult ? Loc.Get("Close") : Loc.Get("Cancel");
+
+            // Inline chrome.
+            statusSpinner.IsActive = submitting;
+            statusSpinner.Visibility = submitting ? Visibility.Visible : Visibility.Collapsed;
+
+            var hasResultAndIdle = hasResult && !submitting;
+            statusText.Text = service.StatusMessage;
+            statusText.Foreground = (Brush)Application.Current.Resources[
+                hasResultAndIdle ? "SystemControlForegroundBaseMediumBrush" : "TextFillColorSecondaryBrush"];
+
+            inlineCancelButton.Visibility = submitting ? Visibility.Visible : Visibility.Collapsed;
+            inlineCancelButton.Content = cancelling
+                ? Loc.Get("Cancelling")
+                : Loc.Get("CancelSubmission");
+            inlineCancelButton.IsEnabled = submitting && !cancelling;
+
+            // Post-success controls.
+            if (hasResult)
+            {
+                revealBundleButton.Visibility = Visibility.Visible;
+                copyLinkButton.Visibility = Visibility.Visible;
+                openTicketButton.Visibility = Visibility.Visible;
+                ticketIdLabel.Text = string.Format(Loc.Get("TicketHashFormat"), service.LastResult.TicketId);
+            }
+        }
+
+        // ---------------------------------------------------------------
+        // Inline controls: Cancel while submitting and, after success, Show in folder / Copy link /
+        // Open ticket.
+        // ---------------------------------------------------------------
+        private void OnInlineCancelClick(object sender, RoutedEventArgs e)
+        {
+            RalviTix.Services.LogManager.AppendLine(
+                $"[CANCEL] Inline cancel clicked " +
+                $"(IsSubmitting={service.IsSubmitting}, " +
+                $"IsCancelling={service.IsCancelling})");
+            if (service.IsSubmitting && !service.IsCancelling) service.Cancel();
+        }
+
+        private void OnInlineRevealBundleClick(object sender, RoutedEventArgs e)
+        {
+            var path = service.LastResult?.LocalBundlePath;
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
+            try
+            {
+                // The /select switch opens Explorer with the bundle file highlighted. The path is
+                // quoted so spaces in it survive. Launch failures are swallowed because this is a
+                // convenience action.
+                Process.Start("explorer.exe", "/select,\"" + path + "\"");
+            }
+            catch { /* ignore */ }
+        }
+
+        private void OnInlineCopyLinkClick(object sender, RoutedEventArgs e)
+        {
+            var url = service.LastResult?.UploadedFileUrl;
+            if (string.IsNullOrEmpty(url)) return;
+            var package = new DataPackage();
+            package.SetText(url);
+            Clipboard.SetContent(package);
+        }
+
+        private void OnInlineOpenTicketClick(object sender, RoutedEventArgs e)
+        {
+            var ticketId = service.LastResult?.TicketId ?? 0;
+            // A missing result maps to 0, and any non-positive ID is treated as no ticket.
+            if (ticketId <= 0) return;
+            _ = Launcher.LaunchUriAsync(new Uri($"https://support.vendor.example/support/tickets/{ticketId}"));
+        }
+
+        private void OnDestinationNewClick(object sender, RoutedEventArgs e)
+        {
+            // destSyncing stops the programmatic IsChecked change on the other button from
+            // re-entering these handlers. Together, the four handlers make the two toggle buttons
+            // act like a radio pair that always has one side checked.
+            if (destSyncing) return;
+            destSyncing = true;
+            destExistingButton.IsChecked = false;
+            destSyncing = false;
+            destinationSelectedIndex = 0;
+            RefreshFormValidation();
+        }
+
+        private void OnDestinationExistingUnchecked(object sender, RoutedEventArgs e)
+        {
+            if (destSyncing) return;
+            // Unchecking Existing by clicking it again re-checks New, so neither destination is
+            // left unselected.
+            if (destExistingButton.IsChecked != true)
+            {
+                destSyncing = true;
+                destNewButton.IsChecked = true;
+                destSyncing = false;
+            }
+        }
+
+        private void OnDestinationExistingClick(object sender, RoutedEventArgs e)
+        {
+            if (destSyncing) return;
+            destSyncing = true;
+            destNewButton.IsChecked = false;
+            destSyncing = false;
+            destinationSelectedIndex = 1;
+            // Switching to Existing always clears verification, so an earlier check cannot enable
+            // Submit.
+            ticketVerified = false;
+            RefreshFormValidation();
+        }
+
+        private void OnDestinationNewUnchecked(object sender, RoutedEventArgs e)
+        {
+            if (destSyncing) return;
+            // Unchecking New by clicking it again re-checks Existing, mirroring the handler above.
+            if (destNewButton.IsChecked != true)
+            {
+                destSyncing = true;
+                destExistingButton.IsChecked = true;
+                destSyncing = false;
+            }
+        }
+
+        // ---------------------------------------------------------------
+        // Existing-ticket verification. The ticketVerified flag keeps Submit disabled for the
+        // existing-ticket destination until ownership has been confirmed.
+        // ---------------------------------------------------------------
+        private void OnTicketIdOrEmailInput(object sender, TextChangedEventArgs e)
+        {
+            // Any edit to the ticket ID or email invalidates an earlier verification.
+            ResetVerificationState();
+            RefreshVerifyButtonState();
+        }
+
+        private void ResetVerificationState()
+        {
+            ticketVerified = false;
+            verifyFeedback.Visibility = Visibility.Collapsed;
+            verifyFeedback.Text = "";
+            verifyFeedback.Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"];
+        }
+
+        private void RefreshVerifyButtonState()
+        {
+            verifyButton.IsEnabled = !string.IsNullOrWhiteSpace(ticketIdBox.Text)
+                && !string.IsNullOrWhiteSpace(existingEmailBox.Text);
+        }
+
+        private async void OnVerifyTicketClick(object sender, RoutedEventArgs e)
+        {
+            var tid = ticketIdBox.Text.Trim();
+            var em = existingEmailBox.Text.Trim();
+            if (string.IsNullOrEmpty(tid) || string.IsNullOrEmpty(em)) return;
+
+            // Verification is cleared and the button disabled before the await, so Submit stays
+            // blocked and no parallel check can start while the request is pending.
+            ticketVerified = false;
+            verifyButton.IsEnabled = false;
+            verifyFeedback.Visibility = Visibility.Visible;
+            verifyFeedback.Text = Loc.Get("CheckingOwnership");
+            verifyFeedback.Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"];
+
+            try
+            {
+                var result = await Services.SupportBrokerClient.VerifyTicketOwnershipAsync(tid, em, System.Threading.CancellationToken.None);
+                if (result.Verified)
+                {
+                    ticketVerified = true;
+                    var subject = result.TicketSubject ?? "";
+                    verifyFeedback.Text = subject.Length > 0
+                        ? string.Format(Loc.Get("TicketVerifiedWithSubjectFormat"), tid, subject)
+                        : string.Format(Loc.Get("TicketVerifiedFormat"), tid);
+                    verifyFeedback.Foreground = (Brush)new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.LightGreen);
+                }
+                else
+                {
+                    ticketVerified = false;
+                    // Known failure reasons get specific messages. Any other reason, including
+                    // null, falls back to the generic failure text.
+                    verifyFeedback.Text = result.Reason switch
+                    {
+                        "email_mismatch" => string.Format(Loc.Get("TicketEmailMismatchFormat"), tid),
+                        "no_requester_email" => string.Format(Loc.Get("TicketNoRequesterEmailFormat"), tid),
+                        _ => string.Format(Loc.Get("TicketVerifyFailedFormat"), tid),
+                    };
+                    verifyFeedback.Foreground = (Brush)new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Salmon);
+                }
+            }
+            catch (Exception ex)
+            {
+                ticketVerified = false;
+                // Network or parse errors show their raw message and leave the ticket unverified.
+                verifyFeedback.Text = ex.Message;
+                verifyFeedback.Foreground = (Brush)new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Salmon);
+            }
+            finally
+            {
+                verifyButton.IsEnabled = true;
+                // Submit's enabled state depends on ticketVerified, so the dialog buttons are
+                // recalculated after every outcome.
+                RefreshDialogButtons();
+            }
+        }
+
+        // ---------------------------------------------------------------
+        // Service → UI binding.
+        // ---------------------------------------------------------------
+
+        private void OnSupportServicePropertyChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            RefreshDialogButtons();
+        }
+    }
+}

@@ -1,0 +1,605 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Media;
+using RalviTix.Models;
+using RalviTix.Services;
+
+namespace RalviTix;
+
+public sealed partial class MainWindow : Window
+{
+    /// <summary>
+    /// Builds and shows the support submission dialog. A new request and service are created for
+    /// each call, so every opening, including the reopen after a failed check, has its own upload
+    /// state and cancellation.
+    /// </summary>
+    private async void SupportMyProductButton_Click(object sender, RoutedEventArgs e)
+    {
+        var request = new SupportSubmissionRequest();
+        var service = new SupportSubmissionService();
+
+        // Destination: either start a new ticket or annotate an existing one.
+        var destinationHeader = new TextBlock
+        {
+            Text = Loc.Get("Destination"),
+            Margin = new Thickness(0, 0, 0, 4),
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+            FontSize = 12
+        };
+        var destNewButton = new ToggleButton
+        {
+            Content = Loc.Get("CreateNewTicket"),
+            IsChecked = true,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left
+        };
+        var destExistingButton = new ToggleButton
+        {
+            Content = Loc.Get("AnnotateExistingTicket"),
+            IsChecked = false,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left
+        };
+        var destinationGrid = new Grid
+        {
+            ColumnDefinitions =
+            {
+                new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
+                new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }
+            }
+        };
+        Grid.SetColumn(destNewButton, 0);
+        Grid.SetColumn(destExistingButton, 1);
+        destinationGrid.Children.Add(destNewButton);
+        destinationGrid.Children.Add(destExistingButton);
+
+        var destinationSelectedIndex = 0; // 0 = new, 1 = existing
+        var ticketVerified = false;
+        var emailBox = new TextBox { Header = Loc.Get("RequesterEmail"), PlaceholderText = Loc.Get("NameExampleCom"), Text = LoadAppSetting("supportEmail", "") };
+        var subjectBox = new TextBox { Header = Loc.Get("Subject"), PlaceholderText = Loc.Get("ShortSummaryOfTheIssue") };
+        var ticketIdBox = new TextBox { Header = Loc.Get("TicketId"), PlaceholderText = Loc.Get("EG12345") };
+        var publicNoteToggle = new CheckBox { Content = Loc.Get("AddNoteAsPublic"), IsChecked = true };
+        var existingNote = new TextBlock { Text = Loc.Get("YouAreAddingLogsAndDiagnostics"), FontSize = 12, Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"] };
+        var newTicketFields = new StackPanel { Spacing = 8 };
+        newTicketFields.Children.Add(emailBox);
+        newTicketFields.Children.Add(subjectBox);
+        var existingTicketFields = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
+        existingTicketFields.Children.Add(existingNote);
+
+        // destSyncing guards the four toggle handlers below. No line here ever sets it to true, so
+        // every Checked and Unchecked event currently updates the destination state.
+        var destSyncing = false;
+
+        // The two toggle buttons are not grouped, so both can be checked or both unchecked at
+        // once. destinationSelectedIndex reflects whichever event fired last, not a combined state
+        // of the pair.
+        destNewButton.Checked += (_, _) =>
+        {
+            if (destSyncing)
+            {
+                return;
+            }
+            destinationSelectedIndex = 0;
+            // Leaving the existing-ticket path drops any earlier verification, so returning to it
+            // requires verifying again.
+            ticketVerified = false;
+            newTicketFields.Visibility = Visibility.Visible;
+            existingTicketFields.Visibility = Visibility.Collapsed;
+        };
+        // Unchecking "new" switches the index to existing but leaves the field panels as they are.
+        // In that case the new-ticket fields stay visible while the index reads 1.
+        destNewButton.Unchecked += (_, _) =>
+        {
+            if (destSyncing)
+            {
+                return;
+            }
+            destinationSelectedIndex = 1;
+        };
+        destExistingButton.Checked += (_, _) =>
+        {
+            if (destSyncing)
+            {
+                return;
+            }
+            destinationSelectedIndex = 1;
+            newTicketFields.Visibility = Visibility.Collapsed;
+            existingTicketFields.Visibility = Visibility.Visible;
+        };
+        destExistingButton.Unchecked += (_, _) =>
+        {
+            if (destSyncing)
+            {
+                return;
+            }
+            destinationSelectedIndex = 0;
+            ticketVerified = false;
+            newTicketFields.Visibility = Visibility.Visible;
+            existingTicketFields.Visibility = Visibility.Collapsed;
+        };
+
+        var descriptionBox = new TextBox
+        {
+            Header = Loc.Get("Description"),
+            PlaceholderText = Loc.Get("WhatHappenedIncludeAnyErrorMessages") + Loc.Get("OrStepsToReproduce"),
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            MinHeight = 120,
+            MaxHeight = 200,
+            IsSpellCheckEnabled = true
+        };
+        var selectedDrive = SelectedDrive();
+        var logDirectory = LogManager.LogDirectory;
+        var driveSerial = selectedDrive?.SerialNumber;
+
+        var sessionLogToggle = new CheckBox
+        {
+            Content = Loc.Get("CurrentRalvitixSessionLog"),
+            IsChecked = true
+        };
+        var retrieveLogKit = CreateToolLogToggle(logDirectory, "RetrieveLog", Loc.Get("FreshLabelRetrieveLog"), Loc.Get("TestModeRetrieveLog"), driveSerial);
+        var retrieveLogToggle = retrieveLogKit.Toggle;
+        var retrieveLogHasLogs = retrieveLogKit.HasLogs;
+
+        var hostValidationKit = CreateToolLogToggle(logDirectory, "HostValidation", Loc.Get("FreshLabelHostValidation"), Loc.Get("TestModeHostValidation"), driveSerial);
+        var hostValidationToggle = hostValidationKit.Toggle;
+        var hostValidationHasLogs = hostValidationKit.HasLogs;
+
+        var runTestKit = CreateToolLogToggle(logDirectory, "RunTest", Loc.Get("FreshLabelRunTest"), Loc.Get("TestModeRunTest"), driveSerial);
+        var runTestToggle = runTestKit.Toggle;
+        var runTestHasLogs = runTestKit.HasLogs;
+
+        var fullWriteKit = CreateToolLogToggle(logDirectory, "FullWrite", Loc.Get("FreshLabelFullWrite"), Loc.Get("TestModeFullWrite"), driveSerial);
+        var fullWriteToggle = fullWriteKit.Toggle;
+        var fullWriteHasLogs = fullWriteKit.HasLogs;
+
+        var firmwareUpgradeKit = CreateToolLogToggle(logDirectory, "FirmwareUpgrade", Loc.Get("FreshLabelFirmwareUpgrade"), Loc.Get("TestModeFirmwareUpgrade"), driveSerial);
+        var firmwareUpgradeToggle = firmwareUpgradeKit.Toggle;
+        var firmwareUpgradeHasLogs = firmwareUpgradeKit.HasLogs;
+
+        // When earlier RetrieveLog output exists, it is checked by default, whatever the preset
+        // is.
+        if (retrieveLogHasLogs)
+        {
+            retrieveLogToggle.IsChecked = true;
+        }
+
+        // The preselect category is read once and then cleared, so a later open of this dialog,
+        // including the reopen after a failed check, does not apply it again.
+        var presetCategory = _supportPreselectCategory;
+        _supportPreselectCategory = null;
+        // A preset only checks a toggle when that tool has logs. Unknown category strings fall
+        // through without any effect.
+        if (presetCategory is not null)
+        {
+            switch (presetCategory)
+            {
+                case "RetrieveLog":
+                    if (retrieveLogHasLogs) { retrieveLogToggle.IsChecked = true; }
+                    break;
+                case "HostValidation":
+                    if (hostValidationHasLogs) { hostValidationToggle.IsChecked = true; }
+                    break;
+                case "RunTest":
+                    if (runTestHasLogs) { runTestToggle.IsChecked = true; }
+                    break;
+                case "FullWrite":
+                    if (fullWriteHasLogs) { fullWriteToggle.IsChecked = true; }
+                    break;
+                case "FirmwareUpgrade":
+                    if (firmwareUpgradeHasLogs) { firmwareUpgradeToggle.IsChecked = true; }
+                    break;
+            }
+        }
+
+        var crashReportsToggle = new CheckBox
+        {
+            Content = Loc.Get("CrashReportsToggle_Content")
+        };
+        var attoDiagnosticsToggle = new CheckBox
+        {
+            Content = "ATTO Diagnostics"
+        };
+        var sizeEstimateText = new TextBlock
+        {
+            FontSize = 12,
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"]
+        };
+
+        // Every log toggle except ATTO Diagnostics refreshes the size estimate, so checking that
+        // box does not change the displayed figure.
+        sessionLogToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        sessionLogToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        retrieveLogToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        retrieveLogToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        hostValidationToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        hostValidationToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        runTestToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        runTestToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        fullWriteToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        fullWriteToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        firmwareUpgradeToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        firmwareUpgradeToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        crashReportsToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        crashReportsToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+
+        var logsPanel = new StackPanel { Spacing = 6 };
+        logsPanel.Children.Add(sessionLogToggle);
+        logsPanel.Children.Add(retrieveLogToggle);
+        logsPanel.Children.Add(hostValidationToggle);
+        logsPanel.Children.Add(runTestToggle);
+        logsPanel.Children.Add(fullWriteToggle);
+        logsPanel.Children.Add(firmwareUpgradeToggle);
+        logsPanel.Children.Add(crashReportsToggle);
+        logsPanel.Children.Add(attoDiagnosticsToggle);
+        logsPanel.Children.Add(new TextBlock { Text = Loc.Get("AlwaysIncluded"), Margin = new Thickness(0, 6, 0, 0), FontWeight = FontWeights.SemiBold });
+        logsPanel.Children.Add(new TextBlock
+        {
+            Text = Loc.Get("FullSystemInformationReportNfoN") +
+                   Loc.Get("BundleBulletNetworkSnapshots") +
+                   Loc.Get("BundleBulletSupportContext"),
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"]
+        });
+        logsPanel.Children.Add(sizeEstimateText);
+
+        var contextPanel = new StackPanel { Spacing = 4 };
+        // Fallback text shown when no drive is selected.
+        var selectedDriveText = selectedDrive?.DisplayName ?? "None";
+        var selectedSerialText = selectedDrive?.SerialNumber ?? "Unknown";
+        var taskState = selectedDrive?.StatusText ?? "Unknown";
+
+        contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelSelectedDrive"), selectedDriveText));
+        contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelDriveSerial"), selectedSerialText));
+        contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelTapeStatus"), taskState));
+
+        var statusSpinner = new ProgressRing
+        {
+            IsActive = false,
+            Visibility = Visibility.Collapsed,
+            Width = 16,
+            Height = 16
+        };
+        var statusText = new TextBlock
+        {
+            FontSize = 13,
+            TextWrapping = TextWrapping.Wrap
+        };
+        var inlineCancelButton = new Button
+        {
+            Content = Loc.Get("CancelSubmission"),
+            Visibility = Visibility.Collapsed,
+            Margin = new Thickness(8, 0, 0, 0)
+        };
+
+        var statusPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Margin = new Thickness(0, 8, 0, 0)
+        };
+        statusPanel.Children.Add(statusSpinner);
+        statusPanel.Children.Add(statusText);
+        statusPanel.Children.Add(inlineCancelButton);
+
+        var revealBundleButton = new Button
+        {
+            Content = Loc.Get("RevealBundle"),
+            Visibility = Visibility.Collapsed
+        };
+        var copyLinkButton = new Button
+        {
+            Content = Loc.Get("CopyLink"),
+            Visibility = Visibility.Collapsed
+        };
+        var openTicketButton = new Button
+        {
+            Content = Loc.Get("OpenInRensaraSupport"),
+            Visibility = Visibility.Collapsed
+        };
+        var ticketIdLabel = new TextBlock
+        {
+            FontSize = 12,
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        var linkStack = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Margin = new Thickness(0, 8, 0, 0)
+        };
+        linkStack.Children.Add(revealBundleButton);
+        linkStack.Children.Add(copyLinkButton);
+        linkStack.Children.Add(openTicketButton);
+        linkStack.Children.Add(ticketIdLabel);
+
+        var destinationGroup = MakeGroupBox(Loc.Get("GroupTicket"), new StackPanel { Spacing = 10, Children = { destinationHeader, destinationGrid, newTicketFields, existingTicketFields, descriptionBox } });
+        var detailsGroup = MakeGroupBox(Loc.Get("GroupBundleContents"), logsPanel);
+        var contextGroup = MakeGroupBox(Loc.Get("GroupCurrentAppContext"), contextPanel);
+
+        var formPanel = new StackPanel
+        {
+            Spacing = 14,
+            MaxWidth = 540,
+            Children =
+            {
+                destinationGroup,
+                detailsGroup,
+                contextGroup,
+                statusPanel,
+                linkStack
+            }
+        };
+
+        var scrollViewer = new ScrollViewer
+        {
+            Content = formPanel,
+            MaxHeight = 560,
+            MaxWidth = 560,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
+        };
+
+        var dialog = new ContentDialog
+        {
+            Title = Loc.Get("SubmitSupportRequest"),
+            Content = scrollViewer,
+            PrimaryButtonText = Loc.Get("UploadAndSubmit"),
+            CloseButtonText = Loc.Get("Cancel"),
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = Content.XamlRoot
+        };
+
+        // Initial estimate for the default toggle states, before the user changes anything.
+        UpdateSupportSizeEstimate(service, sizeEstimateText);
+
+        // Verify button for "annotate existing" path
+        var existingEmailBox = new TextBox { Header = Loc.Get("RequesterEmail"), PlaceholderText = Loc.Get("EmailAddressUsedWhenTheTicket"), Text = LoadAppSetting("supportEmail", "") };
+        var verifyButton = new Button { Content = Loc.Get("Verify"), IsEnabled = false, Margin = new Thickness(0, 4, 0, 0) };
+        var verifyFeedback = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+
+        // The ticket id and email together identify the verified ticket. Editing either one clears
+        // ticketVerified, so submission cannot use a verification made for different values.
+        ticketIdBox.TextChanged += (_, _) =>
+        {
+            // Any change invalidates prior verification
+            ticketVerified = false;
+            verifyFeedback.Visibility = Visibility.Collapsed;
+            // Verify is enabled only on the existing-ticket path with a non-blank id. It starts
+            // disabled, so it stays off until the id text changes.
+            verifyButton.IsEnabled = destinationSelectedIndex == 1 && !string.IsNullOrWhiteSpace(ticketIdBox.Text);
+        };
+        existingEmailBox.TextChanged += (_, _) =>
+        {
+            ticketVerified = false;
+            verifyFeedback.Visibility = Visibility.Collapsed;
+        };
+
+        verifyButton.Click += async (_, _) =>
+        {
+            verifyButton.IsEnabled = false;
+            verifyFeedback.Visibility = Visibility.Visible;
+            verifyFeedback.Text = Loc.Get("LookingUpTicket");
+
+            try
+            {
+                // The id is trimmed, and leading '#' characters are removed, so "#12345" and
+                // "12345" look up the same ticket. The ! assumes Text is non-null.
+                var caseId = ticketIdBox.Text!.Trim().TrimStart('#');
+                // An empty email is passed as null rather than "". Whitespace-only text is
+                // non-empty, so it becomes "" after Trim and is passed as "".
+                var email = existingEmailBox.Text is { Length: > 0 } t ? t.Trim() : null;
+                var (ok, _) = await service.GetCaseAsync(caseId, email);
+
+                if (ok)
+                {
+                    ticketVerified = true;
+                    verifyFeedback.Text = Loc.Get("TicketVerified");
+                    verifyFeedback.Foreground = (Brush)Application.Current.Resources["SystemFillColorSuccessBrush"];
+                }
+                else
+                {
+                    ticketVerified = false;
+                    verifyFeedback.Text = "Could not verify ticket. Check ID and email.";
+                    verifyFeedback.Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"];
+                }
+            }
+            catch (Exception ex)
+            {
+                ticketVerified = false;
+                verifyFeedback.Text = $"Verify failed: {ex.Message}";
+                verifyFeedback.Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"];
+            }
+            finally
+            {
+                // The button is re-enabled based only on the id text, without checking
+                // destinationSelectedIndex the way the TextChanged handler does.
+                verifyButton.IsEnabled = ticketIdBox.Text is not null && ticketIdBox.Text.Trim().Length > 0;
+            }
+        };
+
+        existingTicketFields.Children.Add(existingEmailBox);
+        existingTicketFields.Children.Add(ticketIdBox);
+        existingTicketFields.Children.Add(verifyButton);
+        existingTicketFields.Children.Add(verifyFeedback);
+        existingTicketFields.Children.Add(publicNoteToggle);
+
+        // Live UI binding for upload state
+        service.PropertyChanged += (_, e) =>
+        {
+            // Only StatusText and IsUploading changes redraw the status area. Changes to
+            // HasBundleFolder, TicketId or TicketLink show up only when one of those two
+            // properties also changes.
+            if (e.PropertyName != nameof(service.StatusText) && e.PropertyName != nameof(service.IsUploading))
+            {
+                return;
+            }
+
+            // The service can raise PropertyChanged from a background thread, so controls are
+            // updated through the window's DispatcherQueue.
+            DispatcherQueue.TryEnqueue(() =>
+            {
+                statusText.Text = service.StatusText;
+                statusText.Foreground = service.IsUploading
+                    ? (Brush)Application.Current.Resources["WarningFillColorNeutralBrush"]
+                    : (Brush)Application.Current.Resources["TextFillColorPrimaryBrush"];
+                statusSpinner.IsActive = service.IsUploading;
+                statusSpinner.Visibility = service.IsUploading ? Visibility.Visible : Visibility.Collapsed;
+                inlineCancelButton.Visibility = service.IsUploading ? Visibility.Visible : Visibility.Collapsed;
+                revealBundleButton.Visibility = service.HasBundleFolder ? Visibility.Visible : Visibility.Collapsed;
+                copyLinkButton.Visibility = service.HasBundleFolder ? Visibility.Visible : Visibility.Collapsed;
+                if (service.HasTicketLink || service.HasTicketId)
+                {
+                    openTicketButton.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    openTicketButton.Visibility = Visibility.Collapsed;
+                }
+                ticketIdLabel.Text = service.TicketId is { Length: > 0 } tid ? $"#{tid}" : "";
+            });
+        };
+
+        inlineCancelButton.Click += (_, _) =>
+        {
+            service.CancelSubmission();
+        };
+
+        revealBundleButton.Click += (_, _) =>
+        {
+            _ = RevealPathAsync(service.BundleFolderPath);
+        };
+
+        copyLinkButton.Click += async (_, _) =>
+        {
+            if (string.IsNullOrWhiteSpace(service.BundleFolderPath))
+            {
+                return;
+            }
+
+            var copied = service.TryCopyBundlePathToClipboard();
+            var body = copied ? Loc.Get("UploadFolderCopiedToClipboard", service.BundleFolderPath) : $"{Loc.Get("UnableToCopyClipboard")}{service.BundleFolderPath}";
+            await AppAlert.ShowAsync(this, "Support", body, AppAlert.Info);
+        };
+
+        openTicketButton.Click += (_, _) =>
+        {
+            // TicketLink can be empty when only a ticket id is known, because the button is shown
+            // for either one.
+            LaunchExternalUrlAsync(service.TicketLink);
+        };
+
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            // Setting Cancel keeps the dialog open while the submission runs, so the status text,
+            // spinner, inline cancel and link buttons stay visible during upload. Every path that
+            // should close the dialog has to call Hide itself.
+            args.Cancel = true;
+
+            // If no content page is found, the dialog closes without submitting or showing any
+            // message.
+            var page = FindContentPageRecursive(Content);
+            if (page is null) { dialog.Hide(); return; }
+
+            // The drive is read again at submit time, so support context matches the current
+            // selection. The serial used for tool logs comes from when the dialog opened.
+            var driv = SelectedDrive();
+            var ctx = BuildSupportContextParameters(driv);
+
+            if (destinationSelectedIndex != 1 && string.IsNullOrWhiteSpace(subjectBox.Text))
+            {
+                await AppAlert.ShowAsync(this, "Support", "Please add a subject before submitting.", AppAlert.Warning);
+                // A failed check reopens the form by calling this handler again and then hides the
+                // current dialog. The new call builds fresh controls, a fresh request and a fresh
+                // service, so text already typed here is not carried over, apart from the email
+                // loaded from settings.
+                SupportMyProductButton_Click(null!, null!);
+                dialog.Hide();
+                return;
+            }
+
+            if (destinationSelectedIndex == 1 && !ticketVerified)
+            {
+                await AppAlert.ShowAsync(this, "Support", "Please verify your ticket before submitting.", AppAlert.Warning);
+                // Same reopen-and-hide sequence as the subject check. Verification state lives in
+                // a local of this invocation, so the reopened form always starts unverified.
+                SupportMyProductButton_Click(null!, null!);
+                dialog.Hide();
+                return;
+            }
+
+            if (descriptionBox.Text is not { Length: >0 })
+            {
+                var dialogResult = await AppAlert.ShowAsync(this, "Support Issue", "The text box is blank. Would you like to continue with the submission?", AppAlert.Confirm);
+                // Declining the blank-description prompt returns without hiding the dialog.
+                // Because Cancel was already set, the form stays open with its contents intact,
+                // unlike the subject and verification checks.
+                if (dialogResult is not ContentDialogResult.Primary)
+                {
+                    return;
+                }
+            }
+
+            var profile = BuildSupportLogProfile();
+
+            // Build PII replacements
+            var piiReplacements = BuildPiiReplacements();
+
+            var requestKind = destinationSelectedIndex == 1 ? SupportRequestKind.AnnotateExistingTicket : SupportRequestKind.CreateTicket;
+            // Connected drives export is always on, while ATTO firmware upgrade logs, ATTO script
+            // export and current tape logs are always off from this dialog.
+            var options = new SupportSubmissionOptions(
+                IncludeConnectedDrivesExport: true,
+                IncludeSessionLog: sessionLogToggle.IsChecked == true,
+                IncludeAttoFirmwareUpgradeLogs: false,
+                IncludeAttoDiagnostics: attoDiagnosticsToggle.IsChecked == true,
+                IncludeAttoScriptExport: false,
+                IncludeCrashReports: crashReportsToggle.IsChecked == true,
+                IncludeToolLogs: (retrieveLogToggle.IsChecked == true && retrieveLogHasLogs)
+                                || (hostValidationToggle.IsChecked == true && hostValidationHasLogs)
+                                || (runTestToggle.IsChecked == true && runTestHasLogs)
+                                || (fullWriteToggle.IsChecked == true && fullWriteHasLogs)
+                                || (firmwareUpgradeToggle.IsChecked == true && firmwareUpgradeHasLogs),
+                ToolLogCategories: (IReadOnlyList<string>?)BuildSelectedToolLogCategories(
+                    retrieveLogToggle, retrieveLogHasLogs,
+                    hostValidationToggle, hostValidationHasLogs,
+                    runTestToggle, runTestHasLogs,
+                    fullWriteToggle, fullWriteHasLogs,
+                    firmwareUpgradeToggle, firmwareUpgradeHasLogs),
+                IncludeCurrentTapeLogs: false,
+                RequestKind: requestKind,
+                TicketId: requestKind == SupportRequestKind.AnnotateExistingTicket ? ticketIdBox.Text : null,
+                ExistingTicketEmail: requestKind == SupportRequestKind.AnnotateExistingTicket ? existingEmailBox.Text : null,
+                PublicNote: requestKind == SupportRequestKind.AnnotateExistingTicket && publicNoteToggle.IsChecked == true
+            )
+            {
+                PiiReplacements = piiReplacements
+            };
+
+            // The request record is replaced with a copy, not mutated. The assignment changes the
+            // captured variable, so later submissions in this dialog start from the last copy.
+            request = request with
+            {
+                RequesterEmail = (emailBox.Text is { Length: > 0 } em ? em : existingEmailBox.Text) ?? string.Empty,
+                Subject = subjectBox.Text ?? string.Empty,
+                Description = descriptionBox.Text ?? string.Empty
+            };
+
+            // The submission is awaited while the dialog stays open. Cancelling through the inline
+            // button or the Close button calls CancelSubmission on this same service.
+            await service.SubmitSupportCaseAsync(page, request, options, driv, ctx, profile);
+        };
+
+        dialog.CloseButtonClick += (_, _) =>
+        {
+            service.CancelSubmission();
+        };
+
+        await dialog.ShowAsync();
+    }
+}
