@@ -759,6 +759,22 @@ public sealed partial class MainWindow : Window
         };
     }
 
+    private static UIElement MakeInfoRow(string label, string value)
+    {
+        var grid = new Grid { ColumnSpacing = 12 };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(130) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var labelText = new TextBlock { Text = label, FontSize = 12, Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 128, 128, 128)) };
+        var valueText = new TextBlock { Text = value, FontSize = 12, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true };
+        Grid.SetColumn(valueText, 1);
+        grid.Children.Add(labelText);
+        grid.Children.Add(valueText);
+        return grid;
+    }
+
+    private static Border MakeInfoBanner(string title, string body) =>
+        MakeWarningBanner("\uE946", title, body, BannerColor.Blue);
+
     private enum BannerColor { Red, Orange, Blue }
 
     /// <summary>

@@ -6,7 +6,6 @@ namespace RalviTix
     /// MainWindow
     /// </summary>
     [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Markup.IComponentConnector")]
-    [global::WinRT.WinRTExposedType(typeof(global::WinRT.RalviTixVtableClasses.RalviTix_MainWindowWinRTTypeDetails))]
     public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
     {
 

@@ -38,6 +38,37 @@ namespace RalviTix
         // Log panel visibility — persisted in settings.json so the app remembers the user's preference
         private bool _logPanelOpen = LoadAppSetting("logPanelOpen", defaultValue: true);
 
+        internal static string AppSettingsPath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalviTix", "settings.json");
+
+        private static Dictionary<string, string> ReadAppSettings()
+        {
+            try
+            {
+                return System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(AppSettingsPath))
+                       ?? new Dictionary<string, string>();
+            }
+            catch { return new Dictionary<string, string>(); }
+        }
+
+        internal static string LoadAppSetting(string key, string defaultValue) =>
+            ReadAppSettings().TryGetValue(key, out var v) ? v : defaultValue;
+
+        internal static bool LoadAppSetting(string key, bool defaultValue) =>
+            bool.TryParse(LoadAppSetting(key, ""), out var b) ? b : defaultValue;
+
+        internal static void SaveAppSetting(string key, string value)
+        {
+            try
+            {
+                var settings = ReadAppSettings();
+                settings[key] = value;
+                Directory.CreateDirectory(Path.GetDirectoryName(AppSettingsPath)!);
+                File.WriteAllText(AppSettingsPath, System.Text.Json.JsonSerializer.Serialize(settings));
+            }
+            catch { }
+        }
+
         // ── Constructor ───────────────────────────────────────────────────────
 
         public MainWindow()

@@ -106,8 +106,8 @@ namespace RalviTix.Services
             // Keys are stored trimmed and upper-cased, so the lookup normalises the same way. For
             // example, " ab-1 " matches "AB-1".
             return map.ContainsKey(partNumber.Trim().ToUpperInvariant())
-                ? DriveAuthorisation.Authorised
-                : DriveAuthorisation.Unauthorised;
+                ? DriveAuthorisation.Rensara
+                : DriveAuthorisation.NonRensara;
         }
 
         /// <summary>
