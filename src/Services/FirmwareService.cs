@@ -8,7 +8,7 @@ namespace RalviTix.Services;
 
 internal static class Loc
 {
-    private static readonly Microsoft.Windows.ApplicationModel.Resources.ResourceLoader _loader = new();
+    private static readonly Lazy<Microsoft.Windows.ApplicationModel.Resources.ResourceLoader> _loader = new(() => new());
     private static Microsoft.Windows.ApplicationModel.Resources.ResourceManager? _manager;
 
     public static string Get(string key)
@@ -17,7 +17,7 @@ internal static class Loc
         {
             // A missing or empty resource falls back to the key itself, so callers always get a
             // non-empty string for a non-empty key.
-            var v = _loader.GetString(key);
+            var v = _loader.Value.GetString(key);
             return string.IsNullOrEmpty(v) ? key : v;
         }
         catch { return key; }
