@@ -48,12 +48,14 @@ namespace RalviTix.Services
     /// </summary>
     public static class AppUpdater
     {
-        private const string FeedUrl = "https://updates.example/content/appcast-windows.xml";
+        // RALVITIX_UPDATE_FEED_URL points the updater at another appcast (a stand-in feed in tests).
+        private static string FeedUrl => Environment.GetEnvironmentVariable("RALVITIX_UPDATE_FEED_URL") is { Length: > 0 } url
+            ? url : "https://updates.example/content/appcast-windows.xml";
         private const string PublicKey = "433p73E44FnOCnuqM/MoPRTp/XyDd3JR02BwySSru48=";
 
         private static SparkleUpdater? _sparkle;
 
-        private static SparkleUpdater Instance
+        internal static SparkleUpdater Instance
         {
             get
             {
@@ -84,7 +86,7 @@ namespace RalviTix.Services
             }
         }
 
-        public static Task CheckForUpdatesAsync()
+        public static Task<UpdateInfo> CheckForUpdatesAsync()
         {
             // The false argument asks NetSparkle not to skip a version the user chose to skip
             // earlier, so a manual check always offers the newest build.
