@@ -2,7 +2,6 @@ using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using NetSparkle.Enums;
 using StorageCodes;
 using StorageCodes.Models;
 using Microsoft.UI.Windowing;
