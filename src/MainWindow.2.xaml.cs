@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Input;
 using RalviTix.Helpers;
 using RalviTix.Models;
 using RalviTix.Services;
-using RalviTix.UpdateHelpers;
 using System;
 using System.Diagnostics;
 using System.IO;
