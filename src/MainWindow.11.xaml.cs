@@ -11,6 +11,14 @@ namespace RalviTix
         /// <summary>Renders the drive info groups into the root panel; each group re-renders the whole set when toggled.</summary>
         private sealed partial class DriveInfoRenderState
         {
+            public StackPanel rootPanel;
+            public TapeDrive drive;
+            public DriveHealthData? h;
+            public bool[] open;
+            public string diYesText;
+            public string diNoText;
+            public string diNoneText;
+
             /// <summary>
             /// Clears and rebuilds every group; each group gets this method as its toggle callback,
             /// so expanding or collapsing one group re-renders all six from the current drive and

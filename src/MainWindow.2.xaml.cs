@@ -3,10 +3,8 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using RalviTix.Helpers;
 using RalviTix.Models;
 using RalviTix.Services;
-using RalviTix.UpdateHelpers;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -107,6 +105,13 @@ namespace RalviTix
         #endregion
 
         #region Log + panel visibility helpers
+        private void ClearLogButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Clears the pane only; the log file keeps every line.
+            LogText.Blocks.Clear();
+            LogLastMessage.Text = "";
+        }
+
         private void LogToggleButton_Click(object sender, RoutedEventArgs e)
         {
             _logPanelOpen = !_logPanelOpen;
@@ -170,6 +175,25 @@ namespace RalviTix
 
             // Re-apply the selected tab so content visibility is correct for the newly selected drive
             SetActiveTab(_showingDriveTab);
+        }
+
+        private void DriveTabButton_Click(object sender, RoutedEventArgs e) => SetActiveTab(true);
+
+        private void TapeTabButton_Click(object sender, RoutedEventArgs e) => SetActiveTab(false);
+
+        /// <summary>
+        /// Shows the Drive tab (drive cards) or the Tape tab (tape cards and the MAM panel) and
+        /// remembers the choice across drive selections; the active tab's button is accented.
+        /// </summary>
+        private void SetActiveTab(bool showDriveTab)
+        {
+            _showingDriveTab = showDriveTab;
+            DriveTabContent.Visibility = showDriveTab ? Visibility.Visible : Visibility.Collapsed;
+            TapeTabContent.Visibility = showDriveTab ? Visibility.Collapsed : Visibility.Visible;
+            MamDisclosurePanel.Visibility = showDriveTab || SelectedDrive() == null ? Visibility.Collapsed : Visibility.Visible;
+            var accent = (Style)Application.Current.Resources["AccentButtonStyle"];
+            DriveTabButton.Style = showDriveTab ? accent : null;
+            TapeTabButton.Style = showDriveTab ? null : accent;
         }
         #endregion
 
@@ -317,6 +341,68 @@ namespace RalviTix
                     UpdateMountButton(drive);
                     UpdateItdtLoadButton(drive);
                 });
+            }
+        }
+        #endregion
+
+        #region Load / unload button
+        /// <summary>
+        /// Threads a seated tape (rensara-tapediag load) or unthreads a loaded one (unload), the
+        /// direction UpdateItdtLoadButton shows on the card; a load also reads health and MAM.
+        /// </summary>
+        private async void ItdtLoadUnloadButton_Click(object sender, RoutedEventArgs e)
+        {
+            var drive = SelectedDrive();
+            if (drive == null) return;
+
+            bool unload = drive.TapeLoaded;
+            string tag = unload ? "UNLOAD" : "LOAD";
+            drive.IsBusy = true;
+            drive.ActiveOperation = unload ? ActiveOperation.Unload : ActiveOperation.Load;
+            DispatcherQueue.TryEnqueue(() => RefreshButtonStates(drive));
+            drive.StatusText = Loc.Get(unload ? "StatusUnloading" : "StatusLoadingTape");
+            drive.StatusTextEnglish = Loc.GetEnglish(unload ? "StatusUnloading" : "StatusLoadingTape");
+            AppendLog($"[{tag}] tape{drive.TapeIndex} → rensara-tapediag.exe {tag.ToLowerInvariant()} {drive.DeviceArg}");
+
+            try
+            {
+                var (exitCode, _) = unload
+                    ? await DiagProcess.RensaraTapediagUnloadAsync(drive, line => AppendLog(line), drive.NewCancellationToken())
+                    : await DiagProcess.RensaraTapediagLoadAsync(drive, line => AppendLog(line), drive.NewCancellationToken());
+                if (exitCode != 0)
+                {
+                    drive.StatusText = Loc.Get(unload ? "StatusUnloadFailed" : "StatusLoadFailed");
+                    drive.StatusTextEnglish = Loc.GetEnglish(unload ? "StatusUnloadFailed" : "StatusLoadFailed");
+                    AppendLog($"[{tag}] rensara-tapediag {tag.ToLowerInvariant()} failed (exit {exitCode}).");
+                    return;
+                }
+
+                // The cartridge stays in the drive either way; TUR and the LTFS status then give
+                // the definitive state.
+                drive.TapePresent = true;
+                drive.TapeLoaded = !unload;
+                drive.StatusText = Loc.Get(unload ? "StatusTapePresent" : "StatusTapePresentNotMounted");
+                drive.StatusTextEnglish = Loc.GetEnglish(unload ? "StatusTapePresent" : "StatusTapePresentNotMounted");
+                AppendLog(unload ? "[UNLOAD] Tape unloaded." : "[LOAD] Tape loaded.");
+                await RunTurThenRefreshAsync(drive, drive.NewCancellationToken());
+
+                if (!unload && drive.IsRensaraApproved)
+                {
+                    var health = await DiagProcess.FetchHealthAsync(drive, drive.NewCancellationToken());
+                    var mam = await DiagProcess.FetchMamAttributesAsync(drive, drive.NewCancellationToken());
+                    ApplyHealthFetchResult(drive, health, mam);
+                }
+            }
+            catch (Exception ex)
+            {
+                drive.StatusText = Loc.Get("StatusError");
+                drive.StatusTextEnglish = Loc.GetEnglish("StatusError");
+                AppendLog($"[{tag} ERROR] {ex.Message}");
+            }
+            finally
+            {
+                drive.IsBusy = false;
+                DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
             }
         }
         #endregion

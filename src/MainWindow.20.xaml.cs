@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
             AppendLog("[FORMAT] Tape seated — loading before format…");
             drive.IsBusy = true;
             drive.ActiveOperation = ActiveOperation.Format;
-            DispatcherQueue.TryEnqueue(() => InvalidateToolbarState());
+            DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
             drive.StatusText         = Loc.Get("StatusLoadingTape");
             drive.StatusTextEnglish  = Loc.GetEnglish("StatusLoadingTape");
 
@@ -326,7 +326,7 @@ public sealed partial class MainWindow : Window
         // exception, and on the cancelled retry.
         drive.IsBusy = true;
         drive.ActiveOperation = ActiveOperation.Format;
-        DispatcherQueue.TryEnqueue(() => InvalidateToolbarState());
+        DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
         drive.StatusText        = Loc.Get("StatusFormatting");
         drive.StatusTextEnglish = Loc.GetEnglish("StatusFormatting");
 
@@ -349,7 +349,7 @@ public sealed partial class MainWindow : Window
                 // the drive as working while it waits on the user. The flag is set again before
                 // the second format.
                 drive.IsBusy = false;
-                DispatcherQueue.TryEnqueue(() => InvalidateToolbarState());
+                DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
 
                 var retryDlg = new ContentDialog
                 {
@@ -374,7 +374,7 @@ public sealed partial class MainWindow : Window
 
                 drive.IsBusy = true;
                 drive.ActiveOperation = ActiveOperation.Format;
-                DispatcherQueue.TryEnqueue(() => InvalidateToolbarState());
+                DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
                 drive.StatusText        = Loc.Get("StatusFormatting");
                 drive.StatusTextEnglish = Loc.GetEnglish("StatusFormatting");
                 AppendLog("[FORMAT] Retrying with --force (force overwrite)…");
@@ -469,7 +469,7 @@ public sealed partial class MainWindow : Window
                     // The mount reuses ActiveOperation.Format. The inner finally clears busy after
                     // the mount, and the outer finally refreshes the buttons again afterwards.
                     drive.ActiveOperation = ActiveOperation.Format;
-                    DispatcherQueue.TryEnqueue(() => InvalidateToolbarState());
+                    DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
                     drive.StatusText        = Loc.Get("StatusMounting");
                     drive.StatusTextEnglish = Loc.GetEnglish("StatusMounting");
                     AppendLog($"[LTFS] Mounting freshly formatted tape on {drive.DisplayName}…");
@@ -508,7 +508,7 @@ public sealed partial class MainWindow : Window
                     finally
                     {
                         drive.IsBusy = false;
-                        DispatcherQueue.TryEnqueue(() => InvalidateToolbarState());
+                        DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
                     }
                 }
             }

@@ -9,8 +9,6 @@ namespace RalviTix
 {
     public sealed partial class MainWindow : Window
     {
-        private enum TestMode { Inquiry, Read, Write, RetentionTest }
-        private enum BannerColor { Blue, Red }
 
         /// <summary>
         /// Asks the engineer to insert a tape, then polls the drive with TEST UNIT READY
@@ -51,7 +49,7 @@ namespace RalviTix
             drive.IsBusy = true;
             // The row refresh is queued before the status text is set, so it may show the old
             // status.
-            DispatcherQueue.TryEnqueue(() => RefreshDriveRow(drive));
+            DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
             drive.StatusText = Services.Loc.Get("StatusWaitingForTape");
             drive.StatusTextEnglish = Services.Loc.GetEnglish("StatusWaitingForTape");
             AppendLog($"[{tag}] Waiting for tape insertion (120s timeout)…");

@@ -775,7 +775,7 @@ public sealed partial class MainWindow : Window
     private static Border MakeInfoBanner(string title, string body) =>
         MakeWarningBanner("\uE946", title, body, BannerColor.Blue);
 
-    private enum BannerColor { Red, Orange, Blue }
+    private enum BannerColor { Red, Orange, Blue, Green, Warning, Error }
 
     /// <summary>
     /// Builds a tinted heading+body banner with a leading icon cell. Icon is a
@@ -785,11 +785,11 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static Border MakeWarningBanner(string glyph, string heading, string body, BannerColor tint = BannerColor.Red)
     {
-        // Any value other than Orange or Blue falls to the red branch. Background alpha 0x1A is
+        // Any value other than Orange, Warning or Blue falls to the red branch. Background alpha 0x1A is
         // about 10 %, and border alpha 0x4D (77) is about 30 %.
         var (accentColor, bgColor, borderColor) = tint switch
         {
-            BannerColor.Orange => (
+            BannerColor.Orange or BannerColor.Warning => (
                 ColorHelper.FromArgb(255, 192, 112, 0),
                 ColorHelper.FromArgb(0x1A, 255, 165, 0),
                 ColorHelper.FromArgb(0x4D, 255, 165, 0)),
@@ -891,6 +891,7 @@ public sealed partial class MainWindow : Window
         {
             BannerColor.Red    => ColorHelper.FromArgb(255, 200,   0,   0),
             BannerColor.Orange => ColorHelper.FromArgb(255, 192, 112,   0),
+            BannerColor.Green  => ColorHelper.FromArgb(255,  16, 124,  16),
             _                  => ColorHelper.FromArgb(255,   0, 120, 212),
         };
 

@@ -2,9 +2,6 @@ using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using NetSparkle.Enums;
-using StorageCodes;
-using StorageCodes.Models;
 using Microsoft.UI.Windowing;
 using Windows.Storage.Pickers;
 using Microsoft.UI.Xaml.Input;
@@ -20,6 +17,10 @@ namespace RalviTix
 {
     public sealed partial class MainWindow : Window
     {
+        // Tag of the drive / tape metric card whose detail strip is open; null when closed.
+        private string? _activeMetric;
+        private string? _activeTapeMetric;
+
         private void UpdateMetricPanel(TapeDrive? drive)
         {
             var hd = drive?.HealthData;

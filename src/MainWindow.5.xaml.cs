@@ -9,8 +9,6 @@ using WinRT.Interop;
 using RalviTix.Models;
 using RalviTix.Services;
 using RalviTix.Views;
-using BCP = RalviTix.Services.BCPProtocol;
-using LTO = RalviTix.Services.LTOCommands;
 using System.Linq;
 using System.Net.NetworkInformation;
 
@@ -18,6 +16,14 @@ namespace RalviTix
 {
     public sealed partial class MainWindow : Window
     {
+        // Lifetime counts above these get the warning symbol; up to them, the informational one.
+        private const ulong RecoveredErrorWarningThreshold = 1000;
+        private const ulong PermErrorWarningThreshold = 1;
+
+        // A brush from the application resources, or null when the key is not defined.
+        private static Microsoft.UI.Xaml.Media.Brush? Resource(string key) =>
+            Application.Current.Resources.TryGetValue(key, out var value) ? value as Microsoft.UI.Xaml.Media.Brush : null;
+
         private void ShowMetricDetail(string metric, TapeDrive drive)
         {
             var d = drive.HealthData;

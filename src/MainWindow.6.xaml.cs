@@ -458,7 +458,7 @@ public sealed partial class MainWindow : Window
         StatusLabel.Text = Loc.Get("StatusVerifying");
         // Drives are re-read before checking TapeLoaded, because the cleaning tape swap changes
         // the load state.
-        await RefreshDrivesAsync();
+        await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
         // A missing verification tape aborts the sequence. The status is reset first, and the
         // short delay comes before the failure dialog.
@@ -499,7 +499,7 @@ public sealed partial class MainWindow : Window
             StatusLabel.Text = Loc.Get("StatusReady");
             // Auto-reset before re-prompting cleaning
             HokRemediationWorkflow.RequestReset(drive);
-            await RefreshDrivesAsync();
+            await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
             await HandleHeadFaultAlertAsync(drive);
             return;
@@ -534,7 +534,7 @@ public sealed partial class MainWindow : Window
                 _hokWorkflow.GetAccumulatedSenseKeys(drive));
 
             StatusLabel.Text = Loc.Get("StatusReady");
-            await RefreshDrivesAsync();
+            await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
             await Views.FancyDialog.ShowAsync(
                 DispatcherQueue, root,
@@ -546,7 +546,7 @@ public sealed partial class MainWindow : Window
             // A mid-sequence log read revealed more hits to clear
             var newCount = _hokWorkflow.GetHeadFaultReadCount(drive);
             StatusLabel.Text = Loc.Get("StatusReady");
-            await RefreshDrivesAsync();
+            await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
             // Auto-reset counter before requesting next cleaning
             HokRemediationWorkflow.RequestReset(drive);

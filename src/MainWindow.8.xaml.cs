@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Input;
 using RalviTix.Models;
-using RalviTix.Properties;
 using RalviTix.Services;
 using Windows.Storage.Pickers;
 
@@ -289,6 +288,9 @@ namespace RalviTix
             }
         }
 
+        // Open state of the four MAM disclosure groups; kept across drive selections.
+        private bool _mamCapacityOpen, _mamMediaOpen, _mamLabelOpen, _mamHistoryOpen;
+
         private static void SetGroupChevron(TextBlock chevron, StackPanel content, bool isOpen)
         {
             chevron.Text       = isOpen ? "▾" : "▸";
@@ -330,20 +332,17 @@ namespace RalviTix
                 await ShowDriveInfoAsync(drive);
         }
 
-        private async Task ShowDriveInfoAsync(TapeDrive drive)
+        private async Task ShowDriveInfoConsoleAsync(TapeDrive drive)
         {
-            Debug.WriteLine($"[UI] ShowDriveInfoAsync called for drive {drive.Index} raw=\"{drive.DriveInfoRaw}\"");
-            var report = LTFSPatrolService.FormatDriveInfoReport(drive.DriveInfoRaw);
-            Debug.WriteLine($"[UI] FormatDriveInfoReport returned, opening DriveInfoWindow");
+            Debug.WriteLine($"[UI] ShowDriveInfoConsoleAsync called for drive {drive.TapeIndex}");
+            // The raw drive info is rensara-tapediag's devinfo output.
+            var (_, report) = await DiagProcess.DevInfoAsync(drive, null, CancellationToken.None);
+            Debug.WriteLine($"[UI] DevInfoAsync returned, opening DriveInfoWindow");
 
-            var infoWin = new NergHubSuite.WinUI.ConsoleWindow(
-                Loc.Get("InfoWindowTitle"),
-                showConsole: false)
-            {
-                WindowSize = new Windows.Graphics.SizeInt32(720, 580)
-            };
+            var infoWin = new Window { Title = Loc.Get("InfoWindowTitle") };
+            infoWin.AppWindow.Resize(new Windows.Graphics.SizeInt32(720, 580));
 
-            infoWin.AddConsoleTab(Loc.Get("RawOutputText"), report);
+            infoWin.Content = new ScrollViewer { Content = new TextBlock { Text = report, FontFamily = new FontFamily("Consolas"), IsTextSelectionEnabled = true, Margin = new Thickness(12) } };
 
             // The console window's own content is wrapped in a new grid so that the close button
             // can sit on top of it at the bottom right.

@@ -179,8 +179,8 @@ public sealed partial class MainWindow
     private async Task ShowDriveInfoAsync(TapeDrive drive)
     {
         var health = drive.HealthData;
-        // Open flags by group index: health, MAM, attributes, config, mt info, raw. Only the first
-        // two start expanded.
+        // Open flags by group index: identity, usage, cleaning, errors, connectivity, throughput.
+        // Only the first two start expanded.
         var open = new bool[] { true, true, false, false, false, false };
 
         // Wider ScrollViewer with vertical scrollbar
@@ -198,24 +198,13 @@ public sealed partial class MainWindow
         // Captured in closures for re-render
         string diYesText = Loc.Get("ValueYes"), diNoText = Loc.Get("ValueNo"), diNoneText = Loc.Get("ValueNone");
 
-        // Rebuilds every open group from scratch, so call it again after changing any flag in
-        // open.
-        void RenderGroups()
+        // Rebuilds every group from scratch; each group's toggle calls it again after changing its
+        // flag in open.
+        var renderState = new DriveInfoRenderState
         {
-            var c = new List<FrameworkElement>();
-            // Health and MAM groups are skipped when their data is null, even if their flag is
-            // set.
-            if (open[0] && health != null) c.Add(BuildHealth(health, diNoneText, diYesText, diNoText));
-            if (open[1] && drive.MamData != null) c.Add(BuildMam(drive.MamData, drive, diNoneText));
-            if (open[2]) c.Add(BuildAttributes(drive));
-            if (open[3]) c.Add(BuildConfig(drive, diNoneText, diYesText, diNoText));
-            if (open[4]) c.Add(BuildMtInfo(drive));
-            if (open[5]) c.Add(BuildRaw(health, drive));
-            // The new children are built into a list before the panel is cleared, so the panel is
-            // only emptied once every builder has returned.
-            rootPanel.Children.Clear();
-            foreach (var e in c) rootPanel.Children.Add(e);
-        }
+            rootPanel = rootPanel, drive = drive, h = health, open = open,
+            diYesText = diYesText, diNoText = diNoText, diNoneText = diNoneText,
+        };
 
         var infoDialog = new ContentDialog
         {
@@ -228,7 +217,7 @@ public sealed partial class MainWindow
         };
         // Populate the panel before showing the dialog so it opens with its content already in
         // place.
-        RenderGroups();
+        renderState.Render();
         await infoDialog.ShowAsync();
     }
 }

@@ -38,6 +38,22 @@ namespace RalviTix
         // Log panel visibility — persisted in settings.json so the app remembers the user's preference
         private bool _logPanelOpen = LoadAppSetting("logPanelOpen", defaultValue: true);
 
+        // Set in the first scan's finally block: later activations and the no-drives banners wait for it.
+        private bool _firstScanComplete;
+        // An ATTO HBA was found by a scan or hot-plug probe that found no drives (picks the no-drives banner).
+        private bool _attoHbaDetected;
+        // The launch scan runs on the first activation only.
+        private bool _launchScanDone;
+
+        // Background TUR poller and WMI hot-plug watchers, started once after the first scan.
+        private DispatcherTimer? _backgroundPollTimer;
+        private System.Management.ManagementEventWatcher? _wmiDriveArrival;
+        private System.Management.ManagementEventWatcher? _wmiDriveRemoval;
+        private bool _pollInProgress;
+
+        // The dialog currently open over the window.
+        private ContentDialog? DialogRef;
+
         internal static string AppSettingsPath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalviTix", "settings.json");
 
@@ -114,6 +130,7 @@ namespace RalviTix
 
             // Subscribe to window activation to trigger background scan when focused
             this.Activated += MainWindow_Activated;
+            this.Activated += MainWindow_ActivatedCheckForUpdates;
         }
 
         // ── Theme ──────────────────────────────────────────────────────────────
@@ -130,7 +147,7 @@ namespace RalviTix
 
         // ── Event Handlers ───────────────────────────────────────────────────
 
-        private async void MainWindow_Activated(object sender, WindowActivatedEventArgs e)
+        private async void MainWindow_ActivatedCheckForUpdates(object sender, WindowActivatedEventArgs e)
         {
             if (e.WindowActivationState != WindowActivationState.Deactivated)
             {
@@ -307,9 +324,8 @@ namespace RalviTix
                 // TUR: discrimination for each drive in turn
                 foreach (var drive in drives)
                 {
-                    // Drives are probed one at a time with retries off, so a drive that is not
-                    // ready answers quickly rather than stalling the loop.
-                    var (turExit, turOut) = await DiagProcess.TurAsync(drive, disableRetry: true, cancellationToken: scanToken);
+                    // Drives are probed one at a time, each TUR answering before the next starts.
+                    var (turExit, turOut) = await DiagProcess.TurAsync(drive, cancellationToken: scanToken);
 
                     if (turExit == 0)
                     {
@@ -651,11 +667,9 @@ namespace RalviTix
                     {
                         drive.HealthData = health;
                         drive.IsMamStale = health?.MamStale ?? false;
-                        // When MAM data is missing, the current mount state and drive letter are
-                        // kept instead of being overwritten with null.
-                        drive.IsMounted = mam?.IsMounted ?? drive.IsMounted;
-                        drive.MountedDriveLetter = mam?.MountedDriveLetter ?? drive.MountedDriveLetter;
-                        drive.MamAttributes = mam;
+                        // Mount state (IsMounted, MountedDriveLetter) is left as the LTFS status
+                        // refresh set it: mounted drives never reach this fetch.
+                        drive.MamData = mam;
                     });
 
                     if (health != null)
@@ -678,7 +692,7 @@ namespace RalviTix
                 {
                     DispatcherQueue.TryEnqueue(() =>
                     {
-                        drive.IsHealthLoading = false;
+                        drive.IsHealthFetching = false;
                         drive.IsTransient = false;
                     });
                     // On cancellation the loop ends without writing any reports; other exceptions
@@ -689,7 +703,7 @@ namespace RalviTix
                 {
                     DispatcherQueue.TryEnqueue(() =>
                     {
-                        drive.IsHealthLoading = false;
+                        drive.IsHealthFetching = false;
                         drive.IsTransient = false;
                     });
                     AppendLog($"[HEALTH] S/N:{drive.SerialNumber} — fetch error: {ex.Message}");

@@ -553,6 +553,7 @@ public sealed partial class MainWindow
                         // drive.
                         var health = await DiagProcess.FetchHealthAsync(drive, drive.NewCancellationToken());
                         var mam    = await DiagProcess.FetchMamAttributesAsync(drive, drive.NewCancellationToken());
+                        ApplyHealthFetchResult(drive, health, mam);
 
                         _ = DispatcherQueue.TryEnqueue(() => UpdateStatusBanner(SelectedDrive()));
 
@@ -726,6 +727,41 @@ public sealed partial class MainWindow
         {
             // The refresh targets whichever drive is selected at the end, which may differ from
             // the drive that ran devinfo.
+            drive.IsBusy = false;
+            DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
+        }
+    }
+
+    /// <summary>The itdt twin of <see cref="DevInfoButton_Click"/>: a SCSI INQUIRY through itdt.exe.</summary>
+    private async void ItdtDevInfoButton_Click(object sender, RoutedEventArgs e)
+    {
+        var drive = SelectedDrive();
+        if (drive is null || HbtlUnresolved(drive, "ITDT DEVINFO"))
+        {
+            return;
+        }
+
+        drive.IsBusy = true;
+        drive.ActiveOperation = ActiveOperation.ItdtDevInfo;
+        DispatcherQueue.TryEnqueue(() => RefreshButtonStates(drive));
+        drive.StatusText = Loc.Get("StatusDevInfo");
+        drive.StatusTextEnglish = Loc.GetEnglish("StatusDevInfo");
+        AppendLog($"[ITDT DEVINFO] {drive.ItdtDeviceArg} → itdt.exe -f {drive.ItdtDeviceArg} inquiry");
+
+        try
+        {
+            var (code, _) = await DiagProcess.RunAsync(DiagProcess.ItdtPath, $"-f {drive.ItdtDeviceArg} inquiry", line => AppendLog(line), drive.NewCancellationToken());
+            drive.StatusText = code == 0 ? "Ready" : "Error";
+            drive.StatusTextEnglish = code == 0 ? "Ready" : "Error";
+        }
+        catch (Exception ex)
+        {
+            drive.StatusText = Loc.Get("StatusError");
+            drive.StatusTextEnglish = Loc.GetEnglish("StatusError");
+            AppendLog($"[ITDT DEVINFO ERROR] {ex.Message}");
+        }
+        finally
+        {
             drive.IsBusy = false;
             DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
         }

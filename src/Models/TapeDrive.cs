@@ -556,6 +556,22 @@ public sealed class TapeDrive : INotifyPropertyChanged, IDisposable
     }
     private bool _isHealthFetching = false;
 
+    // True when the shown MAM data is from an earlier read (DriveHealthData.MamStale).
+    public bool IsMamStale
+    {
+        get => _isMamStale;
+        set { _isMamStale = value; OnPropertyChanged(nameof(IsMamStale)); }
+    }
+    private bool _isMamStale = false;
+
+    // True while the drive is in a passing state (connecting, fetching) that a failed fetch clears.
+    public bool IsTransient
+    {
+        get => _isTransient;
+        set { _isTransient = value; OnPropertyChanged(nameof(IsTransient)); }
+    }
+    private bool _isTransient = false;
+
     // Full health data — null until the first health query completes.
     // Setting this triggers individual field change notifications for bindings.
     public DriveHealthData? HealthData
