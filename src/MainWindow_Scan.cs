@@ -14,7 +14,7 @@ namespace RalviTix;
 public sealed partial class MainWindow
 {
     /// <summary>
-    /// Queries <c>LtfsCmdDrives.exe --list --json</c> and stamps each drive's
+    /// Runs <c>LtfsCmdDrives.exe</c> (no arguments) and stamps each drive's
     /// <see cref="TapeDrive.LtfsStatus"/> properties, including the semantic <c>TapeLoaded</c>
     /// flag which also reflects whether an unformatted tape is loaded in the drive — a key
     /// distinction from the simpler Assigned-letter-based <c>TapeLoaded</c> assignment.
@@ -32,8 +32,8 @@ public sealed partial class MainWindow
         AppendLog("[SCAN] Querying LTFS service status…");
         try
         {
-            // Passing null requests all drives. The raw JSON is logged so that mismatches can be
-            // diagnosed.
+            // Passing null (no line callback) lists all drives. The raw output is logged so that
+            // mismatches can be diagnosed.
             var (ltfsDrives, rawJson) = await LTFSService.GetDrivesAsync(null, cancellationToken);
             if (!string.IsNullOrWhiteSpace(rawJson))
             {
