@@ -381,6 +381,8 @@ namespace RalviTix
                 // the definitive state.
                 drive.TapePresent = true;
                 drive.TapeLoaded = !unload;
+                // An unthreaded tape no longer answers TUR as ready.
+                if (unload) drive.TurReady = false;
                 drive.StatusText = Loc.Get(unload ? "StatusTapePresent" : "StatusTapePresentNotMounted");
                 drive.StatusTextEnglish = Loc.GetEnglish(unload ? "StatusTapePresent" : "StatusTapePresentNotMounted");
                 AppendLog(unload ? "[UNLOAD] Tape unloaded." : "[LOAD] Tape loaded.");
