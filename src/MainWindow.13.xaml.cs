@@ -24,9 +24,9 @@ namespace RalviTix
                 // The 2000 ms delay comes before the head-fault alert, so the prompt appears two
                 // seconds after this call rather than straight away.
                 await Task.Delay(2000); // wait 2s before prompting the user
-                await pc.ShowHeadFaultAlertAsync(drive);
+                await ShowHeadFaultAlertAsync(drive);
             }
-            catch (Exception ex) { pc.AppendLog($"[POLL] Head fault dialog failed: {ex.Message}"); }
+            catch (Exception ex) { AppendLog($"[POLL] Head fault dialog failed: {ex.Message}"); }
         }
 
         /// <summary>
@@ -42,8 +42,8 @@ namespace RalviTix
             {
                 // Health is queried first and MAM second, on the same device path. If either call
                 // throws, neither result is applied.
-                var health = await TapeUtilsService.QueryHealthAsync(drive.DevicePath);
-                var mam    = await TapeUtilsService.QueryMamAsync(drive.DevicePath);
+                var health = await DiagProcess.FetchHealthAsync(drive, CancellationToken.None);
+                var mam    = await DiagProcess.FetchMamAttributesAsync(drive, CancellationToken.None);
                 // Drive properties and panels are updated through the DispatcherQueue because the
                 // awaits above may resume off the UI thread.
                 DispatcherQueue.TryEnqueue(() =>
@@ -68,10 +68,10 @@ namespace RalviTix
                     }
                     // Only the drive currently selected has its metric panels redrawn. Other
                     // drives just keep the new data until they are selected.
-                    if (pc.SelectedDrive() == drive)
+                    if (SelectedDrive() == drive)
                     {
-                        pc.UpdateMetricPanel(drive);
-                        pc.UpdateTapeMetricPanel(drive);
+                        UpdateMetricPanel(drive);
+                        UpdateTapeMetricPanel(drive);
                     }
                 });
             }
@@ -85,7 +85,7 @@ namespace RalviTix
             catch (Exception ex)
             {
                 ReleaseHealthFetchingFlag(drive);
-                AppendLog($"[TapeUtils] {drive.DevicePath}: {ex.Message}");
+                AppendLog($"[TapeUtils] {drive.DeviceArg}: {ex.Message}");
             }
         }
 

@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
         drive.ActiveOperation = ActiveOperation.RunTest;
         drive.StatusText = Loc.Get("StatusDiagnostics");
         drive.StatusTextEnglish = Loc.GetEnglish("StatusDiagnostics");
-        DispatcherQueue.TryEnqueue(() => UpdateSingleDriveUi(drive));
+        DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
         // Taken before any step so wipe, test and dump share one token; cancelling stops the whole
         // sequence and lands in the OperationCanceledException handler.
         var ct = drive.NewCancellationToken();
@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
                 AppendLog($"[HEAD FAULT] Tape is LTFS-partitioned — removing partition before test…");
                 drive.StatusText = Loc.Get("StatusWipingPartition");
                 drive.StatusTextEnglish = Loc.GetEnglish("StatusWipingPartition");
-                DispatcherQueue.TryEnqueue(() => UpdateSingleDriveUi(drive));
+                DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
                 var (wipeOk, _) = await LTFSService.MkltfsWipeAsync(drive, s => AppendLog(s), ct);
                 // A failed wipe stops the sequence before the test so it never runs on a tape that
                 // still has its partition.
@@ -68,8 +68,8 @@ public sealed partial class MainWindow : Window
                     drive.IsBusy = false;
                     drive.StatusText = Loc.Get("StatusWipeFailed");
                     drive.StatusTextEnglish = Loc.GetEnglish("StatusWipeFailed");
-                    DispatcherQueue.TryEnqueue(() => UpdateSingleDriveUi(drive));
-                    await ShowWipeFailedDialogAsync(drive, "HEAD FAULT");
+                    DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
+                    await ShowWipeFailureDialogAndOfferLogAsync(drive, "HEAD FAULT");
                     return;
                 }
             }
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
             AppendLog($"[HEAD FAULT] Step 1/2: Running standardtest…");
             drive.StatusText = Loc.Get("StatusStep1Test");
             drive.StatusTextEnglish = Loc.GetEnglish("StatusStep1Test");
-            DispatcherQueue.TryEnqueue(() => UpdateSingleDriveUi(drive));
+            DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
 
             var (testExit, testOutput, testArtifactsDir) = await DiagProcess.RunTestAsync(
                 drive, LogManager.LogDirectory, s => AppendLog(s), ct);
@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
             AppendLog($"[HEAD FAULT] Step 2/2: Retrieving drive log…");
             drive.StatusText = Loc.Get("StatusStep2Dump");
             drive.StatusTextEnglish = Loc.GetEnglish("StatusStep2Dump");
-            DispatcherQueue.TryEnqueue(() => UpdateSingleDriveUi(drive));
+            DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
 
             var (dumpExit, _, dumpArtifactsDir) = await DiagProcess.RetrieveLogAsync(
                 drive, LogManager.LogDirectory, s => AppendLog(s), ct);
@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
             drive.IsBusy = false;
             drive.StatusText = "";
             drive.StatusTextEnglish = "";
-            DispatcherQueue.TryEnqueue(() => UpdateSingleDriveUi(drive));
+            DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
             AppendLog($"[HEAD FAULT] Diagnostic sequence complete.");
         }
     }

@@ -388,10 +388,17 @@ public sealed partial class MainWindow : Window
         };
         // The dialog needs the window's XamlRoot to show; it must be set before ShowAsync.
         dlg.XamlRoot = this.Content.XamlRoot;
-        await dlg.ShowAsync();
+        var choice = await dlg.ShowAsync();
+        if (choice == ContentDialogResult.Primary) await RunHeadFaultSequenceAsync(drive, dlg.TapeIsPartitioned);
+        else if (choice == ContentDialogResult.Secondary) await DoHeadFaultSequenceAsync(drive, dlg.TapeIsPartitioned);
     }
 
     // ── HOK remediation state machine ──────────────────────────────────
+
+    private readonly string _exeDir = AppContext.BaseDirectory;
+    private readonly ScsiSendExecutor _exec = new();
+    private static readonly HeadFaultHitCounter _hydra = new();
+    private readonly HokRemediationWorkflow _hokWorkflow = new(_hydra);
 
     private async Task RunHeadFaultSequenceAsync(TapeDrive drive, bool tapeIsPartitioned)
     {
@@ -410,7 +417,7 @@ public sealed partial class MainWindow : Window
         // The executor is reset before each drive-touching step so that state from an earlier step
         // or attempt does not carry over.
         _exec.Reset();
-        StatusLabel.Text = Loc.Get("StatusUnloading");
+        LogLastMessage.Text = Loc.Get("StatusUnloading");
         HokRemediationWorkflow.SciriusExec? step1Exec = null;
         // A send delegate is built only for these drives; otherwise null is passed and the
         // workflow chooses its own path. An absent DTE serial is sent as an empty string.
@@ -440,7 +447,7 @@ public sealed partial class MainWindow : Window
 
         // ── Step 2: Wait for cleaning pass ──
         var attemptNum = _hokWorkflow.CurrentAttempt;
-        StatusLabel.Text = Loc.Get("StatusCleaning");
+        LogLastMessage.Text = Loc.Get("StatusCleaning");
         // The wait length comes from step 1's result. Cancelling ends the sequence without a
         // message, and no unload or reset is undone.
         var ok = await Views.FancyDialog.ShowModelessProgressAsync(
@@ -455,16 +462,16 @@ public sealed partial class MainWindow : Window
 
         _exec.Reset();
         // ── Step 3: Load verification tape and compare ──
-        StatusLabel.Text = Loc.Get("StatusVerifying");
+        LogLastMessage.Text = Loc.Get("StatusVerifying");
         // Drives are re-read before checking TapeLoaded, because the cleaning tape swap changes
         // the load state.
-        await RefreshDrivesAsync();
+        await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
         // A missing verification tape aborts the sequence. The status is reset first, and the
         // short delay comes before the failure dialog.
         if (!drive.TapeLoaded)
         {
-            StatusLabel.Text = Loc.Get("StatusReady");
+            LogLastMessage.Text = Loc.Get("StatusReady");
             await Task.Delay(1000);
             await ShowOperationFailureAsync(Loc.Get("HokFailTitle"), Loc.Get("HokStep3Body"));
             return;
@@ -482,13 +489,13 @@ public sealed partial class MainWindow : Window
 
         if (step3Result.Error != null)
         {
-            StatusLabel.Text = Loc.Get("StatusReady");
+            LogLastMessage.Text = Loc.Get("StatusReady");
             await ShowOperationFailureAsync(Loc.Get("HokFailTitle"), step3Result.Error);
             return;
         }
 
         // Exceeded thresholds restart the whole cycle. Sense keys are accumulated and a reset is
-        // requested before HandleHeadFaultAlertAsync re-prompts, and this method then returns
+        // requested before ShowHeadFaultAlertAsync re-prompts, and this method then returns
         // without running step 4.
         if (step3Result.ThresholdsExceeded)
         {
@@ -496,12 +503,12 @@ public sealed partial class MainWindow : Window
             if (step3Result.SenseKeys != null)
                 HokRemediationWorkflow.AccumulateSenseKeys(drive, step3Result.SenseKeys);
 
-            StatusLabel.Text = Loc.Get("StatusReady");
+            LogLastMessage.Text = Loc.Get("StatusReady");
             // Auto-reset before re-prompting cleaning
             HokRemediationWorkflow.RequestReset(drive);
-            await RefreshDrivesAsync();
+            await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
-            await HandleHeadFaultAlertAsync(drive);
+            await ShowHeadFaultAlertAsync(drive);
             return;
         }
 
@@ -533,8 +540,8 @@ public sealed partial class MainWindow : Window
             HokRemediationWorkflow.AccumulateSenseKeys(drive,
                 _hokWorkflow.GetAccumulatedSenseKeys(drive));
 
-            StatusLabel.Text = Loc.Get("StatusReady");
-            await RefreshDrivesAsync();
+            LogLastMessage.Text = Loc.Get("StatusReady");
+            await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
             await Views.FancyDialog.ShowAsync(
                 DispatcherQueue, root,
@@ -545,15 +552,15 @@ public sealed partial class MainWindow : Window
         {
             // A mid-sequence log read revealed more hits to clear
             var newCount = _hokWorkflow.GetHeadFaultReadCount(drive);
-            StatusLabel.Text = Loc.Get("StatusReady");
-            await RefreshDrivesAsync();
+            LogLastMessage.Text = Loc.Get("StatusReady");
+            await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
             // Auto-reset counter before requesting next cleaning
             HokRemediationWorkflow.RequestReset(drive);
 
             // The follow-up round goes through the same alert handler as a fresh fault, so the
             // user is prompted again instead of the loop continuing automatically.
-            await HandleHeadFaultAlertAsync(drive);
+            await ShowHeadFaultAlertAsync(drive);
         }
     }
 }

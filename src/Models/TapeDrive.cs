@@ -326,6 +326,13 @@ public sealed class TapeDrive : INotifyPropertyChanged, IDisposable
     public string? UserLabel => MamData?.UserLabel;
     public bool HasUserLabel => !string.IsNullOrWhiteSpace(UserLabel);
 
+    // ── Library drive addressing (data transfer element): set only for drives reached through a
+    // library, whose commands are sent by DTE serial, port and assert mask ──
+    public bool IsScirius { get; set; }
+    public int? Port { get; set; }
+    public string? DTESerialNumber { get; set; }
+    public uint DTEAssertMask { get; set; }
+
     // ── Drive settings persistence ───────────────────────────────────────
     private static string SettingsPath
     {
