@@ -20,7 +20,7 @@ public sealed class DriveFaultDialog : ContentDialog
 
     public DriveFaultDialog(TapeDrive drive)
     {
-        Title = Loc.Get("HeadFaultDialogTitle");
+        Title = Loc.Get("DiHeadElementFaultTitle");
 
         var body = new StackPanel { Spacing = 10, MaxWidth = 480 };
         body.Children.Add(new TextBlock
@@ -57,7 +57,7 @@ public sealed class DriveFaultDialog : ContentDialog
 
         PrimaryButtonText = Loc.Get("HeadFaultCleanButton");
         SecondaryButtonText = Loc.Get("HeadFaultDiagnosticsButton");
-        CloseButtonText = Loc.Get("HeadFaultLaterButton");
+        CloseButtonText = Loc.Get("ErrCloseButton");
         DefaultButton = ContentDialogButton.Primary;
     }
 
