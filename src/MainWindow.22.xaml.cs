@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
                     drive.StatusText = Loc.Get("StatusWipeFailed");
                     drive.StatusTextEnglish = Loc.GetEnglish("StatusWipeFailed");
                     DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
-                    await ShowWipeFailedDialogAsync(drive, "HEAD FAULT");
+                    await ShowWipeFailureDialogAndOfferLogAsync(drive, "HEAD FAULT");
                     return;
                 }
             }
