@@ -224,6 +224,13 @@ public sealed class TapeDrive : INotifyPropertyChanged, IDisposable
     private string _statusText = "Ready";
     // Original English string — tooltips and result messages stay in English always
     public string StatusTextEnglish { get; set; } = "Ready";
+
+    // The drive's Windows class instance ID, its tracking ID in the activity log; null until known.
+    public string? ClassInstanceId { get; set; }
+    // Outcome line and exit code of the last firmware, Reset TDS or retrieve-log action.
+    public string LastActionResult { get; set; } = "";
+    public int LastExitCode { get; set; }
+
     // mkltfs exit status — "DESTINATION_UNFORMATTED", "LTFS_MEDIA", "PHYSICAL_WRITE_PROTECTED", etc.
     // "" = not yet checked
     public string LtfsStatus { get; set; } = "";

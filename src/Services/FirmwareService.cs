@@ -3,12 +3,15 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text;
+using RalviTix.Models;
 
 namespace RalviTix.Services;
 
 internal static class Loc
 {
-    private static readonly Microsoft.Windows.ApplicationModel.Resources.ResourceLoader _loader = new();
+    // Created on first use inside Get's try, so a loader that cannot be created (no resources.pri,
+    // or off Windows) falls back to the key instead of failing the class.
+    private static Microsoft.Windows.ApplicationModel.Resources.ResourceLoader? _loader;
     private static Microsoft.Windows.ApplicationModel.Resources.ResourceManager? _manager;
 
     public static string Get(string key)
@@ -17,7 +20,7 @@ internal static class Loc
         {
             // A missing or empty resource falls back to the key itself, so callers always get a
             // non-empty string for a non-empty key.
-            var v = _loader.GetString(key);
+            var v = (_loader ??= new()).GetString(key);
             return string.IsNullOrEmpty(v) ? key : v;
         }
         catch { return key; }
@@ -38,6 +41,78 @@ internal static class Loc
             return string.IsNullOrEmpty(v) ? key : v;
         }
         catch { return key; }
+    }
+
+    /// <summary>The string for <paramref name="key"/> with its {0}, {1}… filled from <paramref name="args"/>.</summary>
+    public static string Format(string key, params object[] args) =>
+        string.Format(System.Globalization.CultureInfo.CurrentCulture, Get(key), args);
+
+    /// <summary>The string for <paramref name="key"/> with each named placeholder {name} filled.</summary>
+    public static string Format(string key, params FormatArg[] args)
+    {
+        var text = Get(key);
+        foreach (var arg in args)
+            text = text.Replace("{" + arg.Name + "}", Convert.ToString(arg.Value, System.Globalization.CultureInfo.CurrentCulture));
+        return text;
+    }
+
+    /// <summary>
+    /// Markdown head of an operation's result dialog: the operation, then the drive, the tape's
+    /// barcode and whether a tape was loaded.
+    /// </summary>
+    public static string BuildDisplayLogMarkdown(string operation, string? friendlyName, string? barcode, string loadState)
+    {
+        var md = new StringBuilder();
+        md.AppendLine("### " + Get(operation));
+        md.AppendLine();
+        md.AppendLine($"**{Get("InfoLabelModel")}** {(string.IsNullOrWhiteSpace(friendlyName) ? "—" : friendlyName.Trim())}  ");
+        md.AppendLine($"**{Get("InfoLabelBarcode")}** {(string.IsNullOrWhiteSpace(barcode) ? "—" : barcode.Trim())}  ");
+        md.Append($"**{Get("InfoLabelStatus")}** {loadState}");
+        return md.ToString();
+    }
+}
+
+/// <summary>A named value for <see cref="Loc.Format(string, FormatArg[])"/>.</summary>
+public record FormatArg(string Name, object Value);
+
+/// <summary>Outcome of a drive operation run through itdt: exit code, one-line summary and the tool's output.</summary>
+internal sealed class TestResult
+{
+    public int ExitCode { get; init; }
+    public bool Succeeded { get; init; }
+    public string Summary { get; init; } = "";
+    public string LogText { get; set; } = "";
+}
+
+/// <summary>
+/// Firmware work on a drive through itdt: flashing a firmware file (ucode) and resetting tape
+/// characterisation (rmp). Tool output goes to the session log; results go under Logs.
+/// </summary>
+internal sealed class FirmwareService
+{
+    public async Task<TestResult> FlashFirmwareAsync(TapeDrive drive, string firmwarePath, CancellationToken cancellationToken)
+    {
+        var (exitCode, output, resultsDir) = await DiagProcess.FirmwareUpgradeAsync(
+            drive, LogManager.LogDirectory, firmwarePath, LogManager.AppendLine, cancellationToken);
+        // Exit 0 is success; so is -2 once itdt reports the microcode download, since the drive
+        // restarts onto the new firmware and the tool is cut off.
+        bool succeeded = exitCode == 0
+            || (exitCode == -2 && output.Contains("Downloading microcode", StringComparison.OrdinalIgnoreCase));
+        string summary = succeeded ? Loc.Get("StatusFirmwareUpgradeOK")
+            : output.Contains("FW LEVEL DIDN'T CHANGE", StringComparison.OrdinalIgnoreCase) ? Loc.Get("StatusFirmwareAlreadyCurrent")
+            : Loc.Format("FirmwareUpgradeFailedExitFormat", exitCode);
+        return new TestResult { ExitCode = exitCode, Succeeded = succeeded, Summary = summary, LogText = output + "Results: " + resultsDir };
+    }
+
+    public async Task<TestResult> ResetTdsAsync(TapeDrive drive, CancellationToken cancellationToken)
+    {
+        var (exitCode, output, resultsDir) = await DiagProcess.ItdtRmpAsync(
+            drive, LogManager.LogDirectory, LogManager.AppendLine, cancellationToken);
+        bool succeeded = exitCode == 0;
+        string summary = succeeded
+            ? Loc.Format("ResetTdsSummaryFormat", drive.SerialNumber, drive.GenerationLabel)
+            : Loc.Format("ResetTdsFailedFormat", exitCode);
+        return new TestResult { ExitCode = exitCode, Succeeded = succeeded, Summary = summary, LogText = output + "Results: " + resultsDir };
     }
 }
 
