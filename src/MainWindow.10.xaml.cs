@@ -50,7 +50,7 @@ namespace RalviTix
             return (checkBox, isFresh);
         }
 
-        private sealed class FirmwareFileInfo
+        internal sealed class FirmwareFileInfo
         {
             public string Generation { get; }
             public string Version { get; }

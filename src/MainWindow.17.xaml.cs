@@ -99,7 +99,7 @@ namespace RalviTix
                     drive.IsBusy            = false;
                     drive.StatusText        = Loc.Get("StatusTapeLtfsPartitionedConfirmWipe");
                     drive.StatusTextEnglish = Loc.GetEnglish("StatusTapeLtfsPartitionedConfirmWipe");
-                    DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Collapsed);
+                    DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Collapsed);
                     var proceed = await new ContentDialog
                     {
                         Title               = Loc.Get("TapeIsLtfsFormatted"),
@@ -114,20 +114,20 @@ namespace RalviTix
                         XamlRoot            = this.Content.XamlRoot
                     }.ShowAsync();
                     // Anything but the primary button, including closing the dialog, cancels
-                    // without wiping and puts the partition indicator back.
+                    // without wiping and puts the tape status banner back.
                     if (proceed != ContentDialogResult.Primary)
                     {
                         drive.StatusText        = $"{statusLabel} {Loc.Get("TestCancelledSuffix")}";
                         drive.StatusTextEnglish = $"{statusLabelEn} {Loc.GetEnglish("TestCancelledSuffix")}";
                         AppendLog($"[{tag}] {statusLabel} cancelled — tape was not wiped.");
-                        DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Visible);
+                        DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Visible);
                         return;
                     }
                     // Setting this flag sends the flow into the wipe step below, so one wipe path
                     // serves both the caller's flag and automatic detection.
                     tapeIsPartitioned = true;
                     drive.IsBusy = true;
-                    DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Collapsed);
+                    DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Collapsed);
 
                     drive.StatusText        = $"{statusLabel}…";
                     drive.StatusTextEnglish = $"{statusLabelEn}…";
@@ -149,8 +149,8 @@ namespace RalviTix
                         drive.StatusText        = Loc.Get("StatusWipeFailed");
                         drive.StatusTextEnglish = Loc.GetEnglish("StatusWipeFailed");
                         AppendLog($"[{tag}] Wipe failed — test aborted.");
-                        DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Visible);
-                        await ShowWipeFailedDialogAsync(drive, tag);
+                        DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Visible);
+                        await ShowWipeFailureDialogAndOfferLogAsync(drive, tag);
                         return;
                     }
                     AppendLog($"[{tag}] Partition removed. Starting test…");
@@ -211,10 +211,10 @@ namespace RalviTix
                         return;
                     }
 
-                    // Unlike the first prompt, the indicator is only hidden here; it is not made
+                    // Unlike the first prompt, the tape status banner is only hidden here; it is not made
                     // visible on cancel in this path.
                     drive.IsBusy            = true;
-                    DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Collapsed);
+                    DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Collapsed);
                     drive.StatusText        = $"{statusLabel}…";
                     drive.StatusTextEnglish = $"{statusLabelEn}…";
                     AppendLog($"[{tag}] Removing LTFS partition before testing…");
@@ -227,8 +227,8 @@ namespace RalviTix
                         drive.StatusText = Loc.Get("StatusWipeFailed");
                         drive.StatusTextEnglish = Loc.GetEnglish("StatusWipeFailed");
                         AppendLog($"[{tag}] Wipe failed — test aborted.");
-                        DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Visible);
-                        await ShowWipeFailedDialogAsync(drive, tag);
+                        DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Visible);
+                        await ShowWipeFailureDialogAndOfferLogAsync(drive, tag);
                         return;
                     }
 

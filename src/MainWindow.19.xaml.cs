@@ -108,7 +108,7 @@ namespace RalviTix
             drive.ActiveOperation = ActiveOperation.FirmwareUpgrade;
             // Button refreshes go through the dispatcher queue, both here and in the finally
             // block, so they run on the UI thread. TryEnqueue's result is not checked.
-            DispatcherQueue.TryEnqueue(() => UpdateDriveButtons(drive));
+            DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
             drive.StatusText = Loc.Get("StatusFirmwareUpgrade");
             drive.StatusTextEnglish = Loc.GetEnglish("StatusFirmwareUpgrade");
 
@@ -202,7 +202,7 @@ namespace RalviTix
             finally
             {
                 drive.IsBusy = false;
-                DispatcherQueue.TryEnqueue(() => UpdateDriveButtons(drive));
+                DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
             }
         }
     }

@@ -51,7 +51,7 @@ namespace RalviTix
             drive.IsBusy = true;
             // The row refresh is queued before the status text is set, so it may show the old
             // status.
-            DispatcherQueue.TryEnqueue(() => RefreshDriveRow(drive));
+            DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
             drive.StatusText = Services.Loc.Get("StatusWaitingForTape");
             drive.StatusTextEnglish = Services.Loc.GetEnglish("StatusWaitingForTape");
             AppendLog($"[{tag}] Waiting for tape insertion (120s timeout)…");

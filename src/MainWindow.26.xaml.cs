@@ -76,8 +76,8 @@ public sealed partial class MainWindow
             drive.ActiveOperation = ActiveOperation.RetrieveLog;
             drive.StatusText = Loc.Get("StatusRetrieveLog");
             drive.StatusTextEnglish = Loc.GetEnglish("StatusRetrieveLog");
-            // Queued on the dispatcher so the status pill changes on the UI thread.
-            DispatcherQueue.TryEnqueue(() => StatusBarPill.Visibility = Visibility.Visible);
+            // Queued on the dispatcher so the buttons and their busy spinner refresh on the UI thread.
+            DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
 
             try
             {
@@ -139,7 +139,7 @@ public sealed partial class MainWindow
                 // dialog's outcome text is gone from the drive status once the dialog closes.
                 drive.StatusText = "";
                 drive.StatusTextEnglish = "";
-                DispatcherQueue.TryEnqueue(() => StatusBarPill.Visibility = Visibility.Collapsed);
+                DispatcherQueue.TryEnqueue(() => RefreshButtonStates(SelectedDrive()));
             }
         }
     }

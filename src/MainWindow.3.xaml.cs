@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
         var bgGrn = new SolidColorBrush(ColorHelper.FromArgb(0x26, 34,  197, 94));
 
         bool load  = op is ActiveOperation.Load or ActiveOperation.Unload;
-        bool mount = op is ActiveOperation.MountTape or ActiveOperation.UnmountTape;
+        bool mount = op is ActiveOperation.Mount or ActiveOperation.MountEject;
         bool eject = op is ActiveOperation.Eject;
         bool fmt   = op is ActiveOperation.Format;
         bool check = op is ActiveOperation.CheckRepair;
@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
         bool log   = op is ActiveOperation.RetrieveLog;
         // Both firmware operations drive the same button, so either one shows the firmware
         // spinner.
-        bool fwup  = op is ActiveOperation.FirmwareUpgrade or ActiveOperation.FirmwareFlash;
+        bool fwup  = op is ActiveOperation.FirmwareUpgrade or ActiveOperation.FirmwareDownload;
         // Reset has no toolbar button, so this flag is only applied to the home card below.
         bool reset = op is ActiveOperation.ResetTds;
 
@@ -215,6 +215,140 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // ── What the firmware, Reset TDS and retrieve-log flows share ───────────────────────────────
+    private readonly FirmwareService _firmwareService = new();
+    private readonly RetrieveLogService _retrieveLogService = new();
+    // The running firmware flash or log retrieval; those flows set and clear it.
+    private CancellationTokenSource? OpCts { get; set; }
+    // Notes an HBTL retry in the next result log, which then clears it; nothing retries yet.
+    private bool hbtlRetried;
+    // Category SupportButton_Click preselects; the "submit to support" buttons set it.
+    private string? _supportPreselectCategory;
+    // The last operation's outcome and output, written out by the result dialogs' "Export Log".
+    private (string Serial, string Text)? _exportLog;
+    // Firmware revision last recorded per drive serial (BackupFirmwareIfChangedAsync).
+    private readonly Dictionary<string, string> _firmwareRecorded = new();
+
+    // The busy-status form the other SetBusy callers use, ending in "...".
+    private static string ToDisplayStatus(string status) =>
+        status.EndsWith("...", StringComparison.Ordinal) ? status : status + "...";
+
+    // The action's outcome line: logged, and shown as the status in the drive summary bar.
+    private void SetActionStatus(string status)
+    {
+        AppendLog($"[STATUS] {status}");
+        SummaryStatus.Text = status;
+    }
+
+    /// <summary>
+    /// Before firmware work, records the drive as it stands (a drive report under Logs\DriveReports)
+    /// when its firmware revision is not the one last recorded this session. Null when nothing
+    /// changed; otherwise whether the record was written, and where.
+    /// </summary>
+    private async Task<(bool Ok, string DestPath)?> BackupFirmwareIfChangedAsync(TapeDrive drive, string operation)
+    {
+        if (_firmwareRecorded.TryGetValue(drive.SerialNumber, out var recorded) && recorded == drive.Revision)
+        {
+            return null;
+        }
+        AppendLog($"[FIRMWARE] Recording {drive.DisplayName} (firmware {drive.Revision}) before {operation}.");
+        var path = await Task.Run(() => DriveReportGenerator.GenerateReport(drive, ReportTrigger.FirmwareUpgrade));
+        if (path == null)
+        {
+            return (false, "");
+        }
+        _firmwareRecorded[drive.SerialNumber] = drive.Revision;
+        return (true, path);
+    }
+
+    // Keeps the operation's outcome and output for "Export Log".
+    private Task CaptureExportLogAsync(TapeDrive drive, string summary, string logText, string rawLog, string? resultsDir, string? note)
+    {
+        var text = new System.Text.StringBuilder()
+            .AppendLine($"{drive.DisplayName}  S/N:{drive.SerialNumber}  FW:{drive.Revision}")
+            .AppendLine(summary);
+        if (resultsDir != null) text.AppendLine("Results: " + resultsDir);
+        if (note != null) text.AppendLine(note);
+        text.AppendLine().AppendLine(logText);
+        if (rawLog != logText) text.AppendLine().AppendLine(rawLog);
+        _exportLog = (drive.SerialNumber.Trim(), text.ToString());
+        return Task.CompletedTask;
+    }
+
+    // Writes the kept log to Logs\Exports and shows it in Explorer.
+    private async Task ExportActivityLogAsync()
+    {
+        if (_exportLog is not { } log)
+        {
+            return;
+        }
+        var path = Path.Combine(LogManager.LogDirectory, "Exports", $"{log.Serial}_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.log");
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await File.WriteAllTextAsync(path, log.Text);
+            AppendLog($"[EXPORT] Log saved to {path}");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = "explorer.exe", Arguments = $"/select,\"{path}\"", UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            AppendLog($"[EXPORT] WARN: Could not export log: {ex.Message}");
+        }
+    }
+
+    // A dialog body of plain text: wrapped and selectable.
+    private static TextBlock EnrichText(string text) =>
+        new() { Text = text, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true };
+
+    private static MarkdownReport MakeMarkdownReport(string markdown) => new(markdown);
+
+    /// <summary>
+    /// The Markdown the result dialogs build, drawn as XAML: blocks split on blank lines, each line
+    /// on its own line; "### " headings; **bold**, *italic* and `code` spans; "> [!NOTE]" and
+    /// "> [!IMPORTANT]" callouts as blue and amber banners.
+    /// </summary>
+    private sealed class MarkdownReport(string markdown)
+    {
+        public UIElement DialogContent()
+        {
+            var panel = new StackPanel { Spacing = 10 };
+            foreach (var block in markdown.Replace("\r\n", "\n").Split("\n\n", StringSplitOptions.RemoveEmptyEntries))
+            {
+                var lines = block.Split('\n');
+                if (lines[0].StartsWith("> [!", StringComparison.Ordinal))
+                {
+                    var body = string.Join(" ", lines.Skip(1).Select(l => l.TrimStart('>', ' ')));
+                    panel.Children.Add(lines[0].Contains("IMPORTANT", StringComparison.Ordinal)
+                        ? MakeWarningBanner("\uE7BA", body, "", BannerColor.Orange)
+                        : MakeWarningBanner("\uE946", body, "", BannerColor.Blue));
+                    continue;
+                }
+                var text = new TextBlock { TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true };
+                for (int i = 0; i < lines.Length; i++)
+                {
+                    var line = lines[i].TrimEnd();
+                    if (line.StartsWith("### ", StringComparison.Ordinal))
+                    {
+                        text.FontSize = 16;
+                        text.FontWeight = FontWeights.SemiBold;
+                        line = line[4..];
+                    }
+                    if (i > 0) text.Inlines.Add(new Microsoft.UI.Xaml.Documents.LineBreak());
+                    foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(line, @"\*\*(.+?)\*\*|\*(.+?)\*|`(.+?)`|[^*`]+|[*`]"))
+                    {
+                        var run = new Microsoft.UI.Xaml.Documents.Run { Text = m.Value };
+                        if (m.Groups[1].Success) { run.Text = m.Groups[1].Value; run.FontWeight = FontWeights.SemiBold; }
+                        else if (m.Groups[2].Success) { run.Text = m.Groups[2].Value; run.FontStyle = Windows.UI.Text.FontStyle.Italic; }
+                        else if (m.Groups[3].Success) { run.Text = m.Groups[3].Value; run.FontFamily = new FontFamily("Consolas"); }
+                        text.Inlines.Add(run);
+                    }
+                }
+                panel.Children.Add(text);
+            }
+            return panel;
+        }
+    }
+
     private async void FirmwareUpgradeButton_Click(object sender, RoutedEventArgs e)
     {
         var drive = SelectedDrive();
@@ -252,16 +386,24 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
+        // A file built for another drive model is refused before anything is flashed.
+        var mismatch = FirmwareFileInfo.Parse(firmwarePath)?.MismatchReason(drive.Product);
+        if (mismatch != null)
+        {
+            AppendLog("[FIRMWARE] BLOCKED — " + mismatch);
+            await new ContentDialog { Title = Loc.Get("BannerIncompatibleFirmwareTitle"), Content = EnrichText(mismatch), CloseButtonText = Loc.Get("OK"), XamlRoot = RootGrid.XamlRoot }.ShowAsync();
+            return;
+        }
         SetBusy(true, ToDisplayStatus($"Flashing firmware on {drive.DisplayName}"));
         try
         {
-            _activityLog.LogOperationStart("FirmwareUpgrade", drive.ClassInstanceId);
+            ActivityLogService.LogOperationStart("FirmwareUpgrade", drive.ClassInstanceId);
             var preBackup = await BackupFirmwareIfChangedAsync(drive, "Firmware Upgrade");
-            _activityLog.LogOperationStart("FirmwareUpgrade", drive.ClassInstanceId);
+            ActivityLogService.LogOperationStart("FirmwareUpgrade", drive.ClassInstanceId);
 
             drive.LastActionResult = "FirmwareUpgrade: Running...";
             SetActionStatus(Loc.Format("FlashingFirmware", Path.GetFileName(firmwarePath), drive.DisplayName));
-            RefreshActionButtons();
+            RefreshButtonStates(SelectedDrive());
 
             // The source is published through OpCts so a cancel action elsewhere can reach it. The
             // finally block disposes it and clears the field.
@@ -288,7 +430,7 @@ public sealed partial class MainWindow : Window
                 drive.LastActionResult = "FirmwareUpgrade: File too large — must be a valid Tape Drive Firmware file.";
                 SetActionStatus(drive.LastActionResult);
                 AppendLog($"[FIRMWARE] ERROR: Out of memory reading '{Path.GetFileName(firmwarePath)}'. File is too large to be a valid firmware image.");
-                await ShowContentDialogAsync(tooBig);
+                await tooBig.ShowAsync();
                 return;
             }
 
@@ -303,12 +445,12 @@ public sealed partial class MainWindow : Window
             drive.LastExitCode = result.ExitCode;
             drive.LastActionResult = $"FirmwareUpgrade: {result.Summary}";
             SetActionStatus(result.Summary);
-            _activityLog.LogOperationComplete("FirmwareUpgrade", drive.ClassInstanceId, result.Succeeded);
+            ActivityLogService.LogOperationComplete("FirmwareUpgrade", drive.ClassInstanceId, result.Succeeded);
 
             await CaptureExportLogAsync(drive, result.Summary, result.LogText, result.LogText, null, null);
 
             var dialogTitle = result.Succeeded ? "Firmware Upgrade Complete" : "Firmware Upgrade Failed";
-            var displayMarkdown = Loc.BuildDisplayLogMarkdown("FirmwareUpgrade", drive.FriendlyName, drive.BarCode, drive.TapeLoaded ? "Loaded" : "Unloaded");
+            var displayMarkdown = Loc.BuildDisplayLogMarkdown("FirmwareUpgrade", drive.DisplayName, drive.VolumeLabel, drive.TapeLoaded ? "Loaded" : "Unloaded");
             // A null preBackup means no backup result exists. The callout is added only when there
             // is an outcome to report.
             if (preBackup is not null)
@@ -333,7 +475,7 @@ public sealed partial class MainWindow : Window
                 XamlRoot = RootGrid.XamlRoot,
             };
 
-            var choice = await ShowContentDialogAsync(dialog);
+            var choice = await dialog.ShowAsync();
             // Secondary is the Export Log button. Primary and dismissal both just close the
             // dialog.
             if (choice == ContentDialogResult.Secondary)
@@ -346,8 +488,8 @@ public sealed partial class MainWindow : Window
             OpCts?.Dispose();
             OpCts = null;
             SetBusy(false, "Ready");
-            RefreshData();
-            RefreshActionButtons();
+            UpdateRightPanel(SelectedDrive());
+            RefreshButtonStates(SelectedDrive());
         }
     }
 
@@ -360,19 +502,19 @@ public sealed partial class MainWindow : Window
         {
             // The selector may hold its placeholder prompt text. That counts as no selection, the
             // same as empty.
-            var picked = SelectedDriveGuid?.Trim();
+            var picked = SelectedDrive()?.SerialNumber.Trim();
             // The dialog is shown only when nothing real is chosen. A chosen value that does not
             // resolve to a drive returns without a message.
             if (string.IsNullOrEmpty(picked) || picked == Loc.Get("SelectDrivePrompt"))
             {
-                await ShowContentDialogAsync(new ContentDialog
+                await new ContentDialog
                 {
                     Title = Loc.Get("SelectDriveDialogTitle"),
                     Content = Loc.Get("SelectDriveDialogContent"),
                     PrimaryButtonText = Loc.Get("OKButton"),
                     XamlRoot = Content.XamlRoot,
                     DefaultButton = ContentDialogButton.Primary,
-                });
+                }.ShowAsync();
             }
             return;
         }
@@ -422,7 +564,7 @@ public sealed partial class MainWindow : Window
         }
 
         AppendLog($"[RESETTDS] Confirmation dialog shown for {drive.DisplayName}.");
-        var confirmResult = await ShowContentDialogAsync(confirm);
+        var confirmResult = await confirm.ShowAsync();
         // Anything but Primary, including Escape (None), counts as a refusal.
         if (confirmResult != ContentDialogResult.Primary)
         {
@@ -440,7 +582,7 @@ public sealed partial class MainWindow : Window
             ActivityLogService.LogOperationStart("ResetTds", drive.ClassInstanceId);
 
             drive.LastActionResult = Loc.Get("ResetTdsRunningResult");
-            RefreshActionButtons();
+            RefreshButtonStates(SelectedDrive());
 
             // CancellationToken.None means this reset cannot be cancelled once started, and no
             // OpCts is published for it.
@@ -485,7 +627,7 @@ public sealed partial class MainWindow : Window
             // localized completion text, matched ignoring case. A null log counts as not
             // completed.
             bool bainComplete = ltfsDidReset || (result.LogText?.Contains(Loc.Get("ResetTdsComplete"), StringComparison.OrdinalIgnoreCase) ?? false);
-            var displayMarkdown = Loc.BuildDisplayLogMarkdown("ResetTds", drive.FriendlyName, drive.BarCode, drive.TapeLoaded ? "Loaded" : "Unloaded");
+            var displayMarkdown = Loc.BuildDisplayLogMarkdown("ResetTds", drive.DisplayName, drive.VolumeLabel, drive.TapeLoaded ? "Loaded" : "Unloaded");
             if (ltfsDidReset && preBackup is not null)
             {
                 var notice = preBackup.Value.Ok ? Loc.Get("amberFWBackupOk") : Loc.Get("amberFWBackupFailed");
@@ -507,7 +649,7 @@ public sealed partial class MainWindow : Window
                 };
             }
 
-            var choice = await ShowContentDialogAsync(dialog);
+            var choice = await dialog.ShowAsync();
             if (choice == ContentDialogResult.Secondary)
             {
                 await ExportActivityLogAsync();
@@ -517,8 +659,8 @@ public sealed partial class MainWindow : Window
         {
             // No status is passed, so no [STATUS] line is logged when the reset ends.
             SetBusy(false);
-            RefreshData();
-            RefreshActionButtons();
+            UpdateRightPanel(SelectedDrive());
+            RefreshButtonStates(SelectedDrive());
         }
     }
 
@@ -574,7 +716,7 @@ public sealed partial class MainWindow : Window
         bool bundleOk = !string.IsNullOrEmpty(bundlePath) && System.IO.Directory.Exists(bundlePath);
 
         var lines = new List<string>();
-        lines.Add($"**{(bundleOk ? Loc.Get("LogReady") : Loc.Get("LogFailed"))}**  *{drive.FriendlyName?.Trim()}*");
+        lines.Add($"**{(bundleOk ? Loc.Get("LogReady") : Loc.Get("LogFailed"))}**  *{drive.DisplayName?.Trim()}*");
         lines.Add("");
         if (bundleOk)
         {
@@ -610,7 +752,7 @@ public sealed partial class MainWindow : Window
         // Content is the ScrollViewer, so the fixed 560 width applies to the scroll area.
         if (dialog.Content is FrameworkElement c) c.Width = 560;
 
-        var choice = await ShowContentDialogAsync(dialog);
+        var choice = await dialog.ShowAsync();
         // Busy is cleared only after the dialog closes, so the window stays busy while the result
         // is on screen.
         SetBusy(false, null);
@@ -652,12 +794,12 @@ public sealed partial class MainWindow : Window
         {
             AppendLog($"[LOGRETRIEVAL] Dialog dismissed (Close/X); log bundle at: {bundlePath}");
         }
-        RefreshData();
-        RefreshActionButtons();
+        UpdateRightPanel(SelectedDrive());
+        RefreshButtonStates(SelectedDrive());
     }
 
     // ============================================================================
-    // FULLWRITE — Wipe + Test combined in one ExecuteTestWithWipeFlow per plan §3.9.
+    // DRIVE TESTS — Wipe + Test combined in one RunDiagAsync per plan §3.9.
     // ============================================================================
     private async void FullWriteButton_Click(object sender, RoutedEventArgs e)
     {
@@ -666,26 +808,37 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        await FullWriteFlow(drive);
+        await DriveTestFlow(drive);
     }
 
-    private async Task FullWriteFlow(TapeDrive drive)
+    // Run Test and Host Validation take the same path as Full Write, with their own mode and log tag.
+    private async void RunTestButton_Click(object sender, RoutedEventArgs e)
     {
-        if (HbtlUnresolved(drive, "FULLWRITE"))
+        if (SelectedDrive() is { } drive) await DriveTestFlow(drive, TestMode.RunTest, "RUNTEST");
+    }
+
+    private async void HostValidationButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (SelectedDrive() is { } drive) await DriveTestFlow(drive, TestMode.HostValidation, "HOSTVAL");
+    }
+
+    private async Task DriveTestFlow(TapeDrive drive, TestMode mode = TestMode.FullWrite, string tag = "FULLWRITE")
+    {
+        if (HbtlUnresolved(drive, tag))
         {
             return;
         }
         // A mounted LTFS volume blocks the full write, and only a log line is produced.
         if (drive.IsMounted)
         {
-            AppendLog($"[FULLWRITE] Cannot run: LTFS is mounted at {drive.MountedDriveLetter}: — eject first.");
+            AppendLog($"[{tag}] Cannot run: LTFS is mounted at {drive.MountedDriveLetter}: — eject first.");
             return;
         }
         // The insert-tape dialog appears only when the tape is neither present nor loaded. A false
         // result aborts.
         if (!drive.TapePresent && !drive.TapeLoaded)
         {
-            var loaded = await ShowInsertTapeDialog(drive, "FULLWRITE");
+            var loaded = await PromptForTapeAsync(drive, tag);
             if (!loaded)
             {
                 return;
@@ -693,14 +846,14 @@ public sealed partial class MainWindow : Window
         }
 
         // Pre-flight probe: read MAM / Host Interface / barcode and show details.
-        var preflight = await ShowTestPreflightDialog(drive, TestMode.FullWrite);
-        if (!preflight.CanContinue)
+        var preflight = await ShowConfirmDialogAsync(drive, mode);
+        if (!preflight.confirmed)
         {
             return;
         }
-        // The preflight choice decides whether the barcode survives the wipe and test that follow.
-        bool retainBarcode = preflight.RetainBarcode;
-        await ExecuteTestWithWipeFlow(drive, TestMode.FullWrite, retainBarcode);
+        // The preflight's LTFS-partitioned choice decides whether the tape is wiped before the test.
+        bool tapeIsPartitioned = preflight.userPartitioned;
+        await RunDiagAsync(drive, mode, tapeIsPartitioned);
     }
 
     // ============================================================================

@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
             var updateBtn = new Button { Content = Loc.Get("UpdateNow"), FontSize = 11, Padding = new Thickness(10, 4, 10, 4), VerticalAlignment = VerticalAlignment.Center };
             // Selects the row only if that index still exists, because the list may have shrunk
             // since the banner was built; the upgrade runs on the captured drive either way.
-            updateBtn.Click += async (_, _) => { if (idx < DriveListView.Items.Count) DriveListView.SelectedIndex = idx; await FirmwareUpgradeFlow(drive); };
+            updateBtn.Click += async (_, _) => { if (idx < DriveListView.Items.Count) DriveListView.SelectedIndex = idx; await UpgradeFirmware(drive); };
             Grid.SetColumn(updateBtn, 1);
             grid.Children.Add(updateBtn);
 

@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using RalviTix.Converters;
 using RalviTix.Models;
 using RalviTix.Services;
 using FocusState = Microsoft.UI.Xaml.FocusState;
