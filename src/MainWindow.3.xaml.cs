@@ -21,6 +21,7 @@ using RalviTix.Services;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.UI;
 using WinRT.Interop;
+using static RalviTix.Services.Win32;
 
 namespace RalviTix;
 

@@ -384,7 +384,7 @@ public sealed partial class MainWindow : Window
     {
         var dlg = new Views.DriveFaultDialog(drive)
         {
-            AssetsBase = App.SetupResult?.AssetsBase ?? _exeDir
+            AssetsBase = AppContext.BaseDirectory
         };
         // The dialog needs the window's XamlRoot to show; it must be set before ShowAsync.
         dlg.XamlRoot = this.Content.XamlRoot;

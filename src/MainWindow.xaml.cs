@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using WinRT.Interop;
 using Windows.UI;
 using Windows.Graphics;
+using static RalviTix.Services.Win32;
 
 namespace RalviTix
 {
