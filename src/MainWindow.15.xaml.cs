@@ -270,16 +270,16 @@ namespace RalviTix
             if (drive == null) return;
             AppendLog($"DEBUG RefreshButtonStates: IsLtfsFormatted={drive.IsLtfsFormatted}, IsUnformatted={drive.IsUnformatted}, IsPartitioned={drive.IsPartitioned}, LtfsDriveLetter={drive.LtfsDriveLetter}");
             // The controls are null-checked because they may not exist yet when this runs.
-            if (DeepRecoveryButton != null)
-                DeepRecoveryButton.Visibility = drive.HasIssues ? Visibility.Visible : Visibility.Collapsed;
-            if (CheckButton != null)
-                CheckButton.Visibility = (drive.IsLtfsFormatted || drive.HasData) ? Visibility.Visible : Visibility.Collapsed;
-            if (RepairButton != null)
-                RepairButton.Visibility = drive.HasIssues ? Visibility.Visible : Visibility.Collapsed;
-            if (FullRecoveryButton != null)
-                FullRecoveryButton.Visibility = drive.HasIssues ? Visibility.Visible : Visibility.Collapsed;
-            if (RollbackButton != null)
-                RollbackButton.Visibility = (drive.IsLtfsFormatted || drive.HasData) ? Visibility.Visible : Visibility.Collapsed;
+            if (CheckRepairButton != null)
+                CheckRepairButton.Visibility = drive.HasIssues ? Visibility.Visible : Visibility.Collapsed;
+            if (CheckRepairButton != null)
+                CheckRepairButton.Visibility = (drive.IsLtfsFormatted || drive.HasData) ? Visibility.Visible : Visibility.Collapsed;
+            if (CheckRepairButton != null)
+                CheckRepairButton.Visibility = drive.HasIssues ? Visibility.Visible : Visibility.Collapsed;
+            if (CheckRepairButton != null)
+                CheckRepairButton.Visibility = drive.HasIssues ? Visibility.Visible : Visibility.Collapsed;
+            if (CheckRepairButton != null)
+                CheckRepairButton.Visibility = (drive.IsLtfsFormatted || drive.HasData) ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 }

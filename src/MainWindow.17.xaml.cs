@@ -99,7 +99,7 @@ namespace RalviTix
                     drive.IsBusy            = false;
                     drive.StatusText        = Loc.Get("StatusTapeLtfsPartitionedConfirmWipe");
                     drive.StatusTextEnglish = Loc.GetEnglish("StatusTapeLtfsPartitionedConfirmWipe");
-                    DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Collapsed);
+                    DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Collapsed);
                     var proceed = await new ContentDialog
                     {
                         Title               = Loc.Get("TapeIsLtfsFormatted"),
@@ -120,14 +120,14 @@ namespace RalviTix
                         drive.StatusText        = $"{statusLabel} {Loc.Get("TestCancelledSuffix")}";
                         drive.StatusTextEnglish = $"{statusLabelEn} {Loc.GetEnglish("TestCancelledSuffix")}";
                         AppendLog($"[{tag}] {statusLabel} cancelled — tape was not wiped.");
-                        DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Visible);
+                        DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Visible);
                         return;
                     }
                     // Setting this flag sends the flow into the wipe step below, so one wipe path
                     // serves both the caller's flag and automatic detection.
                     tapeIsPartitioned = true;
                     drive.IsBusy = true;
-                    DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Collapsed);
+                    DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Collapsed);
 
                     drive.StatusText        = $"{statusLabel}…";
                     drive.StatusTextEnglish = $"{statusLabelEn}…";
@@ -149,7 +149,7 @@ namespace RalviTix
                         drive.StatusText        = Loc.Get("StatusWipeFailed");
                         drive.StatusTextEnglish = Loc.GetEnglish("StatusWipeFailed");
                         AppendLog($"[{tag}] Wipe failed — test aborted.");
-                        DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Visible);
+                        DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Visible);
                         await ShowWipeFailedDialogAsync(drive, tag);
                         return;
                     }
@@ -214,7 +214,7 @@ namespace RalviTix
                     // Unlike the first prompt, the indicator is only hidden here; it is not made
                     // visible on cancel in this path.
                     drive.IsBusy            = true;
-                    DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Collapsed);
+                    DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Collapsed);
                     drive.StatusText        = $"{statusLabel}…";
                     drive.StatusTextEnglish = $"{statusLabelEn}…";
                     AppendLog($"[{tag}] Removing LTFS partition before testing…");
@@ -227,7 +227,7 @@ namespace RalviTix
                         drive.StatusText = Loc.Get("StatusWipeFailed");
                         drive.StatusTextEnglish = Loc.GetEnglish("StatusWipeFailed");
                         AppendLog($"[{tag}] Wipe failed — test aborted.");
-                        DispatcherQueue.TryEnqueue(() => LtfsPartitionIndicator.Visibility = Visibility.Visible);
+                        DispatcherQueue.TryEnqueue(() => TapeStatusBannerRow.Visibility = Visibility.Visible);
                         await ShowWipeFailedDialogAsync(drive, tag);
                         return;
                     }

@@ -77,7 +77,7 @@ public sealed partial class MainWindow
             drive.StatusText = Loc.Get("StatusRetrieveLog");
             drive.StatusTextEnglish = Loc.GetEnglish("StatusRetrieveLog");
             // Queued on the dispatcher so the status pill changes on the UI thread.
-            DispatcherQueue.TryEnqueue(() => StatusBarPill.Visibility = Visibility.Visible);
+            DispatcherQueue.TryEnqueue(() => LogStatusBadge.Visibility = Visibility.Visible);
 
             try
             {
@@ -139,7 +139,7 @@ public sealed partial class MainWindow
                 // dialog's outcome text is gone from the drive status once the dialog closes.
                 drive.StatusText = "";
                 drive.StatusTextEnglish = "";
-                DispatcherQueue.TryEnqueue(() => StatusBarPill.Visibility = Visibility.Collapsed);
+                DispatcherQueue.TryEnqueue(() => LogStatusBadge.Visibility = Visibility.Collapsed);
             }
         }
     }

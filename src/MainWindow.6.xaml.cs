@@ -410,7 +410,7 @@ public sealed partial class MainWindow : Window
         // The executor is reset before each drive-touching step so that state from an earlier step
         // or attempt does not carry over.
         _exec.Reset();
-        StatusLabel.Text = Loc.Get("StatusUnloading");
+        SummaryStatus.Text = Loc.Get("StatusUnloading");
         HokRemediationWorkflow.SciriusExec? step1Exec = null;
         // A send delegate is built only for these drives; otherwise null is passed and the
         // workflow chooses its own path. An absent DTE serial is sent as an empty string.
@@ -440,7 +440,7 @@ public sealed partial class MainWindow : Window
 
         // ── Step 2: Wait for cleaning pass ──
         var attemptNum = _hokWorkflow.CurrentAttempt;
-        StatusLabel.Text = Loc.Get("StatusCleaning");
+        SummaryStatus.Text = Loc.Get("StatusCleaning");
         // The wait length comes from step 1's result. Cancelling ends the sequence without a
         // message, and no unload or reset is undone.
         var ok = await Views.FancyDialog.ShowModelessProgressAsync(
@@ -455,7 +455,7 @@ public sealed partial class MainWindow : Window
 
         _exec.Reset();
         // ── Step 3: Load verification tape and compare ──
-        StatusLabel.Text = Loc.Get("StatusVerifying");
+        SummaryStatus.Text = Loc.Get("StatusVerifying");
         // Drives are re-read before checking TapeLoaded, because the cleaning tape swap changes
         // the load state.
         await RefreshDrivesAsync();
@@ -464,7 +464,7 @@ public sealed partial class MainWindow : Window
         // short delay comes before the failure dialog.
         if (!drive.TapeLoaded)
         {
-            StatusLabel.Text = Loc.Get("StatusReady");
+            SummaryStatus.Text = Loc.Get("StatusReady");
             await Task.Delay(1000);
             await ShowOperationFailureAsync(Loc.Get("HokFailTitle"), Loc.Get("HokStep3Body"));
             return;
@@ -482,7 +482,7 @@ public sealed partial class MainWindow : Window
 
         if (step3Result.Error != null)
         {
-            StatusLabel.Text = Loc.Get("StatusReady");
+            SummaryStatus.Text = Loc.Get("StatusReady");
             await ShowOperationFailureAsync(Loc.Get("HokFailTitle"), step3Result.Error);
             return;
         }
@@ -496,7 +496,7 @@ public sealed partial class MainWindow : Window
             if (step3Result.SenseKeys != null)
                 HokRemediationWorkflow.AccumulateSenseKeys(drive, step3Result.SenseKeys);
 
-            StatusLabel.Text = Loc.Get("StatusReady");
+            SummaryStatus.Text = Loc.Get("StatusReady");
             // Auto-reset before re-prompting cleaning
             HokRemediationWorkflow.RequestReset(drive);
             await RefreshDrivesAsync();
@@ -533,7 +533,7 @@ public sealed partial class MainWindow : Window
             HokRemediationWorkflow.AccumulateSenseKeys(drive,
                 _hokWorkflow.GetAccumulatedSenseKeys(drive));
 
-            StatusLabel.Text = Loc.Get("StatusReady");
+            SummaryStatus.Text = Loc.Get("StatusReady");
             await RefreshDrivesAsync();
 
             await Views.FancyDialog.ShowAsync(
@@ -545,7 +545,7 @@ public sealed partial class MainWindow : Window
         {
             // A mid-sequence log read revealed more hits to clear
             var newCount = _hokWorkflow.GetHeadFaultReadCount(drive);
-            StatusLabel.Text = Loc.Get("StatusReady");
+            SummaryStatus.Text = Loc.Get("StatusReady");
             await RefreshDrivesAsync();
 
             // Auto-reset counter before requesting next cleaning

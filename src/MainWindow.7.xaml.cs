@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window
 
         ItdtMissingBanner.Visibility = itdtMissing ? Visibility.Visible : Visibility.Collapsed;
         LtfsMissingBanner.Visibility = ltfsMissing ? Visibility.Visible : Visibility.Collapsed;
-        NoDrivesAttoBanner.Visibility = noDrives && _attoHbaDetected ? Visibility.Visible : Visibility.Collapsed;
+        NoDrivesBridaviaBanner.Visibility = noDrives && _attoHbaDetected ? Visibility.Visible : Visibility.Collapsed;
         NoDrivesNoHbaBanner.Visibility = noDrives && !_attoHbaDetected ? Visibility.Visible : Visibility.Collapsed;
 
         // Only the missing-tool warnings show the shared stack here; the no-drive banners set
