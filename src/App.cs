@@ -17,6 +17,7 @@ public partial class App : Application, IXamlMetadataProvider
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
+        Resources ??= new ResourceDictionary();
         Resources.MergedDictionaries.Add(new XamlControlsResources());
         _window = new MainWindow();
         _window.Activate();
