@@ -384,7 +384,7 @@ public sealed partial class MainWindow : Window
     {
         var dlg = new Views.DriveFaultDialog(drive)
         {
-            AssetsBase = App.SetupResult?.AssetsBase ?? _exeDir
+            AssetsBase = AppContext.BaseDirectory
         };
         // The dialog needs the window's XamlRoot to show; it must be set before ShowAsync.
         dlg.XamlRoot = this.Content.XamlRoot;
@@ -417,7 +417,7 @@ public sealed partial class MainWindow : Window
         // The executor is reset before each drive-touching step so that state from an earlier step
         // or attempt does not carry over.
         _exec.Reset();
-        LogLastMessage.Text = Loc.Get("StatusUnloading");
+        SummaryStatus.Text = Loc.Get("StatusUnloading");
         HokRemediationWorkflow.SciriusExec? step1Exec = null;
         // A send delegate is built only for these drives; otherwise null is passed and the
         // workflow chooses its own path. An absent DTE serial is sent as an empty string.
@@ -447,7 +447,7 @@ public sealed partial class MainWindow : Window
 
         // ── Step 2: Wait for cleaning pass ──
         var attemptNum = _hokWorkflow.CurrentAttempt;
-        LogLastMessage.Text = Loc.Get("StatusCleaning");
+        SummaryStatus.Text = Loc.Get("StatusCleaning");
         // The wait length comes from step 1's result. Cancelling ends the sequence without a
         // message, and no unload or reset is undone.
         var ok = await Views.FancyDialog.ShowModelessProgressAsync(
@@ -462,7 +462,7 @@ public sealed partial class MainWindow : Window
 
         _exec.Reset();
         // ── Step 3: Load verification tape and compare ──
-        LogLastMessage.Text = Loc.Get("StatusVerifying");
+        SummaryStatus.Text = Loc.Get("StatusVerifying");
         // Drives are re-read before checking TapeLoaded, because the cleaning tape swap changes
         // the load state.
         await RunTurThenRefreshAsync(drive, CancellationToken.None);
@@ -471,7 +471,7 @@ public sealed partial class MainWindow : Window
         // short delay comes before the failure dialog.
         if (!drive.TapeLoaded)
         {
-            LogLastMessage.Text = Loc.Get("StatusReady");
+            SummaryStatus.Text = Loc.Get("StatusReady");
             await Task.Delay(1000);
             await ShowOperationFailureAsync(Loc.Get("HokFailTitle"), Loc.Get("HokStep3Body"));
             return;
@@ -489,7 +489,7 @@ public sealed partial class MainWindow : Window
 
         if (step3Result.Error != null)
         {
-            LogLastMessage.Text = Loc.Get("StatusReady");
+            SummaryStatus.Text = Loc.Get("StatusReady");
             await ShowOperationFailureAsync(Loc.Get("HokFailTitle"), step3Result.Error);
             return;
         }
@@ -503,7 +503,7 @@ public sealed partial class MainWindow : Window
             if (step3Result.SenseKeys != null)
                 HokRemediationWorkflow.AccumulateSenseKeys(drive, step3Result.SenseKeys);
 
-            LogLastMessage.Text = Loc.Get("StatusReady");
+            SummaryStatus.Text = Loc.Get("StatusReady");
             // Auto-reset before re-prompting cleaning
             HokRemediationWorkflow.RequestReset(drive);
             await RunTurThenRefreshAsync(drive, CancellationToken.None);
@@ -540,8 +540,8 @@ public sealed partial class MainWindow : Window
             HokRemediationWorkflow.AccumulateSenseKeys(drive,
                 _hokWorkflow.GetAccumulatedSenseKeys(drive));
 
-            LogLastMessage.Text = Loc.Get("StatusReady");
-            await RunTurThenRefreshAsync(drive, CancellationToken.None);
+            SummaryStatus.Text = Loc.Get("StatusReady");
+            await RefreshDrivesAsync();
 
             await Views.FancyDialog.ShowAsync(
                 DispatcherQueue, root,
@@ -552,8 +552,8 @@ public sealed partial class MainWindow : Window
         {
             // A mid-sequence log read revealed more hits to clear
             var newCount = _hokWorkflow.GetHeadFaultReadCount(drive);
-            LogLastMessage.Text = Loc.Get("StatusReady");
-            await RunTurThenRefreshAsync(drive, CancellationToken.None);
+            SummaryStatus.Text = Loc.Get("StatusReady");
+            await RefreshDrivesAsync();
 
             // Auto-reset counter before requesting next cleaning
             HokRemediationWorkflow.RequestReset(drive);
