@@ -541,7 +541,7 @@ public sealed partial class MainWindow : Window
                 _hokWorkflow.GetAccumulatedSenseKeys(drive));
 
             SummaryStatus.Text = Loc.Get("StatusReady");
-            await RefreshDrivesAsync();
+            await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
             await Views.FancyDialog.ShowAsync(
                 DispatcherQueue, root,
@@ -553,7 +553,7 @@ public sealed partial class MainWindow : Window
             // A mid-sequence log read revealed more hits to clear
             var newCount = _hokWorkflow.GetHeadFaultReadCount(drive);
             SummaryStatus.Text = Loc.Get("StatusReady");
-            await RefreshDrivesAsync();
+            await RunTurThenRefreshAsync(drive, CancellationToken.None);
 
             // Auto-reset counter before requesting next cleaning
             HokRemediationWorkflow.RequestReset(drive);
