@@ -47,7 +47,14 @@ public sealed class BrokerVerifyResponse
 /// </summary>
 public static class SupportBrokerClient
 {
-    private const string BrokerBaseUrl = "https://api.support-broker.example/api";
+    /// <summary>
+    /// Broker base address; the environment variable RALVITIX_SUPPORT_BROKER_URL points it
+    /// elsewhere (a stand-in broker on this machine), otherwise the real broker.
+    /// </summary>
+    private static string BrokerBaseUrl =>
+        Environment.GetEnvironmentVariable("RALVITIX_SUPPORT_BROKER_URL") is { Length: > 0 } url
+            ? url.TrimEnd('/')
+            : "https://api.support-broker.example/api";
 
     private const string AppKey = "<APP_KEY>";
     
