@@ -21,17 +21,21 @@ namespace RalviTix
 {
     public sealed partial class MainWindow : Window
     {
+        // The dialog's handlers belong to its state: SupportButton_Click (MainWindow.27) builds the
+        // form, fills a SupportDialogState with its controls and subscribes these handlers.
+        private sealed partial class SupportDialogState
+        {
         // ---------------------------------------------------------------
         // Bundle-size estimation. The attachment toggles re-run the estimate whenever they change;
         // the size of the selected logs and folders is summed off the UI thread.
         // ---------------------------------------------------------------
 
-        private void OnAttachmentToggleChanged(object sender, RoutedEventArgs e)
+        internal void OnAttachmentToggleChanged(object sender, RoutedEventArgs e)
         {
             UpdateBundleSizeEstimate();
         }
 
-        private void UpdateBundleSizeEstimate()
+        internal void UpdateBundleSizeEstimate()
         {
             var paths = new List<string>();
             // IsChecked is a nullable bool, so an indeterminate toggle counts as unchecked here,
@@ -68,7 +72,7 @@ namespace RalviTix
                 foreach (var path in paths)
                     total += FileOrDirectorySize(path);
 
-                DispatcherQueue.TryEnqueue(() =>
+                owner.DispatcherQueue.TryEnqueue(() =>
                 {
                     // A total of zero, from no toggles selected or nothing found on disk, clears
                     // the label instead of showing a zero-byte estimate.
@@ -79,7 +83,7 @@ namespace RalviTix
             });
         }
 
-        private async void OnSupportPrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        internal async void OnSupportPrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
             // Once a result exists the primary button reads Done (see ApplyDialogButtonState), so
             // returning without setting Cancel lets the dialog close.
@@ -100,14 +104,14 @@ namespace RalviTix
                 // flight. It reuses the prepared request, so the form is not read again.
                 if (service.CanRetryTicketCreation && !service.IsSubmitting)
                 {
-                    await RunSupportRetryAsync(service, statusText);
+                    await owner.RunSupportRetryAsync(service, statusText);
                     return;
                 }
 
                 // Normal submission path.
                 request.Destination = destinationSelectedIndex == 0
-                    ? SupportTicketDestination.New
-                    : SupportTicketDestination.Existing;
+                    ? SupportTicketDestination.NewTicket
+                    : SupportTicketDestination.ExistingTicket;
                 request.RequesterEmail = destinationSelectedIndex == 0
                     ? emailBox.Text
                     : existingEmailBox.Text;
@@ -127,7 +131,7 @@ namespace RalviTix
                     IncludeATTODiagnostics = attoDiagnosticsToggle.IsChecked.GetValueOrDefault(),
                 };
 
-                await RunSupportSubmissionAsync(service, request, statusText);
+                await owner.RunSupportSubmissionAsync(service, request, statusText);
                 // The email is saved only after the submission await completes, and only when it
                 // is non-blank after trimming, so an empty field never overwrites the stored
                 // value.
@@ -141,7 +145,7 @@ namespace RalviTix
             }
         }
 
-        private void OnSupportClosing(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        internal void OnSupportClosing(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
             // Block dismissal while the worker is mid-flight.
             if (service.IsSubmitting)
@@ -155,7 +159,7 @@ namespace RalviTix
         {
             // Service property changes can arrive off the UI thread, so the button update is
             // always queued onto the dispatcher.
-            DispatcherQueue.TryEnqueue(ApplyDialogButtonState);
+            owner.DispatcherQueue.TryEnqueue(ApplyDialogButtonState);
         }
 
         private void ApplyDialogButtonState()
@@ -224,7 +228,7 @@ namespace RalviTix
         // Inline controls: Cancel while submitting and, after success, Show in folder / Copy link /
         // Open ticket.
         // ---------------------------------------------------------------
-        private void OnInlineCancelClick(object sender, RoutedEventArgs e)
+        internal void OnInlineCancelClick(object sender, RoutedEventArgs e)
         {
             RalviTix.Services.LogManager.AppendLine(
                 $"[CANCEL] Inline cancel clicked " +
@@ -233,7 +237,7 @@ namespace RalviTix
             if (service.IsSubmitting && !service.IsCancelling) service.Cancel();
         }
 
-        private void OnInlineRevealBundleClick(object sender, RoutedEventArgs e)
+        internal void OnInlineRevealBundleClick(object sender, RoutedEventArgs e)
         {
             var path = service.LastResult?.LocalBundlePath;
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
@@ -247,7 +251,7 @@ namespace RalviTix
             catch { /* ignore */ }
         }
 
-        private void OnInlineCopyLinkClick(object sender, RoutedEventArgs e)
+        internal void OnInlineCopyLinkClick(object sender, RoutedEventArgs e)
         {
             var url = service.LastResult?.UploadedFileUrl;
             if (string.IsNullOrEmpty(url)) return;
@@ -256,7 +260,7 @@ namespace RalviTix
             Clipboard.SetContent(package);
         }
 
-        private void OnInlineOpenTicketClick(object sender, RoutedEventArgs e)
+        internal void OnInlineOpenTicketClick(object sender, RoutedEventArgs e)
         {
             var ticketId = service.LastResult?.TicketId ?? 0;
             // A missing result maps to 0, and any non-positive ID is treated as no ticket.
@@ -264,7 +268,7 @@ namespace RalviTix
             _ = Launcher.LaunchUriAsync(new Uri($"https://support.vendor.example/support/tickets/{ticketId}"));
         }
 
-        private void OnDestinationNewClick(object sender, RoutedEventArgs e)
+        internal void OnDestinationNewClick(object sender, RoutedEventArgs e)
         {
             // destSyncing stops the programmatic IsChecked change on the other button from
             // re-entering these handlers. Together, the four handlers make the two toggle buttons
@@ -277,7 +281,7 @@ namespace RalviTix
             RefreshFormValidation();
         }
 
-        private void OnDestinationExistingUnchecked(object sender, RoutedEventArgs e)
+        internal void OnDestinationExistingUnchecked(object sender, RoutedEventArgs e)
         {
             if (destSyncing) return;
             // Unchecking Existing by clicking it again re-checks New, so neither destination is
@@ -290,7 +294,7 @@ namespace RalviTix
             }
         }
 
-        private void OnDestinationExistingClick(object sender, RoutedEventArgs e)
+        internal void OnDestinationExistingClick(object sender, RoutedEventArgs e)
         {
             if (destSyncing) return;
             destSyncing = true;
@@ -303,7 +307,7 @@ namespace RalviTix
             RefreshFormValidation();
         }
 
-        private void OnDestinationNewUnchecked(object sender, RoutedEventArgs e)
+        internal void OnDestinationNewUnchecked(object sender, RoutedEventArgs e)
         {
             if (destSyncing) return;
             // Unchecking New by clicking it again re-checks Existing, mirroring the handler above.
@@ -315,11 +319,18 @@ namespace RalviTix
             }
         }
 
+        /// <summary>After a destination change: the matching ticket fields and the Submit state.</summary>
+        private void RefreshFormValidation()
+        {
+            ApplyDestination();
+            ApplyDialogButtonState();
+        }
+
         // ---------------------------------------------------------------
         // Existing-ticket verification. The ticketVerified flag keeps Submit disabled for the
         // existing-ticket destination until ownership has been confirmed.
         // ---------------------------------------------------------------
-        private void OnTicketIdOrEmailInput(object sender, TextChangedEventArgs e)
+        internal void OnTicketIdOrEmailInput(object sender, TextChangedEventArgs e)
         {
             // Any edit to the ticket ID or email invalidates an earlier verification.
             ResetVerificationState();
@@ -340,7 +351,7 @@ namespace RalviTix
                 && !string.IsNullOrWhiteSpace(existingEmailBox.Text);
         }
 
-        private async void OnVerifyTicketClick(object sender, RoutedEventArgs e)
+        internal async void OnVerifyTicketClick(object sender, RoutedEventArgs e)
         {
             var tid = ticketIdBox.Text.Trim();
             var em = existingEmailBox.Text.Trim();
@@ -400,9 +411,10 @@ namespace RalviTix
         // Service → UI binding.
         // ---------------------------------------------------------------
 
-        private void OnSupportServicePropertyChanged(object? sender, PropertyChangedEventArgs e)
+        internal void OnSupportServicePropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             RefreshDialogButtons();
+        }
         }
     }
 }

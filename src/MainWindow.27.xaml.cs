@@ -15,13 +15,14 @@ public sealed partial class MainWindow : Window
 {
     /// <summary>
     /// Builds and shows the support submission dialog. A new request and service are created for
-    /// each call, so every opening, including the reopen after a failed check, has its own upload
+    /// each call, so every opening has its own upload
     /// state and cancellation.
     /// </summary>
-    private async void SupportMyProductButton_Click(object sender, RoutedEventArgs e)
+    private async void SupportButton_Click(object sender, RoutedEventArgs e)
     {
         var request = new SupportSubmissionRequest();
         var service = new SupportSubmissionService();
+        var state = new SupportDialogState { owner = this, service = service, request = request };
 
         // Destination: either start a new ticket or annotate an existing one.
         var destinationHeader = new TextBlock
@@ -58,8 +59,8 @@ public sealed partial class MainWindow : Window
         destinationGrid.Children.Add(destNewButton);
         destinationGrid.Children.Add(destExistingButton);
 
-        var destinationSelectedIndex = 0; // 0 = new, 1 = existing
-        var ticketVerified = false;
+        state.destinationSelectedIndex = 0; // 0 = new, 1 = existing
+        state.ticketVerified = false;
         var emailBox = new TextBox { Header = Loc.Get("RequesterEmail"), PlaceholderText = Loc.Get("NameExampleCom"), Text = LoadAppSetting("supportEmail", "") };
         var subjectBox = new TextBox { Header = Loc.Get("Subject"), PlaceholderText = Loc.Get("ShortSummaryOfTheIssue") };
         var ticketIdBox = new TextBox { Header = Loc.Get("TicketId"), PlaceholderText = Loc.Get("EG12345") };
@@ -71,57 +72,63 @@ public sealed partial class MainWindow : Window
         var existingTicketFields = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
         existingTicketFields.Children.Add(existingNote);
 
-        // destSyncing guards the four toggle handlers below. No line here ever sets it to true, so
-        // every Checked and Unchecked event currently updates the destination state.
-        var destSyncing = false;
+        // destSyncing guards the four toggle handlers below. The Click handlers of SupportDialogState
+        // set it while they keep the pair exclusive, so the other button's events are then ignored.
+        state.destSyncing = false;
 
-        // The two toggle buttons are not grouped, so both can be checked or both unchecked at
-        // once. destinationSelectedIndex reflects whichever event fired last, not a combined state
-        // of the pair.
+        // The two toggle buttons are not grouped; the Click handlers of SupportDialogState keep one
+        // of them checked. destinationSelectedIndex reflects whichever event fired last, and
+        // RefreshFormValidation shows the fields that match it.
         destNewButton.Checked += (_, _) =>
         {
-            if (destSyncing)
+            if (state.destSyncing)
             {
                 return;
             }
-            destinationSelectedIndex = 0;
+            state.destinationSelectedIndex = 0;
             // Leaving the existing-ticket path drops any earlier verification, so returning to it
             // requires verifying again.
-            ticketVerified = false;
+            state.ticketVerified = false;
             newTicketFields.Visibility = Visibility.Visible;
             existingTicketFields.Visibility = Visibility.Collapsed;
         };
-        // Unchecking "new" switches the index to existing but leaves the field panels as they are.
-        // In that case the new-ticket fields stay visible while the index reads 1.
+        // Unchecking "new" switches the index to existing but leaves the field panels as they are;
+        // the Click handler that follows re-applies the panels for the index.
         destNewButton.Unchecked += (_, _) =>
         {
-            if (destSyncing)
+            if (state.destSyncing)
             {
                 return;
             }
-            destinationSelectedIndex = 1;
+            state.destinationSelectedIndex = 1;
         };
         destExistingButton.Checked += (_, _) =>
         {
-            if (destSyncing)
+            if (state.destSyncing)
             {
                 return;
             }
-            destinationSelectedIndex = 1;
+            state.destinationSelectedIndex = 1;
             newTicketFields.Visibility = Visibility.Collapsed;
             existingTicketFields.Visibility = Visibility.Visible;
         };
         destExistingButton.Unchecked += (_, _) =>
         {
-            if (destSyncing)
+            if (state.destSyncing)
             {
                 return;
             }
-            destinationSelectedIndex = 0;
-            ticketVerified = false;
+            state.destinationSelectedIndex = 0;
+            state.ticketVerified = false;
             newTicketFields.Visibility = Visibility.Visible;
             existingTicketFields.Visibility = Visibility.Collapsed;
         };
+
+        // Clicks keep the pair exclusive and show the fields for the chosen destination.
+        destNewButton.Click += state.OnDestinationNewClick;
+        destNewButton.Unchecked += state.OnDestinationNewUnchecked;
+        destExistingButton.Click += state.OnDestinationExistingClick;
+        destExistingButton.Unchecked += state.OnDestinationExistingUnchecked;
 
         var descriptionBox = new TextBox
         {
@@ -142,25 +149,25 @@ public sealed partial class MainWindow : Window
             Content = Loc.Get("CurrentRalvitixSessionLog"),
             IsChecked = true
         };
-        var retrieveLogKit = CreateToolLogToggle(logDirectory, "RetrieveLog", Loc.Get("FreshLabelRetrieveLog"), Loc.Get("TestModeRetrieveLog"), driveSerial);
-        var retrieveLogToggle = retrieveLogKit.Toggle;
-        var retrieveLogHasLogs = retrieveLogKit.HasLogs;
+        var retrieveLogKit = BuildFreshnessCheckBox(logDirectory, "RetrieveLog", Loc.Get("FreshLabelRetrieveLog"), Loc.Get("TestModeRetrieveLog"), driveSerial);
+        var retrieveLogToggle = retrieveLogKit.CheckBox;
+        var retrieveLogHasLogs = retrieveLogKit.IsFresh;
 
-        var hostValidationKit = CreateToolLogToggle(logDirectory, "HostValidation", Loc.Get("FreshLabelHostValidation"), Loc.Get("TestModeHostValidation"), driveSerial);
-        var hostValidationToggle = hostValidationKit.Toggle;
-        var hostValidationHasLogs = hostValidationKit.HasLogs;
+        var hostValidationKit = BuildFreshnessCheckBox(logDirectory, "HostValidation", Loc.Get("FreshLabelHostValidation"), Loc.Get("TestModeHostValidation"), driveSerial);
+        var hostValidationToggle = hostValidationKit.CheckBox;
+        var hostValidationHasLogs = hostValidationKit.IsFresh;
 
-        var runTestKit = CreateToolLogToggle(logDirectory, "RunTest", Loc.Get("FreshLabelRunTest"), Loc.Get("TestModeRunTest"), driveSerial);
-        var runTestToggle = runTestKit.Toggle;
-        var runTestHasLogs = runTestKit.HasLogs;
+        var runTestKit = BuildFreshnessCheckBox(logDirectory, "RunTest", Loc.Get("FreshLabelRunTest"), Loc.Get("TestModeRunTest"), driveSerial);
+        var runTestToggle = runTestKit.CheckBox;
+        var runTestHasLogs = runTestKit.IsFresh;
 
-        var fullWriteKit = CreateToolLogToggle(logDirectory, "FullWrite", Loc.Get("FreshLabelFullWrite"), Loc.Get("TestModeFullWrite"), driveSerial);
-        var fullWriteToggle = fullWriteKit.Toggle;
-        var fullWriteHasLogs = fullWriteKit.HasLogs;
+        var fullWriteKit = BuildFreshnessCheckBox(logDirectory, "FullWrite", Loc.Get("FreshLabelFullWrite"), Loc.Get("TestModeFullWrite"), driveSerial);
+        var fullWriteToggle = fullWriteKit.CheckBox;
+        var fullWriteHasLogs = fullWriteKit.IsFresh;
 
-        var firmwareUpgradeKit = CreateToolLogToggle(logDirectory, "FirmwareUpgrade", Loc.Get("FreshLabelFirmwareUpgrade"), Loc.Get("TestModeFirmwareUpgrade"), driveSerial);
-        var firmwareUpgradeToggle = firmwareUpgradeKit.Toggle;
-        var firmwareUpgradeHasLogs = firmwareUpgradeKit.HasLogs;
+        var firmwareUpgradeKit = BuildFreshnessCheckBox(logDirectory, "FirmwareUpgrade", Loc.Get("FreshLabelFirmwareUpgrade"), Loc.Get("TestModeFirmwareUpgrade"), driveSerial);
+        var firmwareUpgradeToggle = firmwareUpgradeKit.CheckBox;
+        var firmwareUpgradeHasLogs = firmwareUpgradeKit.IsFresh;
 
         // When earlier RetrieveLog output exists, it is checked by default, whatever the preset
         // is.
@@ -213,20 +220,20 @@ public sealed partial class MainWindow : Window
 
         // Every log toggle except ATTO Diagnostics refreshes the size estimate, so checking that
         // box does not change the displayed figure.
-        sessionLogToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        sessionLogToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        retrieveLogToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        retrieveLogToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        hostValidationToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        hostValidationToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        runTestToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        runTestToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        fullWriteToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        fullWriteToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        firmwareUpgradeToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        firmwareUpgradeToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        crashReportsToggle.Checked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
-        crashReportsToggle.Unchecked += (_, _) => UpdateSupportSizeEstimate(service, sizeEstimateText);
+        sessionLogToggle.Checked += (_, _) => state.UpdateBundleSizeEstimate();
+        sessionLogToggle.Unchecked += (_, _) => state.UpdateBundleSizeEstimate();
+        retrieveLogToggle.Checked += (_, _) => state.UpdateBundleSizeEstimate();
+        retrieveLogToggle.Unchecked += (_, _) => state.UpdateBundleSizeEstimate();
+        hostValidationToggle.Checked += (_, _) => state.UpdateBundleSizeEstimate();
+        hostValidationToggle.Unchecked += (_, _) => state.UpdateBundleSizeEstimate();
+        runTestToggle.Checked += (_, _) => state.UpdateBundleSizeEstimate();
+        runTestToggle.Unchecked += (_, _) => state.UpdateBundleSizeEstimate();
+        fullWriteToggle.Checked += (_, _) => state.UpdateBundleSizeEstimate();
+        fullWriteToggle.Unchecked += (_, _) => state.UpdateBundleSizeEstimate();
+        firmwareUpgradeToggle.Checked += (_, _) => state.UpdateBundleSizeEstimate();
+        firmwareUpgradeToggle.Unchecked += (_, _) => state.UpdateBundleSizeEstimate();
+        crashReportsToggle.Checked += (_, _) => state.UpdateBundleSizeEstimate();
+        crashReportsToggle.Unchecked += (_, _) => state.UpdateBundleSizeEstimate();
 
         var logsPanel = new StackPanel { Spacing = 6 };
         logsPanel.Children.Add(sessionLogToggle);
@@ -355,73 +362,64 @@ public sealed partial class MainWindow : Window
             XamlRoot = Content.XamlRoot
         };
 
+        // The state holds the form's controls for its handlers (MainWindow.12).
+        state.newTicketFields = newTicketFields;
+        state.existingTicketFields = existingTicketFields;
+        state.destNewButton = destNewButton;
+        state.destExistingButton = destExistingButton;
+        state.emailBox = emailBox;
+        state.subjectBox = subjectBox;
+        state.ticketIdBox = ticketIdBox;
+        state.publicNoteToggle = publicNoteToggle;
+        state.descriptionBox = descriptionBox;
+        state.sessionLogToggle = sessionLogToggle;
+        state.retrieveLogToggle = retrieveLogToggle;
+        state.hostValidationToggle = hostValidationToggle;
+        state.runTestToggle = runTestToggle;
+        state.fullWriteToggle = fullWriteToggle;
+        state.firmwareUpgradeToggle = firmwareUpgradeToggle;
+        state.crashReportsToggle = crashReportsToggle;
+        state.attoDiagnosticsToggle = attoDiagnosticsToggle;
+        state.sizeEstimateText = sizeEstimateText;
+        state.statusSpinner = statusSpinner;
+        state.statusText = statusText;
+        state.inlineCancelButton = inlineCancelButton;
+        state.revealBundleButton = revealBundleButton;
+        state.copyLinkButton = copyLinkButton;
+        state.openTicketButton = openTicketButton;
+        state.ticketIdLabel = ticketIdLabel;
+        state.dialog = dialog;
+
         // Initial estimate for the default toggle states, before the user changes anything.
-        UpdateSupportSizeEstimate(service, sizeEstimateText);
+        state.UpdateBundleSizeEstimate();
 
         // Verify button for "annotate existing" path
         var existingEmailBox = new TextBox { Header = Loc.Get("RequesterEmail"), PlaceholderText = Loc.Get("EmailAddressUsedWhenTheTicket"), Text = LoadAppSetting("supportEmail", "") };
         var verifyButton = new Button { Content = Loc.Get("Verify"), IsEnabled = false, Margin = new Thickness(0, 4, 0, 0) };
         var verifyFeedback = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        state.existingEmailBox = existingEmailBox;
+        state.verifyButton = verifyButton;
+        state.verifyFeedback = verifyFeedback;
 
         // The ticket id and email together identify the verified ticket. Editing either one clears
         // ticketVerified, so submission cannot use a verification made for different values.
         ticketIdBox.TextChanged += (_, _) =>
         {
             // Any change invalidates prior verification
-            ticketVerified = false;
+            state.ticketVerified = false;
             verifyFeedback.Visibility = Visibility.Collapsed;
             // Verify is enabled only on the existing-ticket path with a non-blank id. It starts
             // disabled, so it stays off until the id text changes.
-            verifyButton.IsEnabled = destinationSelectedIndex == 1 && !string.IsNullOrWhiteSpace(ticketIdBox.Text);
+            verifyButton.IsEnabled = state.destinationSelectedIndex == 1 && !string.IsNullOrWhiteSpace(ticketIdBox.Text);
         };
         existingEmailBox.TextChanged += (_, _) =>
         {
-            ticketVerified = false;
+            state.ticketVerified = false;
             verifyFeedback.Visibility = Visibility.Collapsed;
         };
 
-        verifyButton.Click += async (_, _) =>
-        {
-            verifyButton.IsEnabled = false;
-            verifyFeedback.Visibility = Visibility.Visible;
-            verifyFeedback.Text = Loc.Get("LookingUpTicket");
-
-            try
-            {
-                // The id is trimmed, and leading '#' characters are removed, so "#12345" and
-                // "12345" look up the same ticket. The ! assumes Text is non-null.
-                var caseId = ticketIdBox.Text!.Trim().TrimStart('#');
-                // An empty email is passed as null rather than "". Whitespace-only text is
-                // non-empty, so it becomes "" after Trim and is passed as "".
-                var email = existingEmailBox.Text is { Length: > 0 } t ? t.Trim() : null;
-                var (ok, _) = await service.GetCaseAsync(caseId, email);
-
-                if (ok)
-                {
-                    ticketVerified = true;
-                    verifyFeedback.Text = Loc.Get("TicketVerified");
-                    verifyFeedback.Foreground = (Brush)Application.Current.Resources["SystemFillColorSuccessBrush"];
-                }
-                else
-                {
-                    ticketVerified = false;
-                    verifyFeedback.Text = "Could not verify ticket. Check ID and email.";
-                    verifyFeedback.Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"];
-                }
-            }
-            catch (Exception ex)
-            {
-                ticketVerified = false;
-                verifyFeedback.Text = $"Verify failed: {ex.Message}";
-                verifyFeedback.Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"];
-            }
-            finally
-            {
-                // The button is re-enabled based only on the id text, without checking
-                // destinationSelectedIndex the way the TextChanged handler does.
-                verifyButton.IsEnabled = ticketIdBox.Text is not null && ticketIdBox.Text.Trim().Length > 0;
-            }
-        };
+        // Ownership is checked through the broker by the state's handler, which also refreshes Submit.
+        verifyButton.Click += state.OnVerifyTicketClick;
 
         existingTicketFields.Children.Add(existingEmailBox);
         existingTicketFields.Children.Add(ticketIdBox);
@@ -432,10 +430,10 @@ public sealed partial class MainWindow : Window
         // Live UI binding for upload state
         service.PropertyChanged += (_, e) =>
         {
-            // Only StatusText and IsUploading changes redraw the status area. Changes to
-            // HasBundleFolder, TicketId or TicketLink show up only when one of those two
-            // properties also changes.
-            if (e.PropertyName != nameof(service.StatusText) && e.PropertyName != nameof(service.IsUploading))
+            // Only StatusMessage and IsSubmitting changes redraw the status area here. The result
+            // (LastResult) shows up only when one of those two properties also changes; the state's
+            // handler below redraws the buttons on every change.
+            if (e.PropertyName != nameof(service.StatusMessage) && e.PropertyName != nameof(service.IsSubmitting))
             {
                 return;
             }
@@ -444,16 +442,16 @@ public sealed partial class MainWindow : Window
             // updated through the window's DispatcherQueue.
             DispatcherQueue.TryEnqueue(() =>
             {
-                statusText.Text = service.StatusText;
-                statusText.Foreground = service.IsUploading
+                statusText.Text = service.StatusMessage;
+                statusText.Foreground = service.IsSubmitting
                     ? (Brush)Application.Current.Resources["WarningFillColorNeutralBrush"]
                     : (Brush)Application.Current.Resources["TextFillColorPrimaryBrush"];
-                statusSpinner.IsActive = service.IsUploading;
-                statusSpinner.Visibility = service.IsUploading ? Visibility.Visible : Visibility.Collapsed;
-                inlineCancelButton.Visibility = service.IsUploading ? Visibility.Visible : Visibility.Collapsed;
-                revealBundleButton.Visibility = service.HasBundleFolder ? Visibility.Visible : Visibility.Collapsed;
-                copyLinkButton.Visibility = service.HasBundleFolder ? Visibility.Visible : Visibility.Collapsed;
-                if (service.HasTicketLink || service.HasTicketId)
+                statusSpinner.IsActive = service.IsSubmitting;
+                statusSpinner.Visibility = service.IsSubmitting ? Visibility.Visible : Visibility.Collapsed;
+                inlineCancelButton.Visibility = service.IsSubmitting ? Visibility.Visible : Visibility.Collapsed;
+                revealBundleButton.Visibility = service.LastResult?.LocalBundlePath is { Length: > 0 } ? Visibility.Visible : Visibility.Collapsed;
+                copyLinkButton.Visibility = service.LastResult?.LocalBundlePath is { Length: > 0 } ? Visibility.Visible : Visibility.Collapsed;
+                if (service.LastResult?.TicketId > 0)
                 {
                     openTicketButton.Visibility = Visibility.Visible;
                 }
@@ -461,144 +459,26 @@ public sealed partial class MainWindow : Window
                 {
                     openTicketButton.Visibility = Visibility.Collapsed;
                 }
-                ticketIdLabel.Text = service.TicketId is { Length: > 0 } tid ? $"#{tid}" : "";
+                ticketIdLabel.Text = service.LastResult is { TicketId: > 0 } result ? $"#{result.TicketId}" : "";
             });
         };
 
         inlineCancelButton.Click += (_, _) =>
         {
-            service.CancelSubmission();
+            service.Cancel();
         };
 
-        revealBundleButton.Click += (_, _) =>
-        {
-            _ = RevealPathAsync(service.BundleFolderPath);
-        };
+        service.PropertyChanged += state.OnSupportServicePropertyChanged;
 
-        copyLinkButton.Click += async (_, _) =>
-        {
-            if (string.IsNullOrWhiteSpace(service.BundleFolderPath))
-            {
-                return;
-            }
+        // After success: reveal the bundle, copy the uploaded file's link, open the ticket.
+        revealBundleButton.Click += state.OnInlineRevealBundleClick;
+        copyLinkButton.Click += state.OnInlineCopyLinkClick;
+        openTicketButton.Click += state.OnInlineOpenTicketClick;
 
-            var copied = service.TryCopyBundlePathToClipboard();
-            var body = copied ? Loc.Get("UploadFolderCopiedToClipboard", service.BundleFolderPath) : $"{Loc.Get("UnableToCopyClipboard")}{service.BundleFolderPath}";
-            await AppAlert.ShowAsync(this, "Support", body, AppAlert.Info);
-        };
-
-        openTicketButton.Click += (_, _) =>
-        {
-            // TicketLink can be empty when only a ticket id is known, because the button is shown
-            // for either one.
-            LaunchExternalUrlAsync(service.TicketLink);
-        };
-
-        dialog.PrimaryButtonClick += async (_, args) =>
-        {
-            // Setting Cancel keeps the dialog open while the submission runs, so the status text,
-            // spinner, inline cancel and link buttons stay visible during upload. Every path that
-            // should close the dialog has to call Hide itself.
-            args.Cancel = true;
-
-            // If no content page is found, the dialog closes without submitting or showing any
-            // message.
-            var page = FindContentPageRecursive(Content);
-            if (page is null) { dialog.Hide(); return; }
-
-            // The drive is read again at submit time, so support context matches the current
-            // selection. The serial used for tool logs comes from when the dialog opened.
-            var driv = SelectedDrive();
-            var ctx = BuildSupportContextParameters(driv);
-
-            if (destinationSelectedIndex != 1 && string.IsNullOrWhiteSpace(subjectBox.Text))
-            {
-                await AppAlert.ShowAsync(this, "Support", "Please add a subject before submitting.", AppAlert.Warning);
-                // A failed check reopens the form by calling this handler again and then hides the
-                // current dialog. The new call builds fresh controls, a fresh request and a fresh
-                // service, so text already typed here is not carried over, apart from the email
-                // loaded from settings.
-                SupportMyProductButton_Click(null!, null!);
-                dialog.Hide();
-                return;
-            }
-
-            if (destinationSelectedIndex == 1 && !ticketVerified)
-            {
-                await AppAlert.ShowAsync(this, "Support", "Please verify your ticket before submitting.", AppAlert.Warning);
-                // Same reopen-and-hide sequence as the subject check. Verification state lives in
-                // a local of this invocation, so the reopened form always starts unverified.
-                SupportMyProductButton_Click(null!, null!);
-                dialog.Hide();
-                return;
-            }
-
-            if (descriptionBox.Text is not { Length: >0 })
-            {
-                var dialogResult = await AppAlert.ShowAsync(this, "Support Issue", "The text box is blank. Would you like to continue with the submission?", AppAlert.Confirm);
-                // Declining the blank-description prompt returns without hiding the dialog.
-                // Because Cancel was already set, the form stays open with its contents intact,
-                // unlike the subject and verification checks.
-                if (dialogResult is not ContentDialogResult.Primary)
-                {
-                    return;
-                }
-            }
-
-            var profile = BuildSupportLogProfile();
-
-            // Build PII replacements
-            var piiReplacements = BuildPiiReplacements();
-
-            var requestKind = destinationSelectedIndex == 1 ? SupportRequestKind.AnnotateExistingTicket : SupportRequestKind.CreateTicket;
-            // Connected drives export is always on, while ATTO firmware upgrade logs, ATTO script
-            // export and current tape logs are always off from this dialog.
-            var options = new SupportSubmissionOptions(
-                IncludeConnectedDrivesExport: true,
-                IncludeSessionLog: sessionLogToggle.IsChecked == true,
-                IncludeAttoFirmwareUpgradeLogs: false,
-                IncludeAttoDiagnostics: attoDiagnosticsToggle.IsChecked == true,
-                IncludeAttoScriptExport: false,
-                IncludeCrashReports: crashReportsToggle.IsChecked == true,
-                IncludeToolLogs: (retrieveLogToggle.IsChecked == true && retrieveLogHasLogs)
-                                || (hostValidationToggle.IsChecked == true && hostValidationHasLogs)
-                                || (runTestToggle.IsChecked == true && runTestHasLogs)
-                                || (fullWriteToggle.IsChecked == true && fullWriteHasLogs)
-                                || (firmwareUpgradeToggle.IsChecked == true && firmwareUpgradeHasLogs),
-                ToolLogCategories: (IReadOnlyList<string>?)BuildSelectedToolLogCategories(
-                    retrieveLogToggle, retrieveLogHasLogs,
-                    hostValidationToggle, hostValidationHasLogs,
-                    runTestToggle, runTestHasLogs,
-                    fullWriteToggle, fullWriteHasLogs,
-                    firmwareUpgradeToggle, firmwareUpgradeHasLogs),
-                IncludeCurrentTapeLogs: false,
-                RequestKind: requestKind,
-                TicketId: requestKind == SupportRequestKind.AnnotateExistingTicket ? ticketIdBox.Text : null,
-                ExistingTicketEmail: requestKind == SupportRequestKind.AnnotateExistingTicket ? existingEmailBox.Text : null,
-                PublicNote: requestKind == SupportRequestKind.AnnotateExistingTicket && publicNoteToggle.IsChecked == true
-            )
-            {
-                PiiReplacements = piiReplacements
-            };
-
-            // The request record is replaced with a copy, not mutated. The assignment changes the
-            // captured variable, so later submissions in this dialog start from the last copy.
-            request = request with
-            {
-                RequesterEmail = (emailBox.Text is { Length: > 0 } em ? em : existingEmailBox.Text) ?? string.Empty,
-                Subject = subjectBox.Text ?? string.Empty,
-                Description = descriptionBox.Text ?? string.Empty
-            };
-
-            // The submission is awaited while the dialog stays open. Cancelling through the inline
-            // button or the Close button calls CancelSubmission on this same service.
-            await service.SubmitSupportCaseAsync(page, request, options, driv, ctx, profile);
-        };
-
-        dialog.CloseButtonClick += (_, _) =>
-        {
-            service.CancelSubmission();
-        };
+        // Submit (or retry the ticket step, or Done) and close. The form keeps the dialog open while
+        // the submission runs; closing while busy cancels the submission instead.
+        dialog.PrimaryButtonClick += state.OnSupportPrimaryButtonClick;
+        dialog.CloseButtonClick += state.OnSupportClosing;
 
         await dialog.ShowAsync();
     }
