@@ -309,7 +309,7 @@ namespace RalviTix
                 {
                     // Drives are probed one at a time with retries off, so a drive that is not
                     // ready answers quickly rather than stalling the loop.
-                    var (turExit, turOut) = await DiagProcess.TurAsync(drive, disableRetry: true, cancellationToken: scanToken);
+                    var (turExit, turOut) = await DiagProcess.TurAsync(drive, cancellationToken: scanToken);
 
                     if (turExit == 0)
                     {
@@ -653,9 +653,8 @@ namespace RalviTix
                         drive.IsMamStale = health?.MamStale ?? false;
                         // When MAM data is missing, the current mount state and drive letter are
                         // kept instead of being overwritten with null.
-                        drive.IsMounted = mam?.IsMounted ?? drive.IsMounted;
                         drive.MountedDriveLetter = mam?.MountedDriveLetter ?? drive.MountedDriveLetter;
-                        drive.MamAttributes = mam;
+                        drive.MamData = mam;
                     });
 
                     if (health != null)
@@ -678,7 +677,7 @@ namespace RalviTix
                 {
                     DispatcherQueue.TryEnqueue(() =>
                     {
-                        drive.IsHealthLoading = false;
+                        drive.IsHealthFetching = false;
                         drive.IsTransient = false;
                     });
                     // On cancellation the loop ends without writing any reports; other exceptions
@@ -689,7 +688,7 @@ namespace RalviTix
                 {
                     DispatcherQueue.TryEnqueue(() =>
                     {
-                        drive.IsHealthLoading = false;
+                        drive.IsHealthFetching = false;
                         drive.IsTransient = false;
                     });
                     AppendLog($"[HEALTH] S/N:{drive.SerialNumber} — fetch error: {ex.Message}");

@@ -97,6 +97,9 @@ namespace RalviTix.Models
         public byte?  ShortedServoReaders { get; set; }
         public byte?  OpenDataWriters    { get; set; }
         public ulong  NonMediumErrors    { get; set; }
+        // True when the drive reports its cartridge memory copy as stale (no cartridge loaded to
+        // refresh it).
+        public bool   MamStale           { get; set; }
 
         /// <summary>Ambient temp in °C = drive temp minus 21.</summary>
         public int? AmbientTempC => TempC is > 21 ? TempC - 21 : null;

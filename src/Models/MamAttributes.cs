@@ -83,6 +83,9 @@ namespace RalviTix.Models
 
         public ulong? MediaOptRaw { get; set; }
 
+        // Letter LTFS has the cartridge mounted at, when the drive tool reports one; null otherwise.
+        public string? MountedDriveLetter { get; set; }
+
         // ---------------------------------------------------------------
         // Display-friendly computed properties
         // ---------------------------------------------------------------

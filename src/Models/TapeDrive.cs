@@ -556,6 +556,22 @@ public sealed class TapeDrive : INotifyPropertyChanged, IDisposable
     }
     private bool _isHealthFetching = false;
 
+    // True when the last health read reported the cartridge memory copy as stale.
+    public bool IsMamStale
+    {
+        get => _isMamStale;
+        set { _isMamStale = value; OnPropertyChanged(nameof(IsMamStale)); }
+    }
+    private bool _isMamStale = false;
+
+    // True while the status shown is a passing one (e.g. "Connecting to drive...").
+    public bool IsTransient
+    {
+        get => _isTransient;
+        set { _isTransient = value; OnPropertyChanged(nameof(IsTransient)); }
+    }
+    private bool _isTransient = false;
+
     // Full health data — null until the first health query completes.
     // Setting this triggers individual field change notifications for bindings.
     public DriveHealthData? HealthData
