@@ -13,7 +13,7 @@ namespace RalviTix.Services;
 /// </summary>
 public static class LTFSService
 {
-    private const string LtfsDir = @"C:\Program Files\ibm\LTFS";
+    private static string LtfsDir => Environment.GetEnvironmentVariable("RALVITIX_LTFS_DIR") ?? @"C:\Program Files\ibm\LTFS";
 
     /// <summary>
     /// Returns a bitmask where bit N is set if letter (A+N) is currently in use.
@@ -586,9 +586,9 @@ public static class LTFSService
     /// Parses LtfsCmdDrives output into LtfsDriveInfo records.
     ///
     /// Output format (column-aligned):
-    ///   Assigned          Name(s)          Serial          Address
+    ///   Assigned   Serial          Address    Status
     ///   ---------------------------------------------------------
-    ///   A:                ULT3580-TD5      HU19482L0001    1-0-0-0
+    ///   Z          HU19482L0001    0.0.3.0    LTFS_MEDIA
     ///
     /// Drives not yet assigned have no letter column, shifting columns.
     /// We handle both by splitting on 2+ consecutive spaces and counting tokens.
@@ -611,17 +611,17 @@ public static class LTFSService
             var tokens = MultiSpace.Split(line);
 
             // Possible formats:
-            //   3 tokens: [drivename, serial, address]  (not assigned)
-            //   4 tokens: [letter,    drivename, serial, address]  (assigned)
+            //   3 tokens: [serial, address, status]  (not assigned)
+            //   4 tokens: [letter, serial, address, status]  (assigned)
             if (tokens.Length == 3)
             {
                 // An empty string, not null, marks an unassigned drive, which is why callers test
                 // with IsNullOrWhiteSpace.
-                results.Add(new LtfsDriveInfo("", tokens[0], tokens[1], tokens[2]));
+                results.Add(new LtfsDriveInfo("", tokens[1], tokens[0], tokens[2]));
             }
             else if (tokens.Length == 4)
             {
-                results.Add(new LtfsDriveInfo(tokens[0], tokens[1], tokens[2], tokens[3]));
+                results.Add(new LtfsDriveInfo(tokens[0], tokens[2], tokens[1], tokens[3]));
             }
         }
 
@@ -641,7 +641,7 @@ public static class LTFSService
         var used = new HashSet<char>();
 
         // 1. Local drives (HDD/SSD/CD/removable) — kernel bitmask, instant, no I/O
-        uint mask = GetLogicalDrives();
+        uint mask; try { mask = GetLogicalDrives(); } catch (Exception) { mask = 0; } // no kernel32 off Windows
         // Bit i of the mask corresponds to letter 'A'+i; bits 26–31 are ignored. A mask of 0b101
         // marks A and C as used.
         for (int i = 0; i < 26; i++)
