@@ -189,6 +189,9 @@ public static class Program
                 var text = $"{cmd} on {S.Hbtl} S/N {S.Serial}\nWrite/read {mb} MB: {(S.DriveFault ? "error (write failure)" : "ok")}\nResult:{result}";
                 File.WriteAllText(file, text);
                 return Say(S.DriveFault ? 1 : 0, text);
+            case "inquiry":
+                return Say(0, $"Vendor identification : {S.Vendor}\nProduct identification : {S.Product}\n" +
+                              $"Product revision level : {S.Revision}\nUnit serial number : {S.Serial}\nAddress : {S.Hbtl}");
             case "dump":
                 File.WriteAllText($"{S.Serial}_dump.dmp", JsonSerializer.Serialize(S, Json));
                 return Say(0, $"Dump saved to {S.Serial}_dump.dmp");
