@@ -668,8 +668,9 @@ namespace RalviTix
                     {
                         drive.HealthData = health;
                         drive.IsMamStale = health?.MamStale ?? false;
-                        // Mount state (IsMounted, MountedDriveLetter) is left as the LTFS status
-                        // refresh set it: mounted drives never reach this fetch.
+                        // When MAM data is missing, the current mount state and drive letter are
+                        // kept instead of being overwritten with null.
+                        drive.MountedDriveLetter = mam?.MountedDriveLetter ?? drive.MountedDriveLetter;
                         drive.MamData = mam;
                     });
 
