@@ -40,9 +40,6 @@ namespace RalviTix.Models
         public double? ReadCompressionRatio  { get; set; }
         public bool?   WriteProtected        { get; set; }
         public bool?   IsWORM                { get; set; }
-        // The MAM read failed this time and the cartridge's MAM attributes are from an earlier read
-        // (set by the drive layer).
-        public bool    MamStale              { get; set; }
         public ulong?  LifetimeDatasetsWritten { get; set; }
         public ulong?  LifetimeWriteRetries    { get; set; }
         public ulong?  LifetimeUnrecoveredWriteErrors { get; set; }
