@@ -97,8 +97,8 @@ namespace RalviTix
             DispatcherQueue.TryEnqueue(() =>
             {
                 drive.IsHealthFetching = false;
-                if (pc.SelectedDrive() == drive)
-                    pc.UpdateMetricPanel(drive);
+                if (SelectedDrive() == drive)
+                    UpdateMetricPanel(drive);
             });
         }
 
@@ -106,7 +106,7 @@ namespace RalviTix
         {
             // The "do not show again" setting is read before anything is queued, so a suppressed
             // popup never builds a dialog.
-            if (await _configManager.GetCancellationPopupDoNotShowAgain())
+            if (LoadAppSetting("cancellationPopupDoNotShowAgain", false))
                 return;
 
             DispatcherQueue.TryEnqueue(async () =>
@@ -131,7 +131,7 @@ namespace RalviTix
 
         private async void DriveCheckRepair_Click(object sender, RoutedEventArgs e)
         {
-            var drive = pc.SelectedDrive();
+            var drive = SelectedDrive();
             if (drive == null) return;
 
             // Phase 1: analysis dialog while the consistency check runs
@@ -197,7 +197,7 @@ namespace RalviTix
             };
             // isReady is computed from HasIssues, not from the inconsistency count. A result with
             // entries but no issues still ends the flow before the recovery dialog is shown.
-            bool isReady = !r.HasIssues;
+            bool isReady = r.IsConsistent;
             // errsInit counts only entries with IsError set. Warnings are left out of the header
             // total.
             int  errsInit = r.Inconsistencies.Count(i => i.IsError);
@@ -207,7 +207,7 @@ namespace RalviTix
                 Loc.Get("ConsistencyCheckReady"),
                 Loc.Get("ConsistencyCheckReadyCallout"),
                 hasIssues: false);
-            if (r.HasIssues)
+            if (!r.IsConsistent)
             {
                 var analysisText = Loc.Format("ConsistencyCheckFound2",
                     new FormatArg("errors",      errsInit),
@@ -227,14 +227,14 @@ namespace RalviTix
             AttachCallout(errTb,
                 Loc.Get("ConsistencyCheckErrors"),
                 Loc.Get("ConsistencyCheckErrorsCallout"),
-                hasIssues:    r.HasIssues,
+                hasIssues:    !r.IsConsistent,
                 isParts:      true,
-                partDefaults: r.FullOutput);
+                partDefaults: r.Output);
 
             // Errors use high-contrast text, adapted to the current app theme (light/dark)
             // so they stand out against the dialog background in both modes.
-            bool light = _themeManager.CurrentTheme is ElementTheme.Light ||
-                         (_themeManager.CurrentTheme is ElementTheme.Default &&
+            bool light = ((FrameworkElement)Content).ActualTheme is ElementTheme.Light ||
+                         (((FrameworkElement)Content).ActualTheme is ElementTheme.Default &&
                           Application.Current.RequestedTheme == ApplicationTheme.Light);
             // The red is picked once from the current theme. Changing the theme while the dialog
             // is open does not recolour the text.
@@ -269,7 +269,7 @@ namespace RalviTix
                     {
                         // The generation parsed from each recommendation's text is compared with
                         // RecommendedGeneration to preselect a radio.
-                        int recGen = ParseRecommendationGeneration(rec);
+                        int recGen = LTFSService.ParseRecommendationGeneration(rec);
                         var pan    = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Margin = new Thickness(0, 2, 0, 2) };
                         var dot  = new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 10, Height = 10, Fill = new SolidColorBrush(light ? Windows.UI.Color.FromArgb(255, 0, 0, 0) : Windows.UI.Color.FromArgb(255, 255, 255, 255)), Margin = new Thickness(0, 0, 2, 0), VerticalAlignment = VerticalAlignment.Center };
                         // The ring is drawn over the dot in one Grid cell, so the two overlap as a
@@ -424,7 +424,7 @@ namespace RalviTix
             // read only after the dialog closes, which happens after ContinueWith.
             var scanTask = Task.Run(async () =>
             {
-                (exitCode, listResult, rawOutput) = await LTFSService.RunListRbhAsync(
+                (exitCode, listResult, rawOutput) = await LTFSService.ListRollbackPointsAsync(
                     drive,
                     line => DispatcherQueue.TryEnqueue(() => AppendLog(line)));
             }).ContinueWith(_ => DispatcherQueue.TryEnqueue(() =>
@@ -440,14 +440,8 @@ namespace RalviTix
             // fault leaves exitCode at 0 and listResult null, which also lands here.
             if (exitCode != 0 || listResult == null)
             {
-                var errorVM = new ErrorDialogViewModel
-                {
-                    Message     = Loc.Get("CouldNotReadSpaceIndex"),
-                    CommandName = "ltfsck",
-                    ExitCode    = exitCode,
-                    StdOutStdErr = rawOutput.Trim(),
-                };
-                var errorView = new ErrorDialogView(errorVM);
+                var errorView = MakeWarningBanner(Loc.Get("CouldNotReadSpaceIndex"),
+                    $"ltfsck (exit {exitCode})\n{rawOutput.Trim()}", true);
                 var errorPanel = new StackPanel
                 {
                     MaxWidth = 800,
@@ -465,14 +459,13 @@ namespace RalviTix
                 return;
             }
 
-            // Only one generation recorded in both the selected tape info and the cartridge, plus
-            // intact partitions, means there is no earlier point to roll back to. Blank tapes
-            // never take this path.
-            if ((!_configManager.SelectedTapeInfo.IsBlank && _configManager.SelectedTapeInfo.HighestGeneration == 1)
+            // Only one generation on an LTFS tape, listed without salvage (intact partitions), means
+            // there is no earlier point to roll back to. Blank tapes never take this path.
+            if ((drive.IsLtfsFormatted && listResult?.RollbackPoints.Count == 1)
                 && 
-                (drive.CartridgeInfo?.HighestGeneration == 1)
+                (listResult.RollbackPoints[0].Generation == 1)
                 && 
-                (drive.CartridgeInfo?.PartitionsIntegrity is PartitionsIntegrity.Ok && 
+                (!listResult.UsedSalvage && 
                 (exitCode == 0 && listResult != null))
                 )
             {
@@ -490,14 +483,15 @@ namespace RalviTix
                     // deep recovery help, so two dialogs never stack.
                     okDialog.Hide();
                     await Task.Delay(1);
-                    await pc.ShowDeepRecoveryHelpAsync(drive);
+                    await RunDeepRecoveryAsync(drive);
                 };
                 await okDialog.ShowAsync();
                 return;
             }
 
-            string sourceRaw = listResult.SourceRaw;
-            var generations  = listResult.Generations;
+            // A salvage listing reads the indexes back from the data partition.
+            string sourceRaw = listResult.UsedSalvage ? "data" : "index";
+            var generations  = listResult.RollbackPoints;
 
             var recoverySourceTb = new TextBlock
             {
@@ -509,10 +503,10 @@ namespace RalviTix
             var sourcesPanel = new StackPanel();
             RadioButton? firstRadio = null;
 
-            // Each tuple holds a generation number, its list, and a previous list used as a
-            // fallback source of date and version.
-            foreach (var (genNum, list, prevList) in generations)
+            // Each rollback point carries its generation number, date and commit message.
+            foreach (var point in generations)
             {
+                var genNum   = point.Generation;
                 var genLabel = $"Gen {genNum}";
 
                 // The partition label depends only on SourceRaw, so it is the same for every
@@ -526,32 +520,18 @@ namespace RalviTix
 
                 // Compute date/version before building label so the label can show it
                 string dateStr     = "-";
-                // The version defaults to the list-wide value and is replaced only by a non-blank
-                // per-generation version.
-                string versionStr  = listResult.VersionString;
-                // Generation fields are strings. Entries that don't parse as an int never match.
-                var dtItem  = list.FirstOrDefault(item => int.TryParse(item.Generation, out int g) && g == genNum);
-                var prevDtItem = prevList.FirstOrDefault(item => int.TryParse(item.Generation, out int g) && g == genNum);
-                
-                // The current list takes priority. The previous list is consulted only when the
-                // current list has no matching entry. If neither parses a time, the date stays
-                // "-".
+                // The generation's commit message, when ltfsck lists one, stands beside it.
+                string versionStr  = "";
+                var dtItem  = point;
+                // If the time does not parse, the date stays "-".
                 if (dtItem != null)
                 {
                     // DateTime.TryParse follows the current culture, so the accepted time formats
                     // depend on the machine's locale.
-                    if (DateTime.TryParse(dtItem.Time, out var dt))
+                    if (DateTime.TryParse(dtItem.DateTime, out var dt))
                         dateStr = dt.ToString("yyyy-MM-dd HH:mm");
-                    if (!string.IsNullOrWhiteSpace(dtItem.Version))
-                        versionStr = dtItem.Version;
-                }
-                else if (prevDtItem != null)
-                {
-                    // If the generation is not found, fall back to the previous list's info
-                    if (DateTime.TryParse(prevDtItem.Time, out var dt))
-                        dateStr = dt.ToString("yyyy-MM-dd HH:mm");
-                    if (!string.IsNullOrWhiteSpace(prevDtItem.Version))
-                        versionStr = prevDtItem.Version;
+                    if (!string.IsNullOrWhiteSpace(dtItem.CommitMessage))
+                        versionStr = dtItem.CommitMessage;
                 }
 
                 // Label built from individual runs — partition and version in normal weight, generation and date in bold
@@ -657,19 +637,19 @@ namespace RalviTix
 
             var repairTask = Task.Run(async () =>
             {
-                var ltfsckResult = await LTFSService.RunExecuteRepairAsync(
-                    drive, sourcePartitionName, targetGeneration,
-                    line => DispatcherQueue.TryEnqueue(() => AppendLog(line)));
+                var ltfsckResult = await LTFSService.RollbackToGenerationAsync(
+                    drive, targetGeneration,
+                    onLine: line => DispatcherQueue.TryEnqueue(() => AppendLog(line)));
 
-                // The Count of the repair result is stored as the exit code checked after the
-                // dialog closes. The value stays null until the task sets it, and null also counts
-                // as not equal to 0.
-                ltfsckExitCode = ltfsckResult.Count;
+                // The exit code of the repair is checked after the dialog closes. The value stays
+                // null until the task sets it, and null also counts as not equal to 0.
+                ltfsckExitCode = ltfsckResult.exitCode;
 
                 // After ltfsck the cartridge is loaded on the device, then the drive's LTFS mount
-                // is configured again for the last drive letter.
-                await TapeUtilsService.LoadAsync(drive.DevicePath, 0);
-                await LTFSConfigurator.ConfigureAsync(_lastDriveLetter, drive, _configManager, AppendLog, SaveDrive);
+                // is set up again.
+                await DiagProcess.RensaraTapediagLoadAsync(drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line)), drive.NewCancellationToken());
+                var (mounted, letter, _) = await LTFSService.MountAsync(drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line)));
+                if (mounted) DispatcherQueue.TryEnqueue(() => drive.MountedDriveLetter = letter);
 
                 // repairDone is set and the dialog hidden on the UI thread only after both load
                 // and configure finish, so the success path runs against a configured drive.
@@ -687,13 +667,8 @@ namespace RalviTix
             // already gone to the main log.
             if (ltfsckExitCode != 0)
             {
-                var errView    = new ErrorDialogView(new ErrorDialogViewModel
-                {
-                    Message      = Loc.Get("TapeRecoveryFailed"),
-                    CommandName  = "ltfsck repair",
-                    ExitCode     = ltfsckExitCode,
-                    StdOutStdErr = "",
-                });
+                var errView    = MakeWarningBanner(Loc.Get("TapeRecoveryFailed"),
+                    $"ltfsck repair (exit {ltfsckExitCode})", true);
                 var errorPanel = new StackPanel { MaxWidth = 800, Children = { errView } };
                 var errorDialog = new ContentDialog
                 {
@@ -737,11 +712,10 @@ namespace RalviTix
             }
         }
 
-        private async void DeepRecovery_Click(object sender, RoutedEventArgs e)
+        private async Task RunDeepRecoveryAsync(TapeDrive drive)
         {
-            var drive = pc.SelectedDrive();
-            // A drive without a device path is ignored, because the recovery command needs it.
-            if (drive?.DevicePath == null) return;
+            // A drive without an LTFS address is ignored, because the recovery command needs it.
+            if (drive?.LtfsDottedAddress == null) return;
 
             var dialog = new ContentDialog
             {
@@ -765,11 +739,10 @@ namespace RalviTix
                 Loc.Get("DeepRecoverySuccessMsg"), Loc.Get("DeepRecoveryFailureMsg"), "deep_recovery");
         }
 
-        private async void FullRecovery_Click(object sender, RoutedEventArgs e)
+        private async Task RunFullRecoveryAsync(TapeDrive drive)
         {
-            var drive = pc.SelectedDrive();
-            // Same device-path guard as deep recovery.
-            if (drive?.DevicePath == null) return;
+            // Same LTFS-address guard as deep recovery.
+            if (drive?.LtfsDottedAddress == null) return;
 
             var dialog = new ContentDialog
             {
@@ -790,6 +763,40 @@ namespace RalviTix
                 () => LTFSService.FullRecoveryAsync(
                     drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line))),
                 Loc.Get("FullRecoverySuccessMsg"), Loc.Get("FullRecoveryFailureMsg"), "full_recovery");
+        }
+
+        /// <summary>
+        /// Sets a section heading's text and hangs its explanation on it as a tooltip. Parts
+        /// headings also carry the text they refer to (the ltfsck output) under the explanation;
+        /// a heading with issues is drawn semibold.
+        /// </summary>
+        private static void AttachCallout(TextBlock target, string text, string callout, bool hasIssues,
+                                          bool isParts = false, string? partDefaults = null)
+        {
+            target.Text = text;
+            if (hasIssues) target.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
+            ToolTipService.SetToolTip(target,
+                isParts && !string.IsNullOrWhiteSpace(partDefaults) ? $"{callout}\n\n{partDefaults.Trim()}" : callout);
+        }
+
+        /// <summary>A ring of the given diameter and colour, drawn over a dot to mark it.</summary>
+        private static UIElement GetAttentionRing(double size, Windows.UI.Color color) =>
+            new Microsoft.UI.Xaml.Shapes.Ellipse
+            {
+                Width = size, Height = size, StrokeThickness = 1.5,
+                Stroke = new SolidColorBrush(color), VerticalAlignment = VerticalAlignment.Center,
+            };
+
+        /// <summary>
+        /// Repair needs a rollback point: the dialog holding the radio lets Repair run only while
+        /// one is checked.
+        /// </summary>
+        private void UpdateExecuteButtonState(object sender, RoutedEventArgs e)
+        {
+            DependencyObject? node = sender as DependencyObject;
+            while (node != null && node is not ContentDialog) node = VisualTreeHelper.GetParent(node);
+            if (node is ContentDialog dialog)
+                dialog.IsPrimaryButtonEnabled = (sender as RadioButton)?.IsChecked == true;
         }
     }
 }

@@ -258,7 +258,7 @@ namespace RalviTix
             catch { }
         }
 
-        private void RefreshButtonStates(TapeDrive drive)
+        private void RefreshRecoveryButtonVisibility(TapeDrive drive)
         {
             // The method may be called from a worker thread. It re-posts itself to the UI thread
             // before touching any controls.

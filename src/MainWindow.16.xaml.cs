@@ -13,7 +13,7 @@ namespace RalviTix
         /// <summary>
         /// async void because this is an event handler.
         /// </summary>
-        private async void CheckRepair_Click(object sender, RoutedEventArgs e)
+        private async void CheckRepairButton_Click(object sender, RoutedEventArgs e)
         {
             var drive = SelectedDrive();
             if (drive == null)
@@ -24,7 +24,7 @@ namespace RalviTix
             // A mounted tape cannot be checked; tell the user instead
             if (drive.IsMounted)
             {
-                await ShowSimpleDialog(Loc.Get("TapeIsMountedTitle"), Loc.Get("TapeIsMountedBody"));
+                await ShowMessageDialogAsync(Loc.Get("TapeIsMountedTitle"), Loc.Get("TapeIsMountedBody"));
                 return;
             }
 
@@ -61,8 +61,8 @@ namespace RalviTix
             {
                 // checkResult stays null if the check returns null, so the null test below shows
                 // the failure message for that case.
-                checkResult = await LTFSService.Instance.ReadOnlyConsistencyCheckAsync(null,
-                    progress => { }, drive);
+                checkResult = await LTFSService.CheckConsistencyAsync(drive,
+                    progress => { });
             });
             var checkDone = false;
 
@@ -97,12 +97,12 @@ namespace RalviTix
             // If the check failed or result is unclear, show a simple message.
             if (checkResult == null)
             {
-                await ShowSimpleDialog(Loc.Get("ConsistencyCheckFailedTitle"), Loc.Get("ConsistencyCheckFailedBody"));
+                await ShowMessageDialogAsync(Loc.Get("ConsistencyCheckFailedTitle"), Loc.Get("ConsistencyCheckFailedBody"));
                 return;
             }
 
             // Show consistency result window with actual issues
-            await ShowConsistencyResult(drive, checkResult);
+            await ShowConsistencyCheckDialogAsync(drive, checkResult);
         }
     }
 }

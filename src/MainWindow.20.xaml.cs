@@ -18,7 +18,7 @@ namespace RalviTix;
 
 public sealed partial class MainWindow : Window
 {
-    private async void Format_Click(object sender, RoutedEventArgs e)
+    private async void FormatButton_Click(object sender, RoutedEventArgs e)
     {
         var drive = SelectedDrive();
         if (drive is null) return;
@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window
                     for (int si = 0; si < 120; si++)
                     {
                         await Task.Delay(1000);
-                        var (sExit, sOut) = await DiagProcess.TurAsync(drive, false, cancel: drive.NewCancellationToken());
+                        var (sExit, sOut) = await DiagProcess.TurAsync(drive, false, cancellationToken: drive.NewCancellationToken());
                         // A zero exit from the test means the tape is both present and ready, so
                         // the load step below is skipped.
                         if (sExit == 0)
@@ -391,7 +391,7 @@ public sealed partial class MainWindow : Window
             // does not fail the format, since the mount may still succeed.
             for (int attempt = 1; attempt <= 15; attempt++)
             {
-                var (tExit, _) = await DiagProcess.TurAsync(drive, false, cancel: drive.NewCancellationToken());
+                var (tExit, _) = await DiagProcess.TurAsync(drive, false, cancellationToken: drive.NewCancellationToken());
                 if (tExit == 0) { driveReady = true; AppendLog($"[FORMAT] Drive ready for mount after {attempt}s."); break; }
                 await Task.Delay(1000);
             }

@@ -715,7 +715,26 @@ public static class LTFSService
         int             ExitCode,
         string          Output,
         LtfsVolumeInfo? VolumeInfo,  // null if output could not be parsed
-        bool            IsConsistent); // true when "LTFS16022I" or "LTFS16086I" found in output
+        bool            IsConsistent) // true when "LTFS16022I" or "LTFS16086I" found in output
+    {
+        /// <summary>The error and warning messages ltfsck printed, in output order.</summary>
+        public List<LtfsckIssue> Inconsistencies { get; init; } = new();
+
+        /// <summary>The generations the recommendations name, each once.</summary>
+        public List<int> Generations => Inconsistencies
+            .SelectMany(i => i.Recommendations).Select(ParseRecommendationGeneration)
+            .Where(g => g > 0).Distinct().ToList();
+    }
+
+    /// <summary>
+    /// One <c>LTFSnnnnnE</c> (error) or <c>LTFSnnnnnW</c> (warning) message from ltfsck, with the
+    /// <c>Recommendation:</c> lines that follow it. RecommendedGeneration is the generation the
+    /// first recommendation naming one names, or 0 when none does.
+    /// </summary>
+    public record LtfsckIssue(bool IsError, string Description, List<string> Recommendations, int RecommendedGeneration)
+    {
+        public bool IsWarning => !IsError;
+    }
 
     /// <summary>
     /// Volume metadata parsed from <c>ltfsck.exe</c> output.
@@ -773,7 +792,10 @@ public static class LTFSService
         var isConsistent = output.Contains("LTFS16022I", StringComparison.Ordinal) ||
                            output.Contains("LTFS16086I", StringComparison.Ordinal);
 
-        return new ConsistencyCheckResult(exitCode, output, volInfo, isConsistent);
+        return new ConsistencyCheckResult(exitCode, output, volInfo, isConsistent)
+        {
+            Inconsistencies = ParseInconsistencies(output)
+        };
     }
 
     /// <summary>
@@ -898,7 +920,115 @@ public static class LTFSService
             timeoutMs: 900_000, workingDir: LtfsDir);
     }
 
+    /// <summary>
+    /// Brings the index up to date: lists the rollback points (<c>ltfsck.exe -l</c>) and rolls
+    /// forward to the newest one with history kept (<c>ltfsck.exe -g &lt;newest&gt; -r -k</c>),
+    /// so that generation is the volume's current index. Modifies the tape.
+    /// </summary>
+    public static async Task<(int exitCode, string output)> UpdateIndexAsync(
+        TapeDrive drive,
+        Action<string>? onLine = null,
+        CancellationToken ct   = default)
+    {
+        var (exit, list, output) = await ListRollbackPointsAsync(drive, onLine, ct);
+        if (exit != 0 || list == null || list.RollbackPoints.Count == 0)
+            return (exit != 0 ? exit : -1, output);
+
+        var newest = list.RollbackPoints.Max(p => p.Generation);
+        onLine?.Invoke($"[CHECK] Newest index generation: {newest}");
+        return await RollbackToGenerationAsync(drive, newest, eraseHistory: false, onLine, ct);
+    }
+
+    /// <summary>
+    /// Makes the LTFS service read the tape again after ltfsck changed it: the drive's letter is
+    /// released (<c>LtfsCmdUnassign &lt;L&gt;</c>) and assigned again to the same address
+    /// (<c>LtfsCmdAssign "&lt;L&gt; &lt;address&gt;"</c>). A drive with no letter has nothing to
+    /// reset and succeeds.
+    /// </summary>
+    public static async Task<(int exitCode, string output)> ResetDriveAsync(
+        TapeDrive drive,
+        Action<string>? onLine = null,
+        CancellationToken ct   = default)
+    {
+        if (!IsInstalled)
+        {
+            var err = $"[ERROR] IBM LTFS for Windows not found at: {LtfsDir}";
+            onLine?.Invoke(err);
+            return (-1, err);
+        }
+
+        var (drives, _) = await GetDrivesAsync(onLine, ct);
+        var liveDrive = drives.FirstOrDefault(d =>
+            d.Serial.Trim().Equals(
+                drive.SerialNumber.Trim(), StringComparison.OrdinalIgnoreCase));
+        if (liveDrive == null || string.IsNullOrWhiteSpace(liveDrive.Assigned))
+        {
+            var none = "[RESET] Drive has no LTFS drive letter — nothing to reset.";
+            onLine?.Invoke(none);
+            return (0, none);
+        }
+
+        var letter = liveDrive.Assigned.Trim();
+        onLine?.Invoke($"[RESET] Unassign: {letter}:");
+        var (unassignExit, unassignOut) = await DiagProcess.RunAsync(
+            CmdUnassign, letter, onLine, ct, timeoutMs: 10000);
+        if (unassignExit != 0)
+        {
+            onLine?.Invoke($"[RESET] Unassign failed (exit {unassignExit}).");
+            return (unassignExit, unassignOut);
+        }
+
+        onLine?.Invoke($"[RESET] Assign: {letter} ← address {liveDrive.Address}");
+        return await DiagProcess.RunAsync(
+            CmdAssign, $"{letter} {liveDrive.Address}", onLine, ct, timeoutMs: 15000);
+    }
+
     // ── ltfsck output parser ───────────────────────────────────────────────
+
+    private static readonly Regex IssueLine = new(@"^\s*(LTFS\d{5})([EW])\s+(.*)$", RegexOptions.Compiled);
+    private static readonly Regex RecommendationLine = new(@"^\s*Recommendation:\s*(.*)$", RegexOptions.Compiled);
+    private static readonly Regex GenerationWord = new(@"\bgeneration\s+(\d+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+
+    /// <summary>
+    /// Reads the issues from ltfsck output: each <c>LTFSnnnnnE</c>/<c>LTFSnnnnnW</c> message line
+    /// is one issue, and the <c>Recommendation:</c> lines right after it are its recommendations.
+    /// The summary <c>LTFS16021E Volume is inconsistent and was not corrected.</c> is not an issue.
+    /// </summary>
+    internal static List<LtfsckIssue> ParseInconsistencies(string output)
+    {
+        var issues = new List<LtfsckIssue>();
+        List<string>? recommendations = null;   // the recommendations of the last issue, while they follow it
+
+        foreach (var rawLine in output.Split('\n'))
+        {
+            var line = rawLine.TrimEnd('\r');
+            var rec = RecommendationLine.Match(line);
+            if (rec.Success && recommendations != null)
+            {
+                recommendations.Add(rec.Groups[1].Value.Trim());
+                var last = issues[^1];
+                if (last.RecommendedGeneration == 0 && ParseRecommendationGeneration(rec.Groups[1].Value) is var gen and > 0)
+                    issues[^1] = last with { RecommendedGeneration = gen };
+                continue;
+            }
+
+            recommendations = null;
+            var issue = IssueLine.Match(line);
+            if (!issue.Success || issue.Groups[1].Value == "LTFS16021") continue;
+
+            recommendations = new List<string>();
+            issues.Add(new LtfsckIssue(issue.Groups[2].Value == "E", issue.Groups[3].Value.Trim(), recommendations, 0));
+        }
+        return issues;
+    }
+
+    /// <summary>The N of "generation N" in a recommendation, or -1 when it names none.</summary>
+    public static int ParseRecommendationGeneration(string recommendation)
+    {
+        var m = GenerationWord.Match(recommendation);
+        return m.Success && int.TryParse(m.Groups[1].Value, out var gen) ? gen : -1;
+    }
+
 
     /// <summary>
     /// Parses the volume information block from ltfsck.exe output.
@@ -916,7 +1046,7 @@ public static class LTFSService
     ///     Medium Label = barcode=WD7073L8 application name=LTFS format version=3.0 ...
     /// </code>
     /// </summary>
-    private static LtfsVolumeInfo? ParseVolumeInfo(string output)
+    internal static LtfsVolumeInfo? ParseVolumeInfo(string output)
     {
         var lines = output.Split('\n');
         string? barcode     = null, volumeUUID  = null, formatTime  = null;
@@ -938,7 +1068,7 @@ public static class LTFSService
             else if (line.Contains("Block size"))
             { if (int.TryParse(ExtractValue(line)?.Trim(), out var bs)) blockSize = bs; }
             else if (line.Contains("Compression") && line.Contains("LTFS1602"))
-                compression = ExtractValue(line)?.Contains("Enabled") ?? false;
+                compression = (ExtractValue(line) ?? line[(line.IndexOf(':') + 1)..]).Contains("Enabled");
             else if (line.Contains("Index partition"))
                 indexPart = ExtractPartitionID(line);
             else if (line.Contains("Data partition"))
@@ -1008,7 +1138,7 @@ public static class LTFSService
     /// volume block followed by one row per index generation, each optionally
     /// followed by a parenthesised UTC timestamp line and/or a commit-message line.
     /// </summary>
-    private static LtfsckListResult? ParseLtfsckListOutput(string output, bool usedSalvage)
+    internal static LtfsckListResult? ParseLtfsckListOutput(string output, bool usedSalvage)
     {
         var lines  = output.Split('\n');
         // Volume fields are parsed from the whole output, independent of the generation rows. This
