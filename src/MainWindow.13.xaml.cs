@@ -699,11 +699,11 @@ namespace RalviTix
                 if (showDoResetDrive)
                 {
                     // The empty success and failure messages and the "ref" tag are passed through
-                    // to RunCheckRepairAction for the reset step.
-                    await RunCheckRepairAction(
+                    // to RunCheckRepairAsync for the reset step.
+                    await RunCheckRepairAsync(
                         drive,
-                        Loc.Get("ResettingTape"),
                         () => LTFSService.ResetDriveAsync(drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line))),
+                        Loc.Get("ResettingTape"),
                         "",
                         "",
                         "ref");
@@ -730,12 +730,12 @@ namespace RalviTix
             var result = await dialog.ShowAsync();
             if (result != ContentDialogResult.Primary) return;
 
-            // A one-tick yield lets the confirm dialog close before RunCheckRepairAction opens its
+            // A one-tick yield lets the confirm dialog close before RunCheckRepairAsync opens its
             // own dialog.
             await Task.Delay(1);
-            await RunCheckRepairAction(drive, Loc.Get("RunningDeepRecovery"),
-                () => LTFSService.DeepRecoveryAsync(
+            await RunCheckRepairAsync(drive, () => LTFSService.DeepRecoveryAsync(
                     drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line))),
+                Loc.Get("RunningDeepRecovery"),
                 Loc.Get("DeepRecoverySuccessMsg"), Loc.Get("DeepRecoveryFailureMsg"), "deep_recovery");
         }
 
@@ -759,9 +759,9 @@ namespace RalviTix
 
             // A one-tick yield so the confirm dialog is gone before the progress dialog opens.
             await Task.Delay(1);
-            await RunCheckRepairAction(drive, Loc.Get("RunningFullRecovery"),
-                () => LTFSService.FullRecoveryAsync(
+            await RunCheckRepairAsync(drive, () => LTFSService.FullRecoveryAsync(
                     drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line))),
+                Loc.Get("RunningFullRecovery"),
                 Loc.Get("FullRecoverySuccessMsg"), Loc.Get("FullRecoveryFailureMsg"), "full_recovery");
         }
 

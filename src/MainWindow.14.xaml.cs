@@ -18,13 +18,17 @@ public sealed partial class MainWindow : Window
     // === Ltfsck Command Moved Here ===
     private async void OnUpdateIndexClicked(object sender, RoutedEventArgs e)
     {
-        await RunCheckRepairAction(drive, Loc.Get("UpdatingIndex"),
-            () => LTFSService.UpdateIndexAsync(drive, line => AppendLog(line)),
+        var drive = SelectedDrive();
+        if (drive == null) return;
+        await RunCheckRepairAsync(drive, () => LTFSService.UpdateIndexAsync(drive, line => AppendLog(line)),
+            Loc.Get("UpdatingIndex"),
             Loc.Get("IndexUpdateSuccessMsg"), Loc.Get("IndexUpdateFailureMsg"), "update_index");
     }
 
     private async void OnRollbackClicked(object sender, RoutedEventArgs e)
     {
+        var drive = SelectedDrive();
+        if (drive == null) return;
         // Show warning dialog
         ContentDialog warningDialog = new()
         {
@@ -79,11 +83,11 @@ public sealed partial class MainWindow : Window
                     // A short yield after the explanation dialog closes, before the repair action
                     // starts and may show its own UI.
                     await Task.Delay(1);
-                    await RunCheckRepairAction(drive, Loc.Get("RunningDeepRecovery"),
-                        () => LTFSService.DeepRecoveryAsync(drive, line =>
+                    await RunCheckRepairAsync(drive, () => LTFSService.DeepRecoveryAsync(drive, line =>
                         {
                             DispatcherQueue.TryEnqueue(() => AppendLog(line));
                         }),
+                        Loc.Get("RunningDeepRecovery"),
                         Loc.Get("DeepRecoverySuccessMsg"), Loc.Get("DeepRecoveryFailureMsg"), "deep_recovery");
                 }
             };
@@ -107,11 +111,11 @@ public sealed partial class MainWindow : Window
                 if (await recoveryDialog.ShowAsync() == ContentDialogResult.Primary)
                 {
                     await Task.Delay(1);
-                    await RunCheckRepairAction(drive, Loc.Get("RunningFullRecovery"),
-                        () => LTFSService.FullRecoveryAsync(drive, line =>
+                    await RunCheckRepairAsync(drive, () => LTFSService.FullRecoveryAsync(drive, line =>
                         {
                             DispatcherQueue.TryEnqueue(() => AppendLog(line));
                         }),
+                        Loc.Get("RunningFullRecovery"),
                         Loc.Get("FullRecoverySuccessMsg"), Loc.Get("FullRecoveryFailureMsg"), "full_recovery");
                 }
             };
@@ -133,8 +137,8 @@ public sealed partial class MainWindow : Window
         }
 
         // The listing ran but found no generations. There is nothing to pick from, so only a log
-        // line is written and no recovery is offered.
-        if (listResult.generations.Count == 0)
+        // line is written and no recovery is offered. A failed listing without a result lands here too.
+        if (listResult == null || listResult.RollbackPoints.Count == 0)
         {
             AppendLog(Loc.Get("NoGenerationsFound"));
             return;
@@ -145,11 +149,16 @@ public sealed partial class MainWindow : Window
         var genButtons = new List<(Button btn, Border border, int gen)>();
         // The newest generation is what the tape already holds, so rolling back to it is refused
         // in updateButtonStates.
-        var newestGen = listResult.generations.Max(g => g.gen);
+        var newestGen = listResult.RollbackPoints.Max(g => g.Generation);
 
         // Build list of generations with radio-style buttons
         var genPanel = new StackPanel { Spacing = 8 };
-        foreach (var (gen, bank, partition, block, timestamp) in listResult.generations.OrderByDescending(g => g.gen))
+        // The newest generation is marked as the tape's current one.
+        string genLabel(int g, int newest) => g == newest ? $"Gen {g} ({Loc.Get("InfoLabelCurrent")})" : $"Gen {g}";
+        // Each row shows where the index sits: its backlink partition, own partition and position.
+        foreach (var (gen, bank, partition, block, timestamp) in listResult.RollbackPoints
+                     .Select(p => (p.Generation, p.BackPartition, p.SelfPartition, p.SelfPosition, p.DateTime))
+                     .OrderByDescending(g => g.Generation))
         {
             var innerPanel = new StackPanel { Spacing = 2 };
             innerPanel.Children.Add(new TextBlock { Text = genLabel(gen, newestGen), FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
@@ -258,11 +267,13 @@ public sealed partial class MainWindow : Window
         // Guards against a click with nothing selected. In that case the generations dialog stays
         // open.
         if (gen <= 0) return;
+        var drive = SelectedDrive();
+        if (drive == null) return;
         dialog.Hide();
         await Task.Delay(1);
 
-        await RunCheckRepairAction(drive, string.Format(Loc.Get("VerifyingGenerationFormat"), gen),
-            () => LTFSService.VerifyGenerationAsync(drive, gen, line => AppendLog(line)),
+        await RunCheckRepairAsync(drive, () => LTFSService.VerifyGenerationAsync(drive, gen, line => AppendLog(line)),
+            string.Format(Loc.Get("VerifyingGenerationFormat"), gen),
             string.Format(Loc.Get("GenerationVerifiedSuccessFormat"), gen), string.Format(Loc.Get("GenerationVerifyFailedFormat"), gen), $"verify_gen{gen}");
     }
 
@@ -275,7 +286,7 @@ public sealed partial class MainWindow : Window
         await Task.Delay(10);
 
         // Pre-check: DA drive usability
-        if (drive.DriveLetter is not string driveLetter)
+        if (drive.MountedDriveLetter is not string driveLetter)
         {
             await Task.Delay(1);
             ContentDialog daOnlyDlg = new()
@@ -354,8 +365,8 @@ public sealed partial class MainWindow : Window
 
         // The task is started, not awaited, so the usage helper can run alongside the rollback. It
         // is awaited at the end so this handler finishes only after the rollback does.
-        var rollbackTask = RunCheckRepairAction(drive, string.Format(Loc.Get("RollingBackToGenerationFormat"), gen),
-            () => LTFSService.RollbackToGenerationAsync(drive, gen, line => AppendLog(line)),
+        var rollbackTask = RunCheckRepairAsync(drive, () => LTFSService.RollbackToGenerationAsync(drive, gen, onLine: line => AppendLog(line)),
+            string.Format(Loc.Get("RollingBackToGenerationFormat"), gen),
             Loc.Get("RollbackSuccessMsg"), Loc.Get("RollbackFailureMsg"), $"rollback_gen{gen}");
 
         // Show file system indicator only if the user opted in (no taskbar button)

@@ -114,8 +114,8 @@ namespace RalviTix
             // Yields once more so the confirm dialog is fully gone before the progress dialog
             // opens.
             await Task.Delay(1);
-            await RunCheckRepairAction(drive, string.Format(RalviTix.Services.Loc.Get("RollingBackToGenerationFormat"), gen),
-                () => LTFSService.RollbackToGenerationAsync(drive, gen, eraseHistory, line => AppendLog(line), default),
+            await RunCheckRepairAsync(drive, () => LTFSService.RollbackToGenerationAsync(drive, gen, eraseHistory, line => AppendLog(line), default),
+                string.Format(RalviTix.Services.Loc.Get("RollingBackToGenerationFormat"), gen),
                 string.Format(RalviTix.Services.Loc.Get("RollbackSuccessFormat"), gen),
                 string.Format(RalviTix.Services.Loc.Get("RollbackFailedFormat"), gen),
                 $"rollback_gen{gen}");
@@ -123,7 +123,7 @@ namespace RalviTix
 
         /// <summary>
         /// Same flow as rollback: close the picker, ask for confirmation, then run through
-        /// RunCheckRepairAction with a progress dialog and a saved log prefixed "deep_recovery".
+        /// RunCheckRepairAsync with a progress dialog and a saved log prefixed "deep_recovery".
         /// </summary>
         private async void OnDeepRecoveryClick(TapeDrive drive, ContentDialog dialog)
         {
@@ -143,9 +143,9 @@ namespace RalviTix
             if (await confirmDialog.ShowAsync() != ContentDialogResult.Primary) return;
 
             await Task.Delay(1);
-            await RunCheckRepairAction(drive,
-                RalviTix.Services.Loc.Get("RunningDeepRecovery"),
+            await RunCheckRepairAsync(drive,
                 () => LTFSService.DeepRecoveryAsync(drive, line => AppendLog(line), default),
+                RalviTix.Services.Loc.Get("RunningDeepRecovery"),
                 RalviTix.Services.Loc.Get("DeepRecoverySuccessMsg"),
                 RalviTix.Services.Loc.Get("DeepRecoveryFailureMsg"),
                 "deep_recovery");
@@ -173,9 +173,9 @@ namespace RalviTix
             if (await confirmDialog.ShowAsync() != ContentDialogResult.Primary) return;
 
             await Task.Delay(1);
-            await RunCheckRepairAction(drive,
-                RalviTix.Services.Loc.Get("RunningFullRecovery"),
+            await RunCheckRepairAsync(drive,
                 () => LTFSService.FullRecoveryAsync(drive, line => AppendLog(line), default),
+                RalviTix.Services.Loc.Get("RunningFullRecovery"),
                 RalviTix.Services.Loc.Get("FullRecoverySuccessMsg"),
                 RalviTix.Services.Loc.Get("FullRecoveryFailureMsg"),
                 "full_recovery");
@@ -221,7 +221,7 @@ namespace RalviTix
             progressDialog = new ContentDialog
             {
                 Title = RalviTix.Services.Loc.Get("Working"),
-                Content = BuildProgress(title),
+                Content = title,
                 CloseButtonText = RalviTix.Services.Loc.Get("Cancel"),
                 XamlRoot = Content.XamlRoot
             };
@@ -244,7 +244,7 @@ namespace RalviTix
 
             // Every character that is not a letter or digit becomes '_' so the serial number is
             // usable in a file name. For example, "AB 12/3" becomes "AB_12_3".
-            var safeName = string.Concat(drive.TapeSerialNumber.Select(c => char.IsLetterOrDigit(c) ? c : '_'));
+            var safeName = string.Concat((drive.MamData?.MediumSerial ?? drive.SerialNumber).Select(c => char.IsLetterOrDigit(c) ? c : '_'));
             try
             {
                 var logDir = Path.Combine(
@@ -264,22 +264,22 @@ namespace RalviTix
             // before touching any controls.
             if (drive != null && DispatcherQueue != null && !DispatcherQueue.HasThreadAccess)
             {
-                DispatcherQueue.TryEnqueue(() => RefreshButtonStates(drive));
+                DispatcherQueue.TryEnqueue(() => RefreshRecoveryButtonVisibility(drive));
                 return;
             }
             if (drive == null) return;
-            AppendLog($"DEBUG RefreshButtonStates: IsLtfsFormatted={drive.IsLtfsFormatted}, IsUnformatted={drive.IsUnformatted}, IsPartitioned={drive.IsPartitioned}, LtfsDriveLetter={drive.LtfsDriveLetter}");
+            AppendLog($"DEBUG RefreshRecoveryButtonVisibility: IsLtfsFormatted={drive.IsLtfsFormatted}, LtfsStatus={drive.LtfsStatus}, LtfsDriveLetter={drive.MountedDriveLetter}");
             // The controls are null-checked because they may not exist yet when this runs.
             if (CheckRepairButton != null)
-                CheckRepairButton.Visibility = drive.HasIssues ? Visibility.Visible : Visibility.Collapsed;
+                CheckRepairButton.Visibility = drive.LtfsStatus == "LTFS_ERROR" ? Visibility.Visible : Visibility.Collapsed;
             if (CheckRepairButton != null)
-                CheckRepairButton.Visibility = (drive.IsLtfsFormatted || drive.HasData) ? Visibility.Visible : Visibility.Collapsed;
+                CheckRepairButton.Visibility = (drive.IsLtfsFormatted || drive.HasWrittenData) ? Visibility.Visible : Visibility.Collapsed;
             if (CheckRepairButton != null)
-                CheckRepairButton.Visibility = drive.HasIssues ? Visibility.Visible : Visibility.Collapsed;
+                CheckRepairButton.Visibility = drive.LtfsStatus == "LTFS_ERROR" ? Visibility.Visible : Visibility.Collapsed;
             if (CheckRepairButton != null)
-                CheckRepairButton.Visibility = drive.HasIssues ? Visibility.Visible : Visibility.Collapsed;
+                CheckRepairButton.Visibility = drive.LtfsStatus == "LTFS_ERROR" ? Visibility.Visible : Visibility.Collapsed;
             if (CheckRepairButton != null)
-                CheckRepairButton.Visibility = (drive.IsLtfsFormatted || drive.HasData) ? Visibility.Visible : Visibility.Collapsed;
+                CheckRepairButton.Visibility = (drive.IsLtfsFormatted || drive.HasWrittenData) ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 }

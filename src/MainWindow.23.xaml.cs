@@ -66,9 +66,7 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                listResult = await _ltfsService.ListRollbackPointsAsync(drive.DrivePath);
-                rawOutput  = listResult.RawOutput;
-                exitCode   = listResult.ExitCode;
+                (exitCode, listResult, rawOutput) = await LTFSService.ListRollbackPointsAsync(drive);
             }
             catch (Exception ex) { rawOutput = ex.Message; exitCode = -1; }
         });
@@ -184,8 +182,8 @@ public sealed partial class MainWindow : Window
                     try { dialog.Hide(); } catch { }
                     _ = result; // Suppress fire-and-forget warning since dialog closes anyway
                 }
-                drive.Status = RalviTix.Models.DriveStatus.Repairing;
-                await InitiateForceRecovery();
+                drive.ActiveOperation = ActiveOperation.CheckRepair;
+                await RunDeepRecoveryAsync(drive);
             };
 
             btnFull.Click += async (_, _) =>
@@ -198,11 +196,11 @@ public sealed partial class MainWindow : Window
                     try { dialog.Hide(); } catch { }
                     _ = result; // Suppress fire-and-forget warning since dialog closes anyway
                 }
-                drive.Status = RalviTix.Models.DriveStatus.FullScan;
-                // Status is reset to Idle only when RunFullCheckAsync completes normally; if it
-                // throws, the drive stays in FullScan.
-                await _ltfsService.RunFullCheckAsync(drive.DrivePath, drive.DriveLabel);
-                drive.Status = RalviTix.Models.DriveStatus.Idle;
+                drive.ActiveOperation = ActiveOperation.CheckRepair;
+                // The operation is reset to None only when RunFullRecoveryAsync completes normally;
+                // if it throws, the drive stays in CheckRepair.
+                await RunFullRecoveryAsync(drive);
+                drive.ActiveOperation = ActiveOperation.None;
             };
 
             errorDialog = new ContentDialog
@@ -227,5 +225,80 @@ public sealed partial class MainWindow : Window
         // empty list.
         SaveCheckRepairLog(drive.SerialNumber, "list_rollback_points", rawOutput);
         await ShowCheckRepairResults(drive, listResult);
+    }
+
+    /// <summary>
+    /// Lists the rollback points newest first. Clicking a generation selects it (clicking it again
+    /// clears the selection); a selection enables Verify, and Rollback for any but the newest.
+    /// Deep and full recovery are always offered. Every action closes this dialog first.
+    /// </summary>
+    private async Task ShowCheckRepairResults(TapeDrive drive, LTFSService.LtfsckListResult listResult)
+    {
+        int[] selectedGen = { -1 };
+        var genButtons = new List<(Button Btn, Border Bar, int Gen)>();
+        var newestGen = listResult.RollbackPoints.Max(p => p.Generation);
+
+        var verifyBtn   = new Button { Content = Loc.Get("VerifyGeneration"), IsEnabled = false };
+        var rollbackBtn = new Button { Content = Loc.Get("AttemptRollback"), IsEnabled = false };
+        var deepBtn = new Button { Content = Loc.Get("DeepRecovery"), Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0xDC, 0x32, 0x32)) };
+        var fullBtn = new Button { Content = Loc.Get("FullRecovery"), Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0xFF, 0x8C, 0x00)) };
+
+        var genPanel = new StackPanel { Spacing = 4 };
+        foreach (var point in listResult.RollbackPoints.OrderByDescending(p => p.Generation))
+        {
+            var rows = new StackPanel { Spacing = 2 };
+            rows.Children.Add(new TextBlock
+            {
+                Text = point.Generation == newestGen ? $"Gen {point.Generation} ({Loc.Get("InfoLabelCurrent")})" : $"Gen {point.Generation}",
+                FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
+            });
+            rows.Children.Add(new TextBlock { Text = point.DateTime, FontSize = 12, Opacity = 0.7 });
+            if (point.CommitMessage != null)
+                rows.Children.Add(new TextBlock { Text = point.CommitMessage, FontSize = 11, Opacity = 0.6, TextWrapping = TextWrapping.Wrap });
+
+            var bar = new Border { Child = rows, Padding = new Thickness(8, 4, 8, 4), CornerRadius = new CornerRadius(4) };
+            var btn = new Button { Content = bar, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+            int capturedGen = point.Generation;
+            btn.Click += (_, _) =>
+            {
+                OnGenerationButtonClick(capturedGen, selectedGen, genButtons);
+                verifyBtn.IsEnabled   = selectedGen[0] > 0;
+                rollbackBtn.IsEnabled = selectedGen[0] > 0 && selectedGen[0] != newestGen;
+            };
+            genButtons.Add((btn, bar, capturedGen));
+            genPanel.Children.Add(btn);
+        }
+
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 8, 0, 0) };
+        foreach (var b in new[] { verifyBtn, rollbackBtn, deepBtn, fullBtn }) actions.Children.Add(b);
+
+        var panel = new StackPanel { Spacing = 8, MaxWidth = 580 };
+        panel.Children.Add(new TextBlock { Text = Loc.Get("SelectGenerationHint"), Opacity = 0.7, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new ScrollViewer { Content = genPanel, MaxHeight = 320 });
+        panel.Children.Add(actions);
+
+        var dialog = new ContentDialog
+        {
+            Title           = Loc.Get("AvailableGenerations"),
+            Content         = panel,
+            CloseButtonText = Loc.Get("Close"),
+            XamlRoot        = Content.XamlRoot,
+        };
+
+        verifyBtn.Click += async (_, _) =>
+        {
+            int gen = selectedGen[0];
+            dialog.Hide();
+            await Task.Delay(1);
+            await RunCheckRepairAsync(drive, () => VerifyGeneration(drive, gen),
+                string.Format(Loc.Get("VerifyingGenerationFormat"), gen),
+                string.Format(Loc.Get("GenerationVerifiedSuccessFormat"), gen),
+                string.Format(Loc.Get("GenerationVerifyFailedFormat"), gen), $"verify_gen{gen}");
+        };
+        rollbackBtn.Click += (_, _) => OnRollbackClick(drive, dialog, selectedGen, newestGen);
+        deepBtn.Click     += (_, _) => OnDeepRecoveryClick(drive, dialog);
+        fullBtn.Click     += (_, _) => OnFullRecoveryClick(drive, dialog);
+
+        await dialog.ShowAsync();
     }
 }

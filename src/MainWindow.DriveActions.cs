@@ -20,6 +20,24 @@ public sealed partial class MainWindow
 {
     // == Consistency check & repair logs ==
 
+    /// <summary>
+    /// Writes one check/repair step's ltfsck output to Logs\CheckRepair\&lt;operation&gt;_&lt;serial&gt;_&lt;time&gt;.log,
+    /// the bucket LogManager prunes. A failed write is only logged.
+    /// </summary>
+    private void SaveCheckRepairLog(string serial, string operation, string output)
+    {
+        try
+        {
+            var dir = Path.Combine(LogManager.LogDirectory, "CheckRepair");
+            Directory.CreateDirectory(dir);
+            var safeSerial = string.Concat(serial.Select(c => char.IsLetterOrDigit(c) ? c : '_'));
+            var path = Path.Combine(dir, $"{operation}_{safeSerial}_{DateTime.Now:yyyyMMdd_HHmmss}.log");
+            File.WriteAllText(path, output ?? "");
+            AppendLog($"[CHECK] Log saved: {path}");
+        }
+        catch (Exception ex) { AppendLog($"[CHECK] Could not save the {operation} log: {ex.Message}"); }
+    }
+
     private async Task ShowConsistencyCheckDialogAsync(TapeDrive drive, LTFSService.ConsistencyCheckResult checkResult)
     {
         // The check log is saved as soon as the dialog is shown, whether or not the user opens it.
@@ -81,9 +99,11 @@ public sealed partial class MainWindow
 
         var actionsPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 8, 0, 0) };
 
-        var viewLogBtn = new Button { Content = Loc.Get("ListRollbackPoints") };
+        var viewLogBtn = new Button { Content = Loc.Get("ConsistencyCheckLog") };
+        var rollbackPointsBtn = new Button { Content = Loc.Get("ListRollbackPoints") };
 
         actionsPanel.Children.Add(viewLogBtn);
+        actionsPanel.Children.Add(rollbackPointsBtn);
 
         // Both dialog variables are declared before the button handlers so the lambdas capture
         // them. They stay null until the dialog is built further down, which is why the handlers
@@ -123,6 +143,13 @@ public sealed partial class MainWindow
         }
 
         panel.Children.Add(actionsPanel);
+
+        rollbackPointsBtn.Click += async (_, _) =>
+        {
+            // Only one ContentDialog can be open: this one closes before the listing shows its own.
+            dialog?.Hide();
+            await CheckDriveAsync(drive);
+        };
 
         viewLogBtn.Click += async (_, _) =>
         {
