@@ -58,9 +58,9 @@ public sealed partial class MainWindow : Window
         {
             drive.IsBusy = true;
             drive.ActiveOperation = ActiveOperation.MountEject;
-            // The menu refresh is queued instead of called inline, so it runs after the busy state
+            // The button refresh is queued instead of called inline, so it runs after the busy state
             // and the active operation are set.
-            _ = DispatcherQueue.TryEnqueue(() => UpdateMountButton(drive));
+            _ = DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
             drive.StatusText = Loc.Get("StatusEjecting");
             drive.StatusTextEnglish = Loc.GetEnglish("StatusEjecting");
             AppendLog($"[LTFS] Ejecting {drive.MountedDriveLetter}: (unmount + eject)…");
@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
             finally
             {
                 drive.IsBusy = false;
-                DispatcherQueue.TryEnqueue(() => UpdateMountButton(drive));
+                DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
             }
         }
         else
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
                 AppendLog("[LTFS] Tape seated — loading before mount…");
                 drive.IsBusy = true;
                 drive.ActiveOperation = ActiveOperation.Mount;
-                _ = DispatcherQueue.TryEnqueue(() => UpdateMountButton(drive));
+                _ = DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
                 drive.StatusText        = Loc.Get("StatusLoadingTape");
                 drive.StatusTextEnglish = Loc.GetEnglish("StatusLoadingTape");
                 var (loadCode, _) = await DiagProcess.RensaraTapediagLoadAsync(
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
                     drive.StatusText        = Loc.Get("StatusLoadFailed");
                     drive.StatusTextEnglish = Loc.GetEnglish("StatusLoadFailed");
                     drive.IsBusy            = false;
-                    _ = DispatcherQueue.TryEnqueue(() => UpdateMountButton(drive));
+                    _ = DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
                     await ShowOperationFailureAsync(
                         Loc.Get("OpMountFailedTitle"),
                         string.Format(Loc.Get("OpMountLoadFailedBodyFormat"), loadCode));
@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window
             {
                 AppendLog("[LTFS] Tape loaded but no LTFS barcode — tape is not LTFS-formatted.");
                 drive.IsBusy = false;
-                _ = DispatcherQueue.TryEnqueue(() => UpdateMountButton(drive));
+                _ = DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
                 var dlg = new ContentDialog
                 {
                     Title         = Loc.Get("TapeNotFormatted"),
@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
             // attempted, and MountAsync reports the outcome.
             drive.IsBusy = true;
             drive.ActiveOperation = ActiveOperation.Mount;
-            _ = DispatcherQueue.TryEnqueue(() => UpdateMountButton(drive));
+            _ = DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
             drive.StatusText = Loc.Get("StatusMounting");
             drive.StatusTextEnglish = Loc.GetEnglish("StatusMounting");
             try
@@ -225,7 +225,7 @@ public sealed partial class MainWindow : Window
             finally
             {
                 drive.IsBusy = false;
-                DispatcherQueue.TryEnqueue(() => UpdateMountButton(drive));
+                DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
             }
         }
     }
