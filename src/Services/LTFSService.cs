@@ -13,7 +13,7 @@ namespace RalviTix.Services;
 /// </summary>
 public static class LTFSService
 {
-    private const string LtfsDir = @"C:\Program Files\ibm\LTFS";
+    private static string LtfsDir => Environment.GetEnvironmentVariable("RALVITIX_LTFS_DIR") ?? @"C:\Program Files\ibm\LTFS";
 
     /// <summary>
     /// Returns a bitmask where bit N is set if letter (A+N) is currently in use.
@@ -641,7 +641,7 @@ public static class LTFSService
         var used = new HashSet<char>();
 
         // 1. Local drives (HDD/SSD/CD/removable) — kernel bitmask, instant, no I/O
-        uint mask = GetLogicalDrives();
+        uint mask; try { mask = GetLogicalDrives(); } catch (Exception) { mask = 0; } // no kernel32 off Windows
         // Bit i of the mask corresponds to letter 'A'+i; bits 26–31 are ignored. A mask of 0b101
         // marks A and C as used.
         for (int i = 0; i < 26; i++)
