@@ -18,7 +18,7 @@ namespace RalviTix;
 
 public sealed partial class MainWindow : Window
 {
-    private async void Format_Click(object sender, RoutedEventArgs e)
+    private async void FormatButton_Click(object sender, RoutedEventArgs e)
     {
         var drive = SelectedDrive();
         if (drive is null) return;
