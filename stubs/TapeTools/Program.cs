@@ -36,6 +36,7 @@ public sealed class DriveState
     public uint PowerOnHours = 1530, DriveLoads = 412, Cleanings = 3, PowerCycles = 97;
     public ulong DriveMBWritten = 9_500_000, DriveMBRead = 7_200_000;
     public byte HeadFault = 0;                   // open data readers; non-zero = head element fault
+    public string HeadFaultMode = "none";        // none | cleanable (a cleaning clears it) | hard; each load then counts a hit
     public List<ushort> TapeAlerts = [];
     public bool DriveFault = false;              // itdt tests fail on a faulty drive
 
@@ -137,13 +138,22 @@ public static class Program
             case "load":
                 if (S.HeldByLtfs) return Busy();
                 if (!S.TapePresent) return NoMedium();
-                if (!S.TapeLoaded) { S.TapeLoaded = true; S.DriveLoads++; S.TapeLoads++; }
+                if (!S.TapeLoaded) { S.TapeLoaded = true; S.DriveLoads++; S.TapeLoads++; if (S.HeadFaultMode != "none") S.HeadFault++; }
                 return Say(0, "LOAD: GOOD");
             case "unload":
                 if (S.HeldByLtfs) return Busy();
                 if (!S.TapePresent) return NoMedium();
                 S.TapeLoaded = false;
                 return Say(0, "UNLOAD: GOOD");
+            case "clean":
+                if (S.TapeLoaded) return Say(2, "Cannot clean: a data tape is loaded.");
+                S.Cleanings++;
+                if (S.HeadFaultMode == "cleanable") S.HeadFaultMode = "none";
+                return Say(0, "Cleaning time: 45 s");
+            case "resethf":
+                Console.WriteLine($"Head fault counters reset: {S.HeadFault} hit(s) cleared");
+                S.HeadFault = 0;
+                return 0;
             default:
                 return Say(3, $"Unknown command: {cmd}");
         }

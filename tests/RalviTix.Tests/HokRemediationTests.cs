@@ -9,23 +9,8 @@ namespace RalviTix.Tests;
 /// ends in the counter reset; one it does not clear is seen again by the verify and repeats.
 /// </summary>
 [Collection("TapeTools")]
-public class HokRemediationTests
+public class HokRemediationTests(TapeToolsFixture tools)
 {
-    private static async Task<TapeDrive> EmulatedDriveAsync()
-    {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "TapeTools"))) root = Path.GetDirectoryName(root)!;
-        var tools = Path.Combine(root, "stubs", "TapeTools", "tools");
-        Environment.SetEnvironmentVariable("RALVITIX_TOOLS_DIR", tools);
-        Environment.SetEnvironmentVariable("RALVITIX_LTFS_DIR", tools);
-        Environment.SetEnvironmentVariable("TAPETOOLS_STATE", Directory.CreateTempSubdirectory("hok").FullName);
-        var (drives, _) = await DiagProcess.ScanAsync(null, CancellationToken.None);
-        return drives[0];
-    }
-
-    private static Task<(int, string)> Tool(string args) =>
-        DiagProcess.RunAsync(DiagProcess.RensaraTapediagPath, args, null, CancellationToken.None);
-
     // The user inserting a tape: the drive loads it (a faulty head counts a hit on each load).
     private static async Task InsertTapeAsync(TapeDrive drive)
     {
@@ -38,8 +23,8 @@ public class HokRemediationTests
     [InlineData("hard", true)]
     public async Task CleaningRoundVerifiesAndResetsOrRepeats(string fault, bool stillFaulty)
     {
-        var drive = await EmulatedDriveAsync();
-        Assert.Equal(0, (await Tool($"headfault {drive.DeviceArg} {fault}")).Item1);
+        tools.SetState($$"""{"HeadFaultMode":"{{fault}}","TapeLoaded":false}""");
+        var drive = await tools.ScannedDriveAsync();
         await InsertTapeAsync(drive);
         drive.HealthData = await DiagProcess.FetchHealthAsync(drive, CancellationToken.None);
         Assert.True(drive.HasHeadFault);

@@ -10,28 +10,13 @@ namespace RalviTix.Tests;
 /// window's services, against the tape-tool emulator (stubs/TapeTools) with a fresh drive state.
 /// </summary>
 [Collection("TapeTools")]
-public sealed class ItdtJobsTests : IDisposable
+public sealed class ItdtJobsTests(TapeToolsFixture tools)
 {
-    private readonly string _state = Directory.CreateTempSubdirectory("tapetools-").FullName;
-
-    public ItdtJobsTests()
+    // The emulated drive afresh as the scan finds it, its itdt address resolved and its tape loaded.
+    private async Task<TapeDrive> LoadedDriveAsync(string state = "{}")
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "TapeTools"))) dir = dir.Parent!;
-        var tools = Path.Combine(dir.FullName, "stubs", "TapeTools", "tools");
-        Environment.SetEnvironmentVariable("RALVITIX_TOOLS_DIR", tools);
-        Environment.SetEnvironmentVariable("RALVITIX_LTFS_DIR", tools);
-        Environment.SetEnvironmentVariable("TAPETOOLS_STATE", _state);
-    }
-
-    public void Dispose() => Directory.Delete(_state, recursive: true);
-
-    // The emulated drive as the scan finds it, its itdt address resolved and its tape loaded.
-    private static async Task<TapeDrive> LoadedDriveAsync()
-    {
-        var (drives, _) = await DiagProcess.ScanAsync(null, default);
-        var drive = drives.First();
-        drive.HbtlAddress = (await DiagProcess.ItdtScanAsync(null, default))[drive.SerialNumber];
+        tools.SetState(state);
+        var drive = await tools.ScannedDriveAsync();
         var (load, _) = await DiagProcess.RensaraTapediagLoadAsync(drive, null, default);
         Assert.Equal(0, load);
         drive.TapePresent = drive.TapeLoaded = true;
@@ -45,12 +30,13 @@ public sealed class ItdtJobsTests : IDisposable
     [Fact]
     public async Task TestRunPassesWithATapeAndFailsWithoutOne()
     {
-        var drive = await LoadedDriveAsync();
+        // The test needs an unpartitioned cartridge: a blank one passes, an empty drive fails.
+        var drive = await LoadedDriveAsync("""{"Formatted":false}""");
         var run = await DiagProcess.RunTestAsync(drive, LogManager.LogDirectory, null, default);
         Assert.True(Passed(run), run.output);
         Assert.True(Directory.Exists(run.resultsDir));
 
-        Assert.Equal(0, (await DiagProcess.RensaraTapediagUnloadAsync(drive, null, default)).exitCode);
+        tools.SetState("""{"Formatted":false,"TapePresent":false,"TapeLoaded":false}""");
         drive.TapePresent = drive.TapeLoaded = false;
         Assert.False(Passed(await DiagProcess.RunTestAsync(drive, LogManager.LogDirectory, null, default)));
     }
@@ -59,7 +45,7 @@ public sealed class ItdtJobsTests : IDisposable
     public async Task FirmwareServiceFlashesAFileAndReportsAMissingOneAsFailed()
     {
         var drive = await LoadedDriveAsync();
-        var file = Path.Combine(_state, "LTO9_N1B0_sas_hh.fmrz");
+        var file = Path.Combine(tools.StateDir, "LTO9_N1B0_sas_hh.fmrz");
         File.WriteAllBytes(file, new byte[4096]);
         var service = new FirmwareService();
 
@@ -67,7 +53,7 @@ public sealed class ItdtJobsTests : IDisposable
         Assert.True(flashed.Succeeded, flashed.LogText);
         Assert.Equal(0, flashed.ExitCode);
 
-        var missing = await service.FlashFirmwareAsync(drive, Path.Combine(_state, "absent.fmrz"), default);
+        var missing = await service.FlashFirmwareAsync(drive, Path.Combine(tools.StateDir, "absent.fmrz"), default);
         Assert.False(missing.Succeeded);
         Assert.NotEqual(0, missing.ExitCode);
     }
