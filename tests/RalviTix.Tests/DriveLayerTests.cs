@@ -214,4 +214,20 @@ public class DriveLayerTests(TapeToolsFixture tools)
         Assert.Contains("LTFS16086I", (await LTFSService.DeepRecoveryAsync(drive)).output);
         Assert.True((await LTFSService.CheckConsistencyAsync(drive)).IsConsistent);
     }
+
+    [Fact]
+    public async Task FormatThenTheDriveListShowsItFormatted()
+    {
+        tools.SetState("""{"Formatted":false}""");
+        var drive = await tools.ScannedDriveAsync();
+        var (ok, letter, _) = await LTFSService.MountAsync(drive);
+        Assert.False(ok);                                   // LTFS_UNFORMATTED: the letter is given back
+        Assert.Equal("", (await LTFSService.GetDrivesAsync()).drives.Single().Assigned);
+
+        Assert.True((await LTFSService.MkltfsFormatAsync(drive, "NEWVOL", "AB1234")).success);
+        Assert.Equal("LTFS", await DiagProcess.ReadAppNameAsync(drive, default));
+        (ok, letter, _) = await LTFSService.MountAsync(drive);
+        Assert.True(ok);
+        Assert.Equal((letter, "LTFS_MEDIA"), (await LTFSService.GetDrivesAsync()).drives.Select(d => (d.Assigned, d.Status)).Single());
+    }
 }
