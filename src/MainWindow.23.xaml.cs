@@ -178,9 +178,9 @@ public sealed partial class MainWindow : Window
                 errorDialog = null;
                 if (dialog != null)
                 {
-                    var result = dialog.ShowAsync();
+                    // The error dialog is already open: a second ShowAsync on it would throw.
                     try { dialog.Hide(); } catch { }
-                    _ = result; // Suppress fire-and-forget warning since dialog closes anyway
+                    await Task.Delay(1);
                 }
                 drive.ActiveOperation = ActiveOperation.CheckRepair;
                 await RunDeepRecoveryAsync(drive);
@@ -192,9 +192,9 @@ public sealed partial class MainWindow : Window
                 errorDialog = null;
                 if (dialog != null)
                 {
-                    var result = dialog.ShowAsync();
+                    // The error dialog is already open: a second ShowAsync on it would throw.
                     try { dialog.Hide(); } catch { }
-                    _ = result; // Suppress fire-and-forget warning since dialog closes anyway
+                    await Task.Delay(1);
                 }
                 drive.ActiveOperation = ActiveOperation.CheckRepair;
                 // The operation is reset to None only when RunFullRecoveryAsync completes normally;

@@ -395,7 +395,8 @@ public sealed partial class MainWindow : Window
 
     // ── HOK remediation state machine ──────────────────────────────────
 
-    private readonly string _exeDir = AppContext.BaseDirectory;
+    // The folder the drive tool lives in (DiagProcess's Tools folder); the built sends run it from there.
+    private static string _exeDir => Path.GetDirectoryName(DiagProcess.RensaraTapediagPath)!;
     private readonly ScsiSendExecutor _exec = new();
     private static readonly HeadFaultHitCounter _hydra = new();
     private readonly HokRemediationWorkflow _hokWorkflow = new(_hydra);

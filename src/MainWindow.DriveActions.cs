@@ -130,11 +130,13 @@ public sealed partial class MainWindow
                 // Hide this dialog before starting recovery, since WinUI allows only one
                 // ContentDialog open at a time and recovery may need to show its own.
                 dialog?.Hide();
+                await Task.Delay(1);
                 await RunDeepRecoveryAsync(drive);
             };
             fullRecoveryBtn.Click += async (_, _) =>
             {
                 dialog?.Hide();
+                await Task.Delay(1);
                 await RunFullRecoveryAsync(drive);
             };
 
@@ -148,6 +150,7 @@ public sealed partial class MainWindow
         {
             // Only one ContentDialog can be open: this one closes before the listing shows its own.
             dialog?.Hide();
+            await Task.Delay(1);
             await CheckDriveAsync(drive);
         };
 
@@ -185,9 +188,14 @@ public sealed partial class MainWindow
             // Point DialogRef at the log dialog while it is open, then restore it to the
             // consistency dialog once it closes. consistencyDialog is assigned before ShowAsync,
             // so by the time this button can be clicked it is no longer null.
+            // Only one ContentDialog can be open: the consistency dialog closes while the log
+            // shows, and opens again after it.
+            dialog?.Hide();
+            await Task.Delay(1);
             DialogRef = readDialog;
             await readDialog.ShowAsync();
             DialogRef = consistencyDialog;
+            if (consistencyDialog != null) await consistencyDialog.ShowAsync();
         };
 
         dialog = new ContentDialog

@@ -2,7 +2,7 @@ namespace RalviTix.Services;
 
 /// <summary>
 /// Builds the drive-tool command line that reaches a library drive by its data transfer element:
-/// the tool next to the program, the command, then the DTE serial, port and assert mask.
+/// the tool in the given folder, the command, then the DTE serial, port and assert mask.
 /// </summary>
 public static class SCSICommands
 {
