@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using NetSparkleUpdater;
 using RalviTix.Models;
 using RalviTix.Services;
@@ -39,7 +40,14 @@ public sealed partial class MainWindow
         try
         {
             if (await UpdateService.CheckAsync() is { } info)
-                await ShowUpdateDialogAsync(info);
+            {
+                // Only one ContentDialog may be open at a time: with another one showing, a later
+                // activation makes the offer.
+                if (VisualTreeHelper.GetOpenPopupsForXamlRoot(Content.XamlRoot).Any(p => p.Child is ContentDialog))
+                    _launchUpdateCheckDone = false;
+                else
+                    await ShowUpdateDialogAsync(info);
+            }
         }
         catch (Exception ex)
         {

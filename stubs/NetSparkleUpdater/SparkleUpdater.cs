@@ -98,7 +98,7 @@ public class SparkleUpdater
         var name = Path.GetFileName(new Uri(item.DownloadLink).LocalPath);
         var path = Path.Combine(Path.GetTempPath(), string.IsNullOrEmpty(name) ? $"update-{item.Version}.exe" : name);
         Log("Downloading {0} to {1}", item.DownloadLink, path);
-        using (var response = await Http.GetAsync(item.DownloadLink, cancellationToken))
+        using (var response = await Http.GetAsync(item.DownloadLink, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
         {
             response.EnsureSuccessStatusCode();
             await using var file = File.Create(path);
