@@ -444,7 +444,7 @@ public sealed partial class MainWindow : Window
             {
                 statusText.Text = service.StatusMessage;
                 statusText.Foreground = service.IsSubmitting
-                    ? (Brush)Application.Current.Resources["WarningFillColorNeutralBrush"]
+                    ? (Brush)Application.Current.Resources["SystemFillColorCautionBrush"]
                     : (Brush)Application.Current.Resources["TextFillColorPrimaryBrush"];
                 statusSpinner.IsActive = service.IsSubmitting;
                 statusSpinner.Visibility = service.IsSubmitting ? Visibility.Visible : Visibility.Collapsed;
