@@ -672,6 +672,7 @@ namespace RalviTix
                         // kept instead of being overwritten with null.
                         drive.MountedDriveLetter = mam?.MountedDriveLetter ?? drive.MountedDriveLetter;
                         drive.MamData = mam;
+                        RefreshMetricPanelsIfSelected(drive);
                     });
 
                     if (health != null)
@@ -713,6 +714,9 @@ namespace RalviTix
             }
 
             // F-011: write J/L MD reports for all processed drives (health fetch complete)
+            // The stores above are queued on the dispatcher this method runs on; yielding lets the
+            // last drive's run before the reports read it.
+            await Task.Yield();
             foreach (var drive in drives)
             {
                 var reportPath = DriveReportGenerator.GenerateReport(drive, ReportTrigger.Scan);

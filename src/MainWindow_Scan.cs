@@ -571,6 +571,7 @@ public sealed partial class MainWindow
                             && _headFaultAlertedSerials.Add(drive.SerialNumber))
                         {
                             AppendLog($"[POLL] S/N:{drive.SerialNumber} — ⚠ Head element fault detected.");
+                            ShowHeadFaultAlertDelayed(drive);
                             _ = DispatcherQueue.TryEnqueue(() => UpdateStatusBanner(SelectedDrive()));
                         }
                     }
