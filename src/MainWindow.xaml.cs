@@ -651,7 +651,9 @@ namespace RalviTix
                 }
 
                 // Status text is set through the dispatcher because this method continues on
-                // whatever thread the awaited fetches resume on.
+                // whatever thread the awaited fetches resume on. The status the scan set comes back
+                // once the fetch ends.
+                var (statusBefore, statusBeforeEnglish) = (drive.StatusText, drive.StatusTextEnglish);
                 DispatcherQueue.TryEnqueue(() =>
                 {
                     drive.StatusText = Loc.Get("StatusConnectingToDrive");
@@ -710,6 +712,10 @@ namespace RalviTix
                         drive.IsTransient = false;
                     });
                     AppendLog($"[HEALTH] S/N:{drive.SerialNumber} — fetch error: {ex.Message}");
+                }
+                finally
+                {
+                    DispatcherQueue.TryEnqueue(() => (drive.StatusText, drive.StatusTextEnglish) = (statusBefore, statusBeforeEnglish));
                 }
             }
 
