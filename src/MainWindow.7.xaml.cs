@@ -23,9 +23,10 @@ public sealed partial class MainWindow : Window
         NoDrivesBridaviaBanner.Visibility = noDrives && _attoHbaDetected ? Visibility.Visible : Visibility.Collapsed;
         NoDrivesNoHbaBanner.Visibility = noDrives && !_attoHbaDetected ? Visibility.Visible : Visibility.Collapsed;
 
-        // Only the missing-tool warnings show the shared stack here; the no-drive banners set
-        // their own visibility but do not force the stack visible.
-        BannerStack.Visibility = showWarningBanner ? Visibility.Visible : Visibility.Collapsed;
+        // The missing-tool warnings and a showing tape status row keep the shared stack visible;
+        // the no-drive banners set their own visibility but do not force the stack visible.
+        BannerStack.Visibility = showWarningBanner || TapeStatusBannerRow.Visibility == Visibility.Visible
+            ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void ShowFirmwareBanners()

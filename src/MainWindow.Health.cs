@@ -27,13 +27,10 @@ namespace RalviTix
                 };
             }
 
-            // Panels are redrawn only when this drive is the one on screen. The data is stored on
+            // The panel is redrawn only when this drive is the one on screen. The data is stored on
             // the drive either way.
             if (SelectedDrive() == drive)
-            {
-                UpdateMetricPanel(drive);
-                UpdateTapeMetricPanel(drive);
-            }
+                UpdateRightPanel(drive);
         }
 
         /// <summary>

@@ -23,10 +23,7 @@ namespace RalviTix
         private void RefreshMetricPanelsIfSelected(TapeDrive drive)
         {
             if (SelectedDrive() == drive)
-            {
-                UpdateMetricPanel(drive);
-                UpdateTapeMetricPanel(drive);
-            }
+                UpdateRightPanel(drive);
         }
     }
 }

@@ -487,6 +487,7 @@ namespace RalviTix
                 {
                     _firstScanComplete = true;
                     RefreshButtonStates(SelectedDrive());
+                    UpdateRightPanel(SelectedDrive());
                     ShowPreflightBanners();
                     ShowFirmwareBanners();
                     StartBackgroundPolling();
@@ -674,7 +675,6 @@ namespace RalviTix
                         // kept instead of being overwritten with null.
                         drive.MountedDriveLetter = mam?.MountedDriveLetter ?? drive.MountedDriveLetter;
                         drive.MamData = mam;
-                        RefreshMetricPanelsIfSelected(drive);
                     });
 
                     if (health != null)
@@ -715,7 +715,11 @@ namespace RalviTix
                 }
                 finally
                 {
-                    DispatcherQueue.TryEnqueue(() => (drive.StatusText, drive.StatusTextEnglish) = (statusBefore, statusBeforeEnglish));
+                    DispatcherQueue.TryEnqueue(() =>
+                    {
+                        (drive.StatusText, drive.StatusTextEnglish) = (statusBefore, statusBeforeEnglish);
+                        RefreshMetricPanelsIfSelected(drive);
+                    });
                 }
             }
 
