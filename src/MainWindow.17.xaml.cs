@@ -38,6 +38,7 @@ namespace RalviTix
             drive.ActiveOperation   = mode == TestMode.HostValidation ? ActiveOperation.HostValidation
                                     : mode == TestMode.FullWrite      ? ActiveOperation.FullWrite
                                     :                                   ActiveOperation.RunTest;
+            DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
             // The log panel is shown here and collapsed again in finally, so it is visible only
             // while this method runs.
             DispatcherQueue.TryEnqueue(() => LogPanel.Visibility = Visibility.Visible);
@@ -305,6 +306,7 @@ namespace RalviTix
                 // Always runs, including after the early returns for load, cancel and wipe
                 // failures.
                 drive.IsBusy = false;
+                DispatcherQueue.TryEnqueue(() => RefreshDriveControls(drive));
                 DispatcherQueue.TryEnqueue(() => LogPanel.Visibility = Visibility.Collapsed);
             }
         }
