@@ -9,7 +9,10 @@ namespace RalviTix.Services;
 
 internal static class Loc
 {
-    private static readonly Lazy<Microsoft.Windows.ApplicationModel.Resources.ResourceLoader> _loader = new(() => new());
+    // Off Windows there is no resource runtime (a WinRT activation attempt there leaves an object
+    // whose finalizer fails and ends the process), so every key stands for itself.
+    private static readonly Lazy<Microsoft.Windows.ApplicationModel.Resources.ResourceLoader?> _loader =
+        new(() => OperatingSystem.IsWindows() ? new() : null);
     private static Microsoft.Windows.ApplicationModel.Resources.ResourceManager? _manager;
 
     public static string Get(string key)
@@ -18,7 +21,7 @@ internal static class Loc
         {
             // A missing or empty resource falls back to the key itself, so callers always get a
             // non-empty string for a non-empty key.
-            var v = _loader.Value.GetString(key);
+            var v = _loader.Value?.GetString(key);
             return string.IsNullOrEmpty(v) ? key : v;
         }
         catch { return key; }
@@ -28,6 +31,7 @@ internal static class Loc
     {
         try
         {
+            if (_loader.Value == null) return key;
             // The manager is created lazily on first use and then reused; this lazy creation is
             // not synchronised.
             _manager ??= new Microsoft.Windows.ApplicationModel.Resources.ResourceManager(
