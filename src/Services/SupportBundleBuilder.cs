@@ -4,8 +4,9 @@ namespace RalviTix.Services;
 
 /// <summary>
 /// Assembles the ZIP a support request uploads from the artefacts the request selects: the
-/// session log, the newest run folder of each chosen tool-log category under the logs folder, and
-/// the crash reports. A support context file describing the request is always included.
+/// session log, the newest run folder of each chosen tool-log category under the logs folder, the
+/// crash reports and the ATTO host-adapter report. The Windows system information report, a
+/// network snapshot and a support context file describing the request are always included.
 /// </summary>
 internal static class SupportBundleBuilder
 {
@@ -38,13 +39,14 @@ internal static class SupportBundleBuilder
         Action<string> progress,
         CancellationToken cancellationToken)
     {
-        return Task.Run(() =>
+        return Task.Run(async () =>
         {
             string outDir = Path.Combine(logsBaseDir ?? Path.GetTempPath(), "SupportBundles");
             Directory.CreateDirectory(outDir);
             string zipPath = Path.Combine(outDir, $"RalviTix_Support_{DateTime.Now:yyyyMMdd_HHmmss_fff}.zip");
             var sel = request.AttachmentSelection;
             var included = new List<string>();
+            var missing = new List<string>();
             try
             {
                 using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
@@ -87,6 +89,39 @@ internal static class SupportBundleBuilder
                         included.Add("CrashReports");
                     }
 
+                    // Each run through the program's own runner; one that cannot be run is left
+                    // out and named in support_context.txt.
+                    async Task AddToolRunAsync(string item, string exe, string args, string entryName, string? reportFile = null)
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        progress($"Adding {item}…");
+                        var (exit, output) = await DiagProcess.RunAsync(exe, args, null, cancellationToken, timeoutMs: 600_000);
+                        if (reportFile != null ? !File.Exists(reportFile) : exit != 0)
+                        {
+                            missing.Add($"{item} ({Path.GetFileName(exe)} exited {exit})");
+                            return;
+                        }
+                        if (reportFile != null)
+                        {
+                            AddFile(zip, reportFile, entryName);
+                            File.Delete(reportFile);
+                        }
+                        else
+                        {
+                            using var entry = new StreamWriter(zip.CreateEntry(entryName, CompressionLevel.Optimal).Open());
+                            entry.Write(output);
+                        }
+                        included.Add(entryName);
+                    }
+
+                    string nfoPath = Path.ChangeExtension(zipPath, ".nfo");
+                    await AddToolRunAsync("system information report", Path.Combine(Environment.SystemDirectory, "msinfo32.exe"),
+                        $"/nfo \"{nfoPath}\"", "SystemInfo/msinfo32.nfo", nfoPath);
+                    await AddToolRunAsync("network snapshot", Path.Combine(Environment.SystemDirectory, "ipconfig.exe"),
+                        "/all", "Network/ipconfig_all.txt");
+                    if (sel.IncludeATTODiagnostics)
+                        await AddToolRunAsync("ATTO host-adapter report", DiagProcess.RensaraTapediagPath, "hba", "ATTO/hba.txt");
+
                     cancellationToken.ThrowIfCancellationRequested();
                     var context = zip.CreateEntry("support_context.txt");
                     using var writer = new StreamWriter(context.Open());
@@ -97,6 +132,8 @@ internal static class SupportBundleBuilder
                     if (request.Destination == SupportTicketDestination.ExistingTicket)
                         writer.WriteLine($"Ticket: {request.ExistingTicketId}");
                     writer.WriteLine("Included: " + (included.Count > 0 ? string.Join(", ", included) : "(none)"));
+                    if (missing.Count > 0)
+                        writer.WriteLine("Missing: " + string.Join(", ", missing));
                 }
                 return zipPath;
             }

@@ -98,3 +98,27 @@ public sealed class SupportBundleTests : IDisposable
         Assert.Null(SupportBundleBuilder.GetLatestRunAge(_logs, "FullWrite", "SN1"));
     }
 }
+
+[Collection("TapeTools")]
+public class SupportBundleToolRunTests(TapeToolsFixture tools)
+{
+    [Fact]
+    public async Task AttoDiagnosticsAloneBringsTheAdapterReportAndNamesWhatCouldNotRun()
+    {
+        tools.SetState();
+        var request = new SupportSubmissionRequest
+        {
+            AttachmentSelection = new SupportAttachmentSelection { IncludeSessionLog = false, IncludeATTODiagnostics = true },
+        };
+
+        string zipPath = await SupportBundleBuilder.BuildBundleAsync(request, tools.StateDir, null, _ => { }, CancellationToken.None);
+
+        using var zip = ZipFile.OpenRead(zipPath);
+        string Read(string entry) => new StreamReader(zip.GetEntry(entry)!.Open()).ReadToEnd();
+        Assert.Equal(new[] { "ATTO/hba.txt", "support_context.txt" }, zip.Entries.Select(e => e.FullName).Order());
+        Assert.Contains("HBA 0: ATTO ExpressSAS H1280 <port 0>", Read("ATTO/hba.txt"));
+        // Neither Windows program exists on this machine.
+        Assert.Contains("Missing: system information report (msinfo32.exe exited -3), network snapshot (ipconfig.exe exited -3)",
+            Read("support_context.txt"));
+    }
+}
