@@ -29,8 +29,7 @@ namespace RalviTix
 
             // The panel is redrawn only when this drive is the one on screen. The data is stored on
             // the drive either way.
-            if (SelectedDrive() == drive)
-                UpdateRightPanel(drive);
+            RefreshMetricPanelsIfSelected(drive);
         }
 
         /// <summary>
