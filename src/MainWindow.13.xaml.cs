@@ -161,15 +161,17 @@ namespace RalviTix
 
             LTFSService.ConsistencyCheckResult? checkResult = null;
             // The check runs on the thread pool. ContinueWith runs whether the task succeeded or
-            // faulted, so the dialog is always dismissed. After a fault, checkResult stays null.
+            // faulted, so the dialog is always dismissed. After a fault, checkResult stays null
+            // and the error is logged.
             _ = Task.Run(async () =>
             {
                 checkResult = await LTFSService.CheckConsistencyAsync(
                     drive,
                     line => DispatcherQueue.TryEnqueue(() => AppendLog(line)));
-            }).ContinueWith(_ => DispatcherQueue.TryEnqueue(() =>
+            }).ContinueWith(t => DispatcherQueue.TryEnqueue(() =>
             {
                 checkDone = true;
+                if (t.Exception != null) AppendLog($"[CHECK ERROR] {t.Exception.GetBaseException().Message}");
                 try { checkDialog.Hide(); } catch { }
             }));
 
@@ -637,31 +639,40 @@ namespace RalviTix
 
             var repairTask = Task.Run(async () =>
             {
-                var ltfsckResult = await LTFSService.RollbackToGenerationAsync(
-                    drive, targetGeneration,
-                    onLine: line => DispatcherQueue.TryEnqueue(() => AppendLog(line)));
-
-                // The exit code of the repair is checked after the dialog closes. The value stays
-                // null until the task sets it, and null also counts as not equal to 0.
-                ltfsckExitCode = ltfsckResult.exitCode;
-
-                // After ltfsck the cartridge is loaded on the device, then the drive's LTFS mount
-                // is set up again.
-                await DiagProcess.RensaraTapediagLoadAsync(drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line)), drive.NewCancellationToken());
-                var (mounted, letter, _) = await LTFSService.MountAsync(drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line)));
-                if (mounted) DispatcherQueue.TryEnqueue(() => drive.MountedDriveLetter = letter);
-
-                // repairDone is set and the dialog hidden on the UI thread only after both load
-                // and configure finish, so the success path runs against a configured drive.
-                DispatcherQueue.TryEnqueue(async () =>
+                try
                 {
-                    repairDone = true;
-                    consistencyDialog?.Hide();
-                    await Task.Delay(1);
-                });
+                    var ltfsckResult = await LTFSService.RollbackToGenerationAsync(
+                        drive, targetGeneration,
+                        onLine: line => DispatcherQueue.TryEnqueue(() => AppendLog(line)));
+
+                    // The exit code of the repair is checked after the dialog closes. The value stays
+                    // null until the task sets it, and null also counts as not equal to 0.
+                    ltfsckExitCode = ltfsckResult.exitCode;
+
+                    // After ltfsck the cartridge is loaded on the device, then the drive's LTFS mount
+                    // is set up again.
+                    await DiagProcess.RensaraTapediagLoadAsync(drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line)), drive.NewCancellationToken());
+                    var (mounted, letter, _) = await LTFSService.MountAsync(drive, line => DispatcherQueue.TryEnqueue(() => AppendLog(line)));
+                    if (mounted) DispatcherQueue.TryEnqueue(() => drive.MountedDriveLetter = letter);
+                }
+                finally
+                {
+                    // repairDone is set and the dialog hidden on the UI thread only after both load
+                    // and configure finish, or after one of them throws, so the dialog always closes.
+                    DispatcherQueue.TryEnqueue(async () =>
+                    {
+                        repairDone = true;
+                        consistencyDialog?.Hide();
+                        await Task.Delay(1);
+                    });
+                }
             });
 
             await consistencyDialog.ShowAsync();
+            // A fault in the repair, load or configure step is logged; a repair that threw left
+            // its exit code null, which reports as failed below.
+            try { await repairTask; }
+            catch (Exception ex) { AppendLog($"[REPAIR ERROR] {ex.Message}"); }
 
             // The failure dialog shows an empty output field, because the repair log lines have
             // already gone to the main log.

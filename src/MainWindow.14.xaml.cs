@@ -339,13 +339,13 @@ public sealed partial class MainWindow : Window
         ProcessStartInfo? diskUsagePsi = null;
         Process? diskUsageProcess = null;
 
-        // The helper is launched only when the user ticked the box. It is resolved against the
-        // app's base directory because the path is relative.
+        // The helper is launched only when the user ticked the box. Its path is built from the
+        // app's base directory, since a relative path would resolve against the current directory.
         if (diskUsageCheck.IsChecked == true)
         {
             diskUsagePsi = new ProcessStartInfo
             {
-                FileName = @".\FileSystemUsageIndicator.exe",
+                FileName = Path.Combine(AppContext.BaseDirectory, "FileSystemUsageIndicator.exe"),
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 WorkingDirectory = AppContext.BaseDirectory
@@ -406,6 +406,7 @@ public sealed partial class MainWindow : Window
 
                     System.Threading.Thread.Sleep(5000);
                 }
+                diskUsageProcess?.Dispose();
             });
         }
 

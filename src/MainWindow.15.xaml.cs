@@ -202,12 +202,13 @@ namespace RalviTix
             // the UI thread so that actionDone and Hide are touched only there. exitCode and
             // output are assigned before that continuation runs, so they are visible once the
             // dialog closes.
-            _ = Task.Run(async () =>
+            var actionTask = Task.Run(async () =>
             {
                 var result = await action();
                 exitCode = result.exitCode;
                 output = result.output;
-            }).ContinueWith(_ =>
+            });
+            _ = actionTask.ContinueWith(_ =>
             {
                 DispatcherQueue.TryEnqueue(() =>
                 {
@@ -234,13 +235,16 @@ namespace RalviTix
                 }
             };
             // This returns when the action finishes or the user presses Cancel. Cancel only closes
-            // the dialog and does not stop the action, so exitCode and output may still be 0 and
-            // empty here.
+            // the dialog and does not stop the action, so the action is awaited before its result
+            // is read; an action that throws counts as failed, with its error as the output.
             await progressDialog.ShowAsync();
+            try { await actionTask; }
+            catch (Exception ex) { exitCode = -1; output = ex.Message; }
 
             RefreshButtonStates(drive);
             AppendLog($"Exit code: {exitCode}");
             if (!string.IsNullOrWhiteSpace(output)) AppendLog(output);
+            AppendLog(exitCode == 0 ? successMessage : failureMessage);
 
             // Every character that is not a letter or digit becomes '_' so the serial number is
             // usable in a file name. For example, "AB 12/3" becomes "AB_12_3".

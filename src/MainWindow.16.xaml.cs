@@ -56,13 +56,14 @@ namespace RalviTix
 
             // Start the consistency check on a background thread
             LTFSService.ConsistencyCheckResult checkResult = null;
+            using var checkCancel = new System.Threading.CancellationTokenSource();
 
             var checkTask = Task.Run(async () =>
             {
                 // checkResult stays null if the check returns null, so the null test below shows
                 // the failure message for that case.
                 checkResult = await LTFSService.CheckConsistencyAsync(drive,
-                    progress => { });
+                    progress => { }, checkCancel.Token);
             });
             var checkDone = false;
 
@@ -91,8 +92,13 @@ namespace RalviTix
             // Show the progress dialog while the check runs
             await checkDialog.ShowAsync();
 
+            // The dialog closed before the check ended: the user pressed Cancel, which stops the
+            // check and shows no result.
+            if (!checkDone) checkCancel.Cancel();
+
             // Wait for the check to complete
             await checkTask;
+            if (checkCancel.IsCancellationRequested) return;
 
             // If the check failed or result is unclear, show a simple message.
             if (checkResult == null)

@@ -334,6 +334,8 @@ public sealed partial class MainWindow : Window
         AppendLog($"[FORMAT] {drive.HbtlAddress} S/N:{drive.SerialNumber} — volume:\"{volumeName}\" serial:\"{volumeSerial}\"{forceNote}");
         AppendLog($"[FORMAT] Formatting takes 20–40 minutes. Do not eject tape or close the app.");
 
+        // MAM that already read as LTFS before the format proves nothing about the format's result.
+        bool wasLtfsFormatted = drive.IsLtfsFormatted;
         try
         {
             var (ok, output) = await LTFSService.MkltfsFormatAsync(drive, volumeName, volumeSerial, forceOverwrite,
@@ -416,9 +418,9 @@ public sealed partial class MainWindow : Window
                 AppendLog($"[MAM] New barcode (0x0806): \"{drive.VolumeLabel}\"");
 
             // mkltfs can exit non-zero while the tape is already usable. If the MAM check
-            // confirms the tape is LTFS-formatted, treat that as success regardless of
-            // mkltfs's exit code.
-            if (!ok && drive.IsLtfsFormatted)
+            // confirms a tape that was not LTFS before is now LTFS-formatted, treat that as
+            // success regardless of mkltfs's exit code.
+            if (!ok && !wasLtfsFormatted && drive.IsLtfsFormatted)
             {
                 AppendLog($"[FORMAT] mkltfs reported failure, but MAM verification confirms the tape IS " +
                           $"LTFS-formatted (barcode \"{drive.VolumeLabel}\", appName \"{drive.AppName}\") — " +

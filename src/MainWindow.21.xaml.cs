@@ -116,48 +116,65 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            // A tape that is seated but not loaded has to be loaded before its MAM barcode can be
-            // read or LTFS can mount it.
-            if (!drive.TapeLoaded && drive.TapePresent)
+            // The load and the MAM reads can throw (cancellation, a tool that fails to start): the
+            // catch releases IsBusy and reports the error, as the mount's own catch does.
+            try
             {
-                // Tape is seated but not loaded; auto-load before mounting.
-                AppendLog("[LTFS] Tape seated — loading before mount…");
-                drive.IsBusy = true;
-                drive.ActiveOperation = ActiveOperation.Mount;
-                _ = DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
-                drive.StatusText        = Loc.Get("StatusLoadingTape");
-                drive.StatusTextEnglish = Loc.GetEnglish("StatusLoadingTape");
-                var (loadCode, _) = await DiagProcess.RensaraTapediagLoadAsync(
-                    drive, line => AppendLog(line), drive.NewCancellationToken());
-                // Any nonzero exit code from the load aborts the mount. IsBusy is cleared here
-                // because this return skips the finally blocks further down.
-                if (loadCode != 0)
+                // A tape that is seated but not loaded has to be loaded before its MAM barcode can be
+                // read or LTFS can mount it.
+                if (!drive.TapeLoaded && drive.TapePresent)
                 {
-                    AppendLog($"[LTFS] Load failed (exit {loadCode}) — cannot mount.");
-                    drive.StatusText        = Loc.Get("StatusLoadFailed");
-                    drive.StatusTextEnglish = Loc.GetEnglish("StatusLoadFailed");
-                    drive.IsBusy            = false;
+                    // Tape is seated but not loaded; auto-load before mounting.
+                    AppendLog("[LTFS] Tape seated — loading before mount…");
+                    drive.IsBusy = true;
+                    drive.ActiveOperation = ActiveOperation.Mount;
                     _ = DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
-                    await ShowOperationFailureAsync(
-                        Loc.Get("OpMountFailedTitle"),
-                        string.Format(Loc.Get("OpMountLoadFailedBodyFormat"), loadCode));
-                    return;
+                    drive.StatusText        = Loc.Get("StatusLoadingTape");
+                    drive.StatusTextEnglish = Loc.GetEnglish("StatusLoadingTape");
+                    var (loadCode, _) = await DiagProcess.RensaraTapediagLoadAsync(
+                        drive, line => AppendLog(line), drive.NewCancellationToken());
+                    // Any nonzero exit code from the load aborts the mount. IsBusy is cleared here
+                    // because this return skips the finally blocks further down.
+                    if (loadCode != 0)
+                    {
+                        AppendLog($"[LTFS] Load failed (exit {loadCode}) — cannot mount.");
+                        drive.StatusText        = Loc.Get("StatusLoadFailed");
+                        drive.StatusTextEnglish = Loc.GetEnglish("StatusLoadFailed");
+                        drive.IsBusy            = false;
+                        _ = DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
+                        await ShowOperationFailureAsync(
+                            Loc.Get("OpMountFailedTitle"),
+                            string.Format(Loc.Get("OpMountLoadFailedBodyFormat"), loadCode));
+                        return;
+                    }
+                    drive.TapeLoaded = true;
+                    AppendLog("[LTFS] Tape loaded — reading barcode before mount.");
                 }
-                drive.TapeLoaded = true;
-                AppendLog("[LTFS] Tape loaded — reading barcode before mount.");
-            }
 
-            // The barcode and app name are read on every mount attempt for a loaded tape,
-            // including one that was already loaded, so the LTFS-formatted check below uses fresh
-            // MAM data.
-            if (drive.TapeLoaded)
+                // The barcode and app name are read on every mount attempt for a loaded tape,
+                // including one that was already loaded, so the LTFS-formatted check below uses fresh
+                // MAM data.
+                if (drive.TapeLoaded)
+                {
+                    drive.VolumeLabel = await DiagProcess.ReadBarcodeAsync(drive, drive.NewCancellationToken());
+                    drive.AppName     = await DiagProcess.ReadAppNameAsync(drive, drive.NewCancellationToken());
+                    if (!string.IsNullOrEmpty(drive.VolumeLabel))
+                        AppendLog($"[MAM] Barcode (0x0806): \"{drive.VolumeLabel}\" — LTFS-formatted.");
+                    else
+                        AppendLog("[MAM] Barcode (0x0806): absent — tape is not LTFS-formatted.");
+                }
+            }
+            catch (Exception ex)
             {
-                drive.VolumeLabel = await DiagProcess.ReadBarcodeAsync(drive, drive.NewCancellationToken());
-                drive.AppName     = await DiagProcess.ReadAppNameAsync(drive, drive.NewCancellationToken());
-                if (!string.IsNullOrEmpty(drive.VolumeLabel))
-                    AppendLog($"[MAM] Barcode (0x0806): \"{drive.VolumeLabel}\" — LTFS-formatted.");
-                else
-                    AppendLog("[MAM] Barcode (0x0806): absent — tape is not LTFS-formatted.");
+                drive.StatusText        = Loc.Get("StatusError");
+                drive.StatusTextEnglish = Loc.GetEnglish("StatusError");
+                drive.IsBusy            = false;
+                _ = DispatcherQueue.TryEnqueue(() => { RefreshButtonStates(drive); UpdateMountButton(drive); });
+                AppendLog($"[LTFS MOUNT ERROR] {ex.Message}");
+                await ShowOperationFailureAsync(
+                    Loc.Get("OpMountFailedTitle"),
+                    string.Format(Loc.Get("OpMountErrorBodyFormat"), ex.Message));
+                return;
             }
 
             // A loaded tape that is not LTFS-formatted is not mounted. The user is offered

@@ -188,6 +188,12 @@ public class DriveLayerTests(TapeToolsFixture tools)
         live = (await LTFSService.GetDrivesAsync()).drives.Single();
         Assert.Equal(("", "RESET"), (live.Assigned, live.Status));
         Assert.Contains("ASCQ=0x02", (await DiagProcess.TurAsync(drive)).output);
+
+        // A mount cancelled while it waits for the LTFS service gives its letter back.
+        using var cancel = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => LTFSService.MountAsync(drive,
+            line => { if (line.Contains("Waiting for LTFS service")) cancel.Cancel(); }, cancel.Token));
+        Assert.Equal("", (await LTFSService.GetDrivesAsync()).drives.Single().Assigned);
     }
 
     [Fact]
