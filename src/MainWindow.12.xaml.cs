@@ -35,8 +35,12 @@ namespace RalviTix
             UpdateBundleSizeEstimate();
         }
 
+        // Each estimate is numbered; only the newest may write the label.
+        private int sizeEstimateRun;
+
         internal void UpdateBundleSizeEstimate()
         {
+            var run = ++sizeEstimateRun;
             var paths = new List<string>();
             // IsChecked is a nullable bool, so an indeterminate toggle counts as unchecked here,
             // the same as in the submission request.
@@ -74,6 +78,7 @@ namespace RalviTix
 
                 owner.DispatcherQueue.TryEnqueue(() =>
                 {
+                    if (run != sizeEstimateRun) return;
                     // A total of zero, from no toggles selected or nothing found on disk, clears
                     // the label instead of showing a zero-byte estimate.
                     sizeEstimateText.Text = total > 0
@@ -274,6 +279,9 @@ namespace RalviTix
             // re-entering these handlers. Together, the four handlers make the two toggle buttons
             // act like a radio pair that always has one side checked.
             if (destSyncing) return;
+            // A click that unchecked New has already checked Existing (see its Unchecked handler),
+            // so it is handled as a click on Existing.
+            if (destNewButton.IsChecked != true) { OnDestinationExistingClick(sender, e); return; }
             destSyncing = true;
             destExistingButton.IsChecked = false;
             destSyncing = false;
@@ -297,6 +305,7 @@ namespace RalviTix
         internal void OnDestinationExistingClick(object sender, RoutedEventArgs e)
         {
             if (destSyncing) return;
+            if (destExistingButton.IsChecked != true) { OnDestinationNewClick(sender, e); return; }
             destSyncing = true;
             destNewButton.IsChecked = false;
             destSyncing = false;
@@ -368,6 +377,8 @@ namespace RalviTix
             try
             {
                 var result = await Services.SupportBrokerClient.VerifyTicketOwnershipAsync(tid, em, System.Threading.CancellationToken.None);
+                // An edit while the check ran has cleared verification: this result is for the old values.
+                if (ticketIdBox.Text.Trim() != tid || existingEmailBox.Text.Trim() != em) return;
                 if (result.Verified)
                 {
                     ticketVerified = true;

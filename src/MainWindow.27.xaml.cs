@@ -543,13 +543,13 @@ public sealed partial class MainWindow : Window
         var existingTicketFields = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
         existingTicketFields.Children.Add(existingNote);
 
-        // destSyncing guards the four toggle handlers below. No line here ever sets it to true, so
-        // every Checked and Unchecked event currently updates the destination state.
+        // destSyncing guards the four toggle handlers below while a Checked handler unchecks the
+        // other button.
         var destSyncing = false;
 
-        // The two toggle buttons are not grouped, so both can be checked or both unchecked at
-        // once. destinationSelectedIndex reflects whichever event fired last, not a combined state
-        // of the pair.
+        // The two toggle buttons act as a radio pair: checking one unchecks the other, and
+        // unchecking one (clicking it again) checks the other, so destinationSelectedIndex always
+        // matches the checked button and the visible fields.
         destNewButton.Checked += (_, _) =>
         {
             if (destSyncing)
@@ -562,9 +562,10 @@ public sealed partial class MainWindow : Window
             ticketVerified = false;
             newTicketFields.Visibility = Visibility.Visible;
             existingTicketFields.Visibility = Visibility.Collapsed;
+            destSyncing = true;
+            destExistingButton.IsChecked = false;
+            destSyncing = false;
         };
-        // Unchecking "new" switches the index to existing but leaves the field panels as they are.
-        // In that case the new-ticket fields stay visible while the index reads 1.
         destNewButton.Unchecked += (_, _) =>
         {
             if (destSyncing)
@@ -572,6 +573,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
             destinationSelectedIndex = 1;
+            destExistingButton.IsChecked = true;
         };
         destExistingButton.Checked += (_, _) =>
         {
@@ -582,6 +584,9 @@ public sealed partial class MainWindow : Window
             destinationSelectedIndex = 1;
             newTicketFields.Visibility = Visibility.Collapsed;
             existingTicketFields.Visibility = Visibility.Visible;
+            destSyncing = true;
+            destNewButton.IsChecked = false;
+            destSyncing = false;
         };
         destExistingButton.Unchecked += (_, _) =>
         {
@@ -593,6 +598,7 @@ public sealed partial class MainWindow : Window
             ticketVerified = false;
             newTicketFields.Visibility = Visibility.Visible;
             existingTicketFields.Visibility = Visibility.Collapsed;
+            destNewButton.IsChecked = true;
         };
 
         var descriptionBox = new TextBox
@@ -878,6 +884,8 @@ public sealed partial class MainWindow : Window
                 // non-empty, so it becomes "" after Trim and is passed as "".
                 var email = existingEmailBox.Text is { Length: > 0 } t ? t.Trim() : null;
                 var ok = (await SupportBrokerClient.VerifyTicketOwnershipAsync(caseId, email!, System.Threading.CancellationToken.None)).Verified;
+                // An edit while the check ran has cleared verification: this result is for the old values.
+                if (ticketIdBox.Text.Trim().TrimStart('#') != caseId || existingEmailBox.Text.Trim() != (email ?? "")) return;
 
                 if (ok)
                 {
@@ -995,23 +1003,25 @@ public sealed partial class MainWindow : Window
 
             if (destinationSelectedIndex != 1 && string.IsNullOrWhiteSpace(subjectBox.Text))
             {
-                await ShowBooleanDialogAsync("Support", "Please add a subject before submitting.");
-                // A failed check reopens the form by calling this handler again and then hides the
-                // current dialog. The new call builds fresh controls, a fresh request and a fresh
-                // service, so text already typed here is not carried over, apart from the email
-                // loaded from settings.
-                SupportMyProductButton_Click(null!, null!);
+                // Only one ContentDialog can be open: the form is hidden before the message shows.
                 dialog.Hide();
+                await Task.Delay(1);
+                await ShowBooleanDialogAsync("Support", "Please add a subject before submitting.");
+                // A failed check then reopens the form by calling this handler again. The new call
+                // builds fresh controls, a fresh request and a fresh service, so text already typed
+                // here is not carried over, apart from the email loaded from settings.
+                SupportMyProductButton_Click(null!, null!);
                 return;
             }
 
             if (destinationSelectedIndex == 1 && !ticketVerified)
             {
+                dialog.Hide();
+                await Task.Delay(1);
                 await ShowBooleanDialogAsync("Support", "Please verify your ticket before submitting.");
-                // Same reopen-and-hide sequence as the subject check. Verification state lives in
+                // Same hide-and-reopen sequence as the subject check. Verification state lives in
                 // a local of this invocation, so the reopened form always starts unverified.
                 SupportMyProductButton_Click(null!, null!);
-                dialog.Hide();
                 return;
             }
 

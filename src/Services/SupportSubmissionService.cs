@@ -262,6 +262,7 @@ namespace RalviTix.Services
             // Cancels any earlier run before starting this one, so two submissions never race on
             // shared status and pending state.
             _currentCts?.Cancel();
+            _currentCts?.Dispose();
             _currentCts = new CancellationTokenSource();
             var token = _currentCts.Token;
 
@@ -296,6 +297,7 @@ namespace RalviTix.Services
             }
 
             _currentCts?.Cancel();
+            _currentCts?.Dispose();
             _currentCts = new CancellationTokenSource();
             var token = _currentCts.Token;
             
@@ -380,9 +382,11 @@ namespace RalviTix.Services
                             request.ExistingTicketId, request.RequesterEmail, token);
                     }
                     catch (SupportSubmissionException) { throw; }
+                    catch (OperationCanceledException) { throw; }
                     catch (Exception ex)
                     {
-                        // Typed exceptions from the broker client are rethrown as they are above.
+                        // Typed exceptions from the broker client and cancellation are rethrown as
+                        // they are above.
                         // Any other failure, such as network or parse errors, is wrapped as
                         // BrokerError and keeps the original as the inner exception.
                         throw new SupportSubmissionException(
