@@ -154,6 +154,9 @@ public sealed partial class MainWindow : Window
                 if (downloadedPath == null)
                 {
                     AppendLog("[FWUPGRADE] Download failed — aborting.");
+                    drive.ActiveOperation = ActiveOperation.None;
+                    drive.StatusText = Loc.Get("StatusFirmwareUpgradeFail");
+                    drive.StatusTextEnglish = Loc.GetEnglish("StatusFirmwareUpgradeFail");
                     return;
                 }
 

@@ -757,6 +757,10 @@ public sealed partial class MainWindow : Window
         // Busy is cleared only after the dialog closes, so the window stays busy while the result
         // is on screen.
         SetBusy(false, null);
+        // The panel and buttons are refreshed before the chosen action, since opening the folder
+        // returns early.
+        UpdateRightPanel(SelectedDrive());
+        RefreshButtonStates(SelectedDrive());
         if (choice == ContentDialogResult.Secondary)
         {
             if (bundleOk && bundlePath != null)
@@ -791,12 +795,10 @@ public sealed partial class MainWindow : Window
                 AppendLog($"[INFO] Clipboard copy failed: {ex.Message}");
             }
         }
-        else if (choice != ContentDialogResult.None && bundleOk && bundlePath != null)
+        else if (choice == ContentDialogResult.None && bundleOk && bundlePath != null)
         {
             AppendLog($"[LOGRETRIEVAL] Dialog dismissed (Close/X); log bundle at: {bundlePath}");
         }
-        UpdateRightPanel(SelectedDrive());
-        RefreshButtonStates(SelectedDrive());
     }
 
     // ============================================================================

@@ -195,8 +195,10 @@ namespace RalviTix
             })
             {
                 // Only a bar still showing the exact active blue is reset to the separator brush;
-                // orange alert bars and null bars stay as they are, so alert state survives moving
-                // the selection.
+                // orange alert bars, selected or not, and null bars stay as they are, so alert
+                // state survives moving the selection.
+                if (bar.Background is SolidColorBrush ab && ab.Color == Microsoft.UI.ColorHelper.FromArgb(0x99, 0xFF, 0x8C, 0x00))
+                    continue;
                 if (key == metric)
                     bar.Background = activeBrd;
                 else if (bar.Background is SolidColorBrush bsb && bsb.Color == Microsoft.UI.ColorHelper.FromArgb(0xFF, 0x00, 0x78, 0xD4))

@@ -436,12 +436,14 @@ public sealed partial class MainWindow : Window
         }
         catch (InvalidOperationException ex)
         {
+            SummaryStatus.Text = Loc.Get("StatusReady");
             await ShowOperationFailureAsync(Loc.Get("HokFailTitle"), ex.Message);
             return;
         }
 
         if (step1Result.Error != null)
         {
+            SummaryStatus.Text = Loc.Get("StatusReady");
             await ShowOperationFailureAsync(Loc.Get("HokFailTitle"), step1Result.Error);
             return;
         }

@@ -347,9 +347,11 @@ namespace RalviTix
             // The console window's own content is wrapped in a new grid so that the close button
             // can sit on top of it at the bottom right.
             var grid = new Microsoft.UI.Xaml.Controls.Grid();
-            // The content is placed in the new grid before that grid is assigned back as the
-            // window content.
-            grid.Children.Add((UIElement)infoWin.Content);
+            // The content is taken off the window (an element has one parent) and placed in the
+            // new grid before that grid is assigned back as the window content.
+            var consoleContent = (UIElement)infoWin.Content;
+            infoWin.Content = null;
+            grid.Children.Add(consoleContent);
 
             var closeBtn = new Button
             {

@@ -366,7 +366,7 @@ namespace RalviTix
                             // output".
                             var reason = turOut.Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries)
                                                .FirstOrDefault(l => l.Contains("Sense") || l.Contains("ASC") || l.Contains("NOT READY"))
-                                         ?? turOut.Trim().Split('\n').LastOrDefault() ?? "no output";
+                                         ?? turOut.Trim().Split('\n', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "no output";
                             AppendLog($"[TUR] S/N:{drive.SerialNumber} → not ready ({reason.Trim()}) — tape seated");
                         }
                     }

@@ -213,7 +213,7 @@ public sealed partial class MainWindow
             // missing.
             var turDetail = turOut.Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries)
                 .FirstOrDefault(l => l.Contains("Sense") || l.Contains("ASC") || l.Contains("NOT READY"))
-                ?? turOut.Trim().Split('\n').LastOrDefault() ?? "no output";
+                ?? turOut.Trim().Split('\n', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "no output";
             AppendLog($"[TUR] S/N:{drive.SerialNumber} → not ready ({turDetail.Trim()}) — tape seated");
         }
     }
@@ -632,8 +632,10 @@ public sealed partial class MainWindow
         }
         else
         {
-            // Only presence is asserted for a not-ready tape. TurReady keeps its previous value.
+            // Only presence is asserted for a not-ready tape; TapeLoaded is left to
+            // RefreshLtfsStatusAsync, which reads TurReady.
             drive.TapePresent = true;
+            drive.TurReady    = false;
         }
 
         // RefreshLtfsStatusAsync sets the definitive status for every drive:

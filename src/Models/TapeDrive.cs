@@ -132,11 +132,14 @@ public sealed class TapeDrive : INotifyPropertyChanged, IDisposable
             // A null value counts as not Library, so clearing the description moves a Library
             // chassis back to Desktop.
             bool isLibrary = value?.Contains("XTL", StringComparison.OrdinalIgnoreCase) == true;
+            // A saved chassis outranks the hint, so the hint neither changes nor overwrites it
+            // before LoadPersistedSettings reads it.
+            bool saved = ReadSetting($"chassisType_{SerialNumber}") != null;
             // Checking the field before assigning stops the Chassis setter from running, which
             // would reset Position and rewrite the settings file, when the type is already right.
-            if (isLibrary && _chassisType != ChassisType.Library)
+            if (!saved && isLibrary && _chassisType != ChassisType.Library)
             { Chassis = ChassisType.Library; }
-            else if (!isLibrary && _chassisType == ChassisType.Library)
+            else if (!saved && !isLibrary && _chassisType == ChassisType.Library)
             { Chassis = ChassisType.Desktop; }
         }
     }
@@ -269,8 +272,9 @@ public sealed class TapeDrive : INotifyPropertyChanged, IDisposable
     {
         get => _tapeLoaded;
         // TapeLoaded also forces TapePresent to true, so TapePresent and the not-ready flag are
-        // raised with it.
-        set { _tapeLoaded = value; OnPropertyChanged(nameof(TapeLoaded)); OnPropertyChanged(nameof(HasWrittenData)); OnPropertyChanged(nameof(TapePresent)); OnPropertyChanged(nameof(TapeStatusIsNotReady)); }
+        // raised with it, as are the flags that hold only for a loaded tape.
+        set { _tapeLoaded = value; OnPropertyChanged(nameof(TapeLoaded)); OnPropertyChanged(nameof(HasWrittenData)); OnPropertyChanged(nameof(TapePresent)); OnPropertyChanged(nameof(TapeStatusIsNotReady));
+              OnPropertyChanged(nameof(IsWorm)); OnPropertyChanged(nameof(HasUncorrectedErrors)); OnPropertyChanged(nameof(IsLtfsFormatted)); }
     }
     private bool _tapeLoaded = false;
 
@@ -558,6 +562,8 @@ public sealed class TapeDrive : INotifyPropertyChanged, IDisposable
         OnPropertyChanged(nameof(IsLibraryChassis));
         OnPropertyChanged(nameof(PositionOptions));
         OnPropertyChanged(nameof(SelectedPositionOption));
+        OnPropertyChanged(nameof(Position));
+        OnPropertyChanged(nameof(PositionRank));
     }
 
     // ── Drive health data ──────────────────────────────

@@ -88,9 +88,9 @@ namespace RalviTix.Services
 
         public static Task<UpdateInfo> CheckForUpdatesAsync()
         {
-            // The false argument asks NetSparkle not to skip a version the user chose to skip
-            // earlier, so a manual check always offers the newest build.
-            return Instance.CheckForUpdatesAtUserRequest(false);
+            // The true argument (ignoreSkippedVersions) makes NetSparkle disregard a version the
+            // user chose to skip earlier, so a manual check always offers the newest build.
+            return Instance.CheckForUpdatesAtUserRequest(true);
         }
     }
 }

@@ -82,6 +82,8 @@ namespace RalviTix.Services
 
         // ── Loaded part number → description map ───────────────────────────────
         private static Dictionary<string, string>? _approvedPns;
+        // Raised by InvalidateCache; a load that began before the raise does not store its map.
+        private static int _cacheGeneration;
 
         // ── Manifest metadata (from JSON header) ────────────────────────────────
         private static string? _loadedManifestVersion;
@@ -131,8 +133,9 @@ namespace RalviTix.Services
         /// </summary>
         public static void InvalidateCache()
         {
-            // The map is cleared without taking the lock, so a load already in progress can still
-            // store its result after this call.
+            // The map is cleared without taking the lock; a load already in progress sees the new
+            // generation and does not store its result.
+            Interlocked.Increment(ref _cacheGeneration);
             _approvedPns = null;
 
             _loadedManifestVersion = null;
@@ -232,6 +235,7 @@ namespace RalviTix.Services
                     return _approvedPns; // another caller won the lock and finished loading
 
                 Dictionary<string, string>? result = null;
+                int generation = Volatile.Read(ref _cacheGeneration);
 
                 // Tier 2: disk cache, if fresh.
                 if (IsCacheFresh())
@@ -272,9 +276,11 @@ namespace RalviTix.Services
                     Log("[MANIFEST] All tiers failed — no manifest available");
 
                 // A null result is also stored, so the next call retries every tier instead of
-                // staying at Unknown.
-                _approvedPns = result;
-                return _approvedPns;
+                // staying at Unknown. A load overtaken by InvalidateCache hands its map to this
+                // caller only.
+                if (generation == Volatile.Read(ref _cacheGeneration))
+                    _approvedPns = result;
+                return result;
             }
             finally
             {
