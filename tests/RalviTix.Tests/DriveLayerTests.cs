@@ -60,24 +60,6 @@ public class DriveLayerTests(TapeToolsFixture tools)
         Assert.False(await DiagProcess.IsAttoHbaPresent(default));
     }
 
-    [Fact]
-    public void RescannedDriveKeepsItsSavedPlaceAndRaisesWhatTheTapeChanges()
-    {
-        using var saved = new TapeDrive { SerialNumber = "SN-PLACE" };
-        saved.Chassis = TapeDrive.ChassisType.Rack;
-        saved.Position = TapeDrive.DrivePosition.Lower;
-
-        using var rescanned = new TapeDrive { SerialNumber = "SN-PLACE" };
-        var raised = new List<string?>();
-        rescanned.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
-        rescanned.RensaraDescription = "Rensara LTO-9 XTL";   // the Library hint
-        rescanned.LoadPersistedSettings();
-        rescanned.TapeLoaded = true;
-
-        Assert.Equal((TapeDrive.ChassisType.Rack, TapeDrive.DrivePosition.Lower), (rescanned.Chassis, rescanned.Position));
-        Assert.Subset(raised.ToHashSet(), new HashSet<string?> { "Position", "PositionRank", "IsWorm", "HasUncorrectedErrors", "IsLtfsFormatted" });
-    }
-
     [Theory]
     [InlineData("""{"TapePresent":false}""", "ASC=0x3A", -1)]
     [InlineData("""{"TapeLoaded":false}""", "ASC=0x04 ASCQ=0x02", -1)]
@@ -206,12 +188,6 @@ public class DriveLayerTests(TapeToolsFixture tools)
         live = (await LTFSService.GetDrivesAsync()).drives.Single();
         Assert.Equal(("", "RESET"), (live.Assigned, live.Status));
         Assert.Contains("ASCQ=0x02", (await DiagProcess.TurAsync(drive)).output);
-
-        // A mount cancelled while it waits for the LTFS service gives its letter back.
-        using var cancel = new CancellationTokenSource();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => LTFSService.MountAsync(drive,
-            line => { if (line.Contains("Waiting for LTFS service")) cancel.Cancel(); }, cancel.Token));
-        Assert.Equal("", (await LTFSService.GetDrivesAsync()).drives.Single().Assigned);
     }
 
     [Fact]

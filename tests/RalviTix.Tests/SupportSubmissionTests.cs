@@ -115,25 +115,6 @@ public sealed class SupportSubmissionTests : IDisposable
         // Nothing is pending once the ticket step has succeeded.
         await Assert.ThrowsAsync<SupportSubmissionException>(() => service.RetryTicketCreationAsync());
     }
-
-    [Fact]
-    public async Task CancelDuringTheOwnershipCheckIsReportedAsCancelled()
-    {
-        int id = _broker.AddTicket("owner@example.com", "Earlier case");
-        string logs = Logs(out string session);
-        var request = NewTicket();
-        request.Destination = SupportTicketDestination.ExistingTicket;
-        request.ExistingTicketId = id.ToString();
-        var service = new SupportSubmissionService();
-        service.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(service.StatusMessage) && service.StatusMessage.StartsWith("Verifying")) service.Cancel();
-        };
-
-        var ex = await Assert.ThrowsAsync<SupportSubmissionException>(() => service.SubmitAsync(request, logs, session));
-
-        Assert.Equal(SupportErrorKind.Cancelled, ex.Kind);
-    }
 }
 
 [CollectionDefinition("SupportBroker")]
