@@ -298,37 +298,34 @@ public static class LTFSService
         // The loop waits before each query, so there are at most 30 polls (60000 / 2000) and the
         // first check comes at 2s. Cancellation during the delay throws rather than returning,
         // after the letter is given back.
-        try
+        while (elapsed < timeoutMs)
         {
-            while (elapsed < timeoutMs)
+            try { await Task.Delay(pollIntervalMs, cancellationToken); }
+            catch (OperationCanceledException)
             {
-                await Task.Delay(pollIntervalMs, cancellationToken);
-                elapsed += pollIntervalMs;
-
-                var (drives2, _) = await GetDrivesAsync(null, cancellationToken);
-                var confirmed = drives2.FirstOrDefault(d =>
-                    d.Serial.Trim().Equals(
-                        drive.SerialNumber.Trim(), StringComparison.OrdinalIgnoreCase));
-
-                // A drive missing from the listing reads as "UNKNOWN" and keeps the poll going.
-                postStatus = confirmed?.Status ?? "UNKNOWN";
-
-                if (postStatus is "LTFS_MEDIA" or "LTFS_WRITE_PROTECTED")
-                {
-                    onLine?.Invoke($"[LTFS] Verified: {letter}: mounted (status: {postStatus}, {elapsed / 1000}s).");
-                    return (true, letter, assignOut);
-                }
-
-                // UNFORMATTED or ERROR at this point means LTFS settled on a non-mountable state —
-                // stop polling early rather than waiting out the full timeout.
-                if (postStatus is "LTFS_UNFORMATTED" or "LTFS_ERROR")
-                    break;
+                await DiagProcess.RunAsync(CmdUnassign, letter, null, CancellationToken.None, timeoutMs: 10000);
+                throw;
             }
-        }
-        catch (OperationCanceledException)
-        {
-            await DiagProcess.RunAsync(CmdUnassign, letter, null, CancellationToken.None, timeoutMs: 10000);
-            throw;
+            elapsed += pollIntervalMs;
+
+            var (drives2, _) = await GetDrivesAsync(null, cancellationToken);
+            var confirmed = drives2.FirstOrDefault(d =>
+                d.Serial.Trim().Equals(
+                    drive.SerialNumber.Trim(), StringComparison.OrdinalIgnoreCase));
+
+            // A drive missing from the listing reads as "UNKNOWN" and keeps the poll going.
+            postStatus = confirmed?.Status ?? "UNKNOWN";
+
+            if (postStatus is "LTFS_MEDIA" or "LTFS_WRITE_PROTECTED")
+            {
+                onLine?.Invoke($"[LTFS] Verified: {letter}: mounted (status: {postStatus}, {elapsed / 1000}s).");
+                return (true, letter, assignOut);
+            }
+
+            // UNFORMATTED or ERROR at this point means LTFS settled on a non-mountable state —
+            // stop polling early rather than waiting out the full timeout.
+            if (postStatus is "LTFS_UNFORMATTED" or "LTFS_ERROR")
+                break;
         }
 
         onLine?.Invoke($"[LTFS] Post-assign status: {postStatus} — tape not mounted. Unassigning {letter}:.");
