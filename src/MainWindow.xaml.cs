@@ -20,17 +20,17 @@ namespace RalviTix
 {
     public sealed partial class MainWindow : Window
     {
-        // F-001: holds the active scan's CancellationTokenSource; reset Starts on every ScanButton_Click
+        // Holds the active scan's CancellationTokenSource; replaced on every ScanButton_Click
         private CancellationTokenSource _scanCts = new();
 
-        // F-031c: fire head-fault alert at most once per drive per session
+        // Fire head-fault alert at most once per drive per session
         private readonly HashSet<string> _headFaultAlertedSerials = new(StringComparer.OrdinalIgnoreCase);
 
-        // F-026: debounce WMI events — a single cable event fires 8–16 rapid events;
+        // Debounce WMI events — a single cable event fires 8–16 rapid events;
         // we absorb them and run one rescan after events settle for ≥2 seconds.
         private CancellationTokenSource _wmiDebounceCts = new();
 
-        // F-027: track firmware alert keys the user has dismissed this session (in-memory only — alert re-appears on next app start)
+        // Track firmware alert keys the user has dismissed this session (in-memory only — alert re-appears on next app start)
         private readonly System.Collections.Generic.HashSet<string> _dismissedFirmwareKeys = new();
 
         // View state: drive table vs. conversion flow (persists across drive selection changes)
@@ -191,7 +191,7 @@ namespace RalviTix
             SetBusy(true, "Scanning…");
             AppendLog("[SCAN] Running rensara-tapediag.exe scan…");
 
-            // F-001: cancel previous scan's token (so polling state machine drains), then start a fresh one
+            // Cancel previous scan's token (so polling state machine drains), then start a fresh one
             _scanCts.Cancel();
             // Disposing here is only reached after Cancel has signalled every token holder; the
             // previous scan then stops at its next token check instead of racing this one.
@@ -267,13 +267,13 @@ namespace RalviTix
                 // though the list was already cleared.
                 UpdateDriveListVisibility(drives.Count);
 
-                // [SCAN PERF] Deferred — prevents setter blocking before initial render.
+                // Deferred — prevents setter blocking before initial render.
                 // This must stay as-is so the list paints immediately after scan finishes.
 
                 if (DriveListView.SelectedItem == null && drives.Count > 0)
                     DriveListView.SelectedIndex = 0;
 
-                // [SCAN PERF] Capture a snapshot reference to the drives list.
+                // Capture a snapshot reference to the drives list.
                 // The deferred lambda runs at priority -10, which might fire AFTER
                 // a fast-follow ScanButton_Click (which clears DriveListView.Items
                 // and disposes old TapeDrives). If the lambda iterates DriveListView.Items
@@ -290,7 +290,7 @@ namespace RalviTix
                     Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,
                     () =>
                     {
-                        // [SCAN PERF] Apply position/chassis per drive BEFORE re-sorting.
+                        // Apply position/chassis per drive BEFORE re-sorting.
                         // This ensures PositionRank >= 100 and stable ChassisBin values
                         // so the sort places each drive directly in its final bin on the
                         // first pass, preventing LV1↔LV2 thrash and the visible flash.
@@ -395,7 +395,7 @@ namespace RalviTix
                         AppendLog($"[VPD] S/N:{drive.SerialNumber} P/N:{drive.PartNumber}{(string.IsNullOrEmpty(drive.ManufactureDateDisplay) ? "" : " Mfg:" + drive.ManufactureDateDisplay)}");
                 }
 
-                // F-002: query Rensara Manifest API for any drive where auth status is not yet determined
+                // Query Rensara Manifest API for any drive where auth status is not yet determined
                 foreach (var drive in drives.Where(d => !d.IsAuthKnown))
                 {
                     // Checking is set first so the UI can show a pending state while the manifest
@@ -437,7 +437,7 @@ namespace RalviTix
                     }
                 }
 
-                // F-028b: re-check firmware for any approved drive with a known revision but no check result yet.
+                // Re-check firmware for any approved drive with a known revision but no check result yet.
                 // Skips drives already checked. Uses one network fetch per unique drive name
                 // (manifest cached in memory by FirmwareManifestService).
                 foreach (var drive in drives.Where(d =>
@@ -469,7 +469,7 @@ namespace RalviTix
                     }
                 }
 
-                // F-031: launch health + MAM fetches in background — does not block scan completion.
+                // Launch health + MAM fetches in background — does not block scan completion.
                 // UI updates happen incrementally via DispatcherQueue as each drive's data arrives.
                 if (drives.Count > 0)
                     _ = FetchAllHealthAsync(drives, scanToken);
@@ -624,7 +624,7 @@ namespace RalviTix
         }
 
         /// <summary>
-        /// F-031: fire-and-forget BiDi health poll per Rensara-approved drive.
+        /// Fire-and-forget BiDi health poll per Rensara-approved drive.
         /// Any mounted drives are skipped in the background phase — they are characterised
         /// synchronously earlier in ScanButton_Click (IsCharacterising path).
         /// Results update the TapeDrive properties via DispatcherQueue so WinUI binding
@@ -686,7 +686,7 @@ namespace RalviTix
                         AppendLog($"[MAM]    S/N:{drive.SerialNumber} — MFR:{mam.ManufacturerDisplay} CSN:{mam.MediumSerialDisplay} BCR:{mam.Barcode}");
                     }
 
-                    // F-031c: alert once per drive per session if a head element fault is detected.
+                    // Alert once per drive per session if a head element fault is detected.
                     if ((health?.HasHeadElementFault ?? false) && _headFaultAlertedSerials.Add(drive.SerialNumber))
                     {
                         AppendLog($"[HEALTH] S/N:{drive.SerialNumber} — ⚠ Head element fault detected.");
@@ -723,7 +723,7 @@ namespace RalviTix
                 }
             }
 
-            // F-011: write J/L MD reports for all processed drives (health fetch complete)
+            // Write J/L MD reports for all processed drives (health fetch complete)
             // The stores above are queued on the dispatcher this method runs on; yielding lets the
             // last drive's run before the reports read it.
             await Task.Yield();
