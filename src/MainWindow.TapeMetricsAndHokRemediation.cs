@@ -398,8 +398,8 @@ public sealed partial class MainWindow : Window
     // The folder the drive tool lives in (DiagProcess's Tools folder); the built sends run it from there.
     private static string _exeDir => Path.GetDirectoryName(DiagProcess.RensaraTapediagPath)!;
     private readonly ScsiSendExecutor _exec = new();
-    private static readonly HeadFaultHitCounter _hydra = new();
-    private readonly HokRemediationWorkflow _hokWorkflow = new(_hydra);
+    private static readonly HeadFaultHitCounter _headFaultHits = new();
+    private readonly HokRemediationWorkflow _hokWorkflow = new(_headFaultHits);
 
     private async Task RunHeadFaultSequenceAsync(TapeDrive drive, bool tapeIsPartitioned)
     {
@@ -515,7 +515,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // ── Step 4: Reset head fault hydra counter ──
+        // ── Step 4: Reset head fault hit counter ──
         _exec.Reset();
         HokRemediationWorkflow.SciriusExec? step4Exec = null;
         if (drive.IsScirius || drive.Port.HasValue)
@@ -527,17 +527,17 @@ public sealed partial class MainWindow : Window
 
         await _hokWorkflow.RunStep4Async(drive, step4Exec);
 
-        // ── Hydra: respect mid-sequence hit count re-reads ──
-        var totalToSee = _hydra.TotalHitsToSee;
-        var totalSeen = _hydra.TotalHitsSeen;
+        // ── Hit counter: respect mid-sequence hit count re-reads ──
+        var totalToSee = _headFaultHits.TotalHitsToSee;
+        var totalSeen = _headFaultHits.TotalHitsSeen;
 
         // Success is declared only when the hits seen reach the hits expected. Reads taken during
         // the sequence can raise the expected total, which sends the flow to the else branch for
         // another round.
         if (totalSeen >= totalToSee)
         {
-            // Remediation complete — all hydra hits acknowledged
-            await _hydra.ConfirmAndResetAsync();
+            // Remediation complete — all hits acknowledged
+            await _headFaultHits.ConfirmAndResetAsync();
             // The workflow's accumulated sense keys are folded back into the drive after the
             // confirm-and-reset.
             HokRemediationWorkflow.AccumulateSenseKeys(drive,
