@@ -975,7 +975,7 @@ public sealed partial class MainWindow : Window
             var bundlePath = service.LastResult!.LocalBundlePath;
             var copied = TryCopyToClipboard(bundlePath);
             var body = copied ? string.Format(Loc.Get("UploadFolderCopiedToClipboard"), bundlePath) : $"{Loc.Get("UnableToCopyClipboard")}{bundlePath}";
-            await ShowBooleanDialogAsync("Support", body);
+            await TryShowMessageDialogAsync("Support", body);
         };
 
         openTicketButton.Click += (_, _) =>
@@ -1006,7 +1006,7 @@ public sealed partial class MainWindow : Window
                 // Only one ContentDialog can be open: the form is hidden before the message shows.
                 dialog.Hide();
                 await Task.Delay(1);
-                await ShowBooleanDialogAsync("Support", "Please add a subject before submitting.");
+                await TryShowMessageDialogAsync("Support", "Please add a subject before submitting.");
                 // A failed check then reopens the form by calling this handler again. The new call
                 // builds fresh controls, a fresh request and a fresh service, so text already typed
                 // here is not carried over, apart from the email loaded from settings.
@@ -1018,7 +1018,7 @@ public sealed partial class MainWindow : Window
             {
                 dialog.Hide();
                 await Task.Delay(1);
-                await ShowBooleanDialogAsync("Support", "Please verify your ticket before submitting.");
+                await TryShowMessageDialogAsync("Support", "Please verify your ticket before submitting.");
                 // Same hide-and-reopen sequence as the subject check. Verification state lives in
                 // a local of this invocation, so the reopened form always starts unverified.
                 SupportMyProductButton_Click(null!, null!);

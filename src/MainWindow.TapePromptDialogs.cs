@@ -88,7 +88,7 @@ namespace RalviTix
             return false;
         }
 
-        private async Task ShowBooleanDialogAsync(string title, string message)
+        private async Task TryShowMessageDialogAsync(string title, string message)
         {
             var dlg = new ContentDialog
             {
@@ -120,7 +120,7 @@ namespace RalviTix
                 XamlRoot = Content.XamlRoot
             };
 
-            // Unlike ShowBooleanDialogAsync, any exception from showing the dialog reaches the
+            // Unlike TryShowMessageDialogAsync, any exception from showing the dialog reaches the
             // caller.
             await dlg.ShowAsync();
         }
