@@ -44,7 +44,7 @@ namespace RalviTix
             {
                 null => null,
                 0    => okText,
-                var n => $"! {activeWord}",
+                _ => $"! {activeWord}",
             };
 
             switch (metric)
@@ -92,19 +92,19 @@ namespace RalviTix
                     {
                         items.Add((Loc.Get("MetricDriveSensor"), $"{dTemp}°C"));
                     }
-                    if (d != null && d.AmbientTempC is int pairUp)
+                    if (d != null && d.AmbientTempC is int ambient)
                     {
-                        items.Add((Loc.Get("MetricEstAmbient"), $"{pairUp}°C"));
+                        items.Add((Loc.Get("MetricEstAmbient"), $"{ambient}°C"));
                     }
                     // The max/min pair is shown only when both ends are reported, so half a range
                     // never appears.
-                    if (d?.TempLifetimeMaxC is int tltMx && d.TempLifetimeMinC is int tltMn)
+                    if (d?.TempLifetimeMaxC is int lifeMax && d.TempLifetimeMinC is int lifeMin)
                     {
-                        items.Add((Loc.Get("MetricLifetimeMaxMin"), $"{tltMx}°/{tltMn}°C"));
+                        items.Add((Loc.Get("MetricLifetimeMaxMin"), $"{lifeMax}°/{lifeMin}°C"));
                     }
-                    if (d?.TempPowerOnMaxC is int spTMx && d.TempPowerOnMinC is int spTMn)
+                    if (d?.TempPowerOnMaxC is int sessionMax && d.TempPowerOnMinC is int sessionMin)
                     {
-                        items.Add((Loc.Get("MetricSessionMaxMin"), $"{spTMx}°/{spTMn}°C"));
+                        items.Add((Loc.Get("MetricSessionMaxMin"), $"{sessionMax}°/{sessionMin}°C"));
                     }
                     if (d != null && d.HumidityPct is int humCurrent)
                     {
@@ -143,8 +143,8 @@ namespace RalviTix
                     items.Add((Loc.Get("MetricRequired"), (d?.CleaningRequired == true ? yesText : noText)));
                     // These counters fall back to "–" individually, so the first three cleaning
                     // rows are always present.
-                    items.Add((Loc.Get("MetricOpsLifetime"), d?.LifetimeCleaningOps is uint decLifeCleanOps ? $"{decLifeCleanOps:N0}" : "–"));
-                    items.Add((Loc.Get("MetricTapeLoads"), d?.CleanLifetimeMounts is uint decCleanMounts ? $"{decCleanMounts:N0}" : "–"));
+                    items.Add((Loc.Get("MetricOpsLifetime"), d?.LifetimeCleaningOps is uint lifeCleanOps ? $"{lifeCleanOps:N0}" : "–"));
+                    items.Add((Loc.Get("MetricTapeLoads"), d?.CleanLifetimeMounts is uint cleanMounts ? $"{cleanMounts:N0}" : "–"));
                     if (d != null && d.MmhSinceLastClean is uint mmh)
                     {
                         items.Add((Loc.Get("MetricMmhSinceClean"), $"{mmh}h"));
@@ -213,7 +213,7 @@ namespace RalviTix
             // (an active code flag or TapeAlert) or containing "⚠" gets the error brush. The label
             // is ignored.
             MetricDetailContent.Children.Add(
-                BuildDetailGrid(items, (_, title) => (title.StartsWith("!") || title.Contains("⚠")) ? Resource("StatusErrorBrush") : null));
+                BuildDetailGrid(items, (_, value) => (value.StartsWith("!") || value.Contains("⚠")) ? Resource("StatusErrorBrush") : null));
         }
 
         /// <summary>

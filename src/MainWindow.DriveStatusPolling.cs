@@ -494,16 +494,16 @@ public sealed partial class MainWindow
                     if (!drive.IsCharacterising)
                     {
                         // Check LP 11h for active characterisation.
-                        var castByte = await DiagProcess.QueryDeviceActivityAsync(
+                        var actByte = await DiagProcess.QueryDeviceActivityAsync(
                             drive, drive.NewCancellationToken());
                         // Either activity value marks the drive as characterising. The flag then
                         // suppresses this query on later cycles until a GOOD TUR clears it.
-                        if (castByte is 0x0B or 0x0A)
+                        if (actByte is 0x0B or 0x0A)
                         {
                             drive.IsCharacterising = true;
                             drive.StatusText = Loc.Get("StatusCharacterisingTape");
                             drive.StatusTextEnglish = Loc.GetEnglish("StatusCharacterisingTape");
-                            AppendLog($"[POLL] S/N:{drive.SerialNumber} → LP 11h activity=0x{castByte:X2} — characterisation detected");
+                            AppendLog($"[POLL] S/N:{drive.SerialNumber} → LP 11h activity=0x{actByte:X2} — characterisation detected");
             _ = DispatcherQueue.TryEnqueue(() => UpdateStatusBanner(SelectedDrive()));
                         }
                     }

@@ -575,13 +575,13 @@ namespace RalviTix
             ItdtDevInfoButton.IsEnabled    = canAct && itdtPresent;
             // A tape must be inserted but not yet threaded to load, and threaded but not mounted
             // to unload; a mounted tape disables both directions.
-            bool insertTapeLU = canAct && drive.TapePresent && !drive.TapeLoaded && !drive.IsMounted;
-            bool unmountTapeLU = canAct && drive.TapeLoaded && !drive.IsMounted;
-            // Card serves both directions: insert mode requires a tape inserted; unmount
+            bool canLoad = canAct && drive.TapePresent && !drive.TapeLoaded && !drive.IsMounted;
+            bool canUnload = canAct && drive.TapeLoaded && !drive.IsMounted;
+            // Card serves both directions: insert mode requires a tape inserted; unload
             // mode requires a loaded tape. The card title flips between "Load tape"
             // and "Unload tape" via UpdateItdtLoadButton().
-            ItdtLoadUnloadButton.IsEnabled = insertTapeLU || unmountTapeLU;
-            TapeTabLoadUnloadButton.IsEnabled = insertTapeLU || unmountTapeLU;
+            ItdtLoadUnloadButton.IsEnabled = canLoad || canUnload;
+            TapeTabLoadUnloadButton.IsEnabled = canLoad || canUnload;
 
             // Mount needs a tape present and LTFS installed; unmount needs a mounted tape.
             bool mountCanRun = canAct && drive.TapePresent && !drive.IsMounted && ltfsInstalled;
@@ -605,9 +605,9 @@ namespace RalviTix
                 TapeTabLoadUnloadButton.IsEnabled = false;
                 // Without approval the mount card can only unmount; mounting a present tape stays
                 // disabled even when LTFS is installed.
-                bool mountTapeMU2 = canAct && drive.IsMounted;
-                MountButton.IsEnabled             = mountTapeMU2;
-                TapeTabMountButton.IsEnabled      = mountTapeMU2;
+                bool unmountOnly = canAct && drive.IsMounted;
+                MountButton.IsEnabled             = unmountOnly;
+                TapeTabMountButton.IsEnabled      = unmountOnly;
                 EjectButton.Visibility            = (driveSelected && drive.IsMounted) ? Visibility.Collapsed : Visibility.Visible;
                 EjectButton.IsEnabled             = canAct && drive.TapePresent && !drive.IsMounted;
                 FormatButton.IsEnabled            = false;
@@ -624,7 +624,7 @@ namespace RalviTix
                 SetActionCardOpacity();
                 // Passes false for the approval flag so the toolbar mirrors the restricted card
                 // set rather than the full one.
-                SyncToolbarButtons(drive, insertTapeLU, unmountTapeLU, mountCanRun, canUnmount, false, canAct, ltfsInstalled, itdtPresent);
+                SyncToolbarButtons(drive, canLoad, canUnload, mountCanRun, canUnmount, false, canAct, ltfsInstalled, itdtPresent);
                 UpdateStatusBanner(drive);
                 UpdateButtonSpinners(drive);
                 return;
@@ -652,7 +652,7 @@ namespace RalviTix
             ResetTdsButton.Visibility   = (driveSelected && drive.IsLto9) ? Visibility.Visible : Visibility.Collapsed;
 
             SetActionCardOpacity();
-            SyncToolbarButtons(drive, insertTapeLU, unmountTapeLU, mountCanRun, canUnmount, rensaraApproved, canAct, ltfsInstalled, itdtPresent);
+            SyncToolbarButtons(drive, canLoad, canUnload, mountCanRun, canUnmount, rensaraApproved, canAct, ltfsInstalled, itdtPresent);
             UpdateTapeMetricPanel(drive);
             UpdateStatusBanner(drive);
             UpdateButtonSpinners(drive);

@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
         else
         {
             // MAM EOD validity: 0=Unknown, 1=Valid, 2=Caution
-            bool mamEodFoul = mam?.EodValidity is ulong _e && _e != 1 && _e != 0;
+            bool mamEodFoul = mam?.EodValidity is ulong eod && eod != 1 && eod != 0;
             // Hard errors — tape flags or lifetime unrecovered media errors
             bool hasErrors = hd?.HasAlerts == true
                 || hd?.LifetimeUnrecoveredWriteErrors > 0
@@ -219,8 +219,8 @@ public sealed partial class MainWindow : Window
                 }
                 items.Add((Services.Loc.Get("TapeMetricRemaining"), remaining));
                 items.Add((Services.Loc.Get("TapeMetricMaximum"),   maximum));
-                if (mam?.FormattedDensityDisplay is { } fq)
-                    items.Add((Services.Loc.Get("TapeMetricFormatted"), fq));
+                if (mam?.FormattedDensityDisplay is { } formatted)
+                    items.Add((Services.Loc.Get("TapeMetricFormatted"), formatted));
                 if (mam?.InitCount is ulong ic)
                     items.Add((Services.Loc.Get("TapeMetricInitCount"), $"{ic:N0}"));
                 if (mam?.MediumOptimizationVersion is ulong tdsVer)
