@@ -284,10 +284,9 @@ namespace RalviTix
                 RowSpacing    = 8
             };
 
-            var gridEntryCount = items.Count;
             // Rows are filled left to right. For example, 7 items give 5 columns and 2 rows, and
             // item index 6 goes to row 1, column 1.
-            int rows = (int)Math.Ceiling((double)gridEntryCount / maxCols);
+            int rows = (int)Math.Ceiling((double)items.Count / maxCols);
 
             for (int c = 0; c < maxCols; c++)
                 grid.ColumnDefinitions.Add(new Microsoft.UI.Xaml.Controls.ColumnDefinition { Width = new Microsoft.UI.Xaml.GridLength(1, Microsoft.UI.Xaml.GridUnitType.Star) });

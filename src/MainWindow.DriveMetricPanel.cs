@@ -37,7 +37,7 @@ namespace RalviTix
                 // place.
                 string? hex = tempC >= 60 ? "#C80000" : tempC >= 50 ? "#C07000" : null;
                 MetricTempValue.Foreground = hex != null
-                    ? (Brush)HexBrush(hex)
+                    ? HexBrush(hex)
                     : (Brush)Application.Current.Resources["TextFillColorPrimaryBrush"];
             }
             MetricPowerValue.Text    = hd?.LifetimePowerCycles.HasValue == true
@@ -78,8 +78,8 @@ namespace RalviTix
             MetricHealthBadge.Visibility     = Visibility.Visible;
             MetricHealthValue.Visibility     = Visibility.Collapsed;
             MetricHealthBadgeText.Text       = text;
-            MetricHealthBadge.Background     = (Brush)HexBrush(bgHex);
-            MetricHealthBadgeText.Foreground = (Brush)HexBrush(fgHex);
+            MetricHealthBadge.Background     = HexBrush(bgHex);
+            MetricHealthBadgeText.Foreground = HexBrush(fgHex);
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace RalviTix
             // Null clears the bar, so SetActiveCardBorder can tell an untouched bar from an active
             // or alert one.
             bar.Background = alert
-                ? (Brush)new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(0x99, 0xFF, 0x8C, 0x00))
+                ? new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(0x99, 0xFF, 0x8C, 0x00))
                 : null;
         }
 

@@ -326,7 +326,7 @@ public sealed partial class MainWindow
                 // Compare by serial number set, not just count — a swap-out plug event
                 // produces the same count but different hardware.
                 var currentSerials = new HashSet<string>(
-                    ((ItemsControl)DriveListView).Items
+                    DriveListView.Items
                         .OfType<TapeDrive>()
                         .Select(d => d.SerialNumber),
                     StringComparer.OrdinalIgnoreCase);
@@ -345,9 +345,9 @@ public sealed partial class MainWindow
                 if (probeDrives.Count == 0)
                 {
                     // All drives gone — tear down existing cards and show disconnected state.
-                    foreach (var existing in ((ItemsControl)DriveListView).Items.OfType<TapeDrive>().ToList())
+                    foreach (var existing in DriveListView.Items.OfType<TapeDrive>().ToList())
                         existing.Dispose();
-                    ((ItemsControl)DriveListView).Items.Clear();
+                    DriveListView.Items.Clear();
                     UpdateDriveListVisibility(0);
 
                     // Update preflight state before showing banners.
@@ -421,7 +421,7 @@ public sealed partial class MainWindow
         _pollInProgress = true;
         try
         {
-            var drives = ((ItemsControl)DriveListView).Items.OfType<TapeDrive>().ToList();
+            var drives = DriveListView.Items.OfType<TapeDrive>().ToList();
             if (drives.Count == 0)
             {
                 return;

@@ -349,7 +349,7 @@ namespace RalviTix
             var grid = new Microsoft.UI.Xaml.Controls.Grid();
             // The content is taken off the window (an element has one parent) and placed in the
             // new grid before that grid is assigned back as the window content.
-            var consoleContent = (UIElement)infoWin.Content;
+            var consoleContent = infoWin.Content;
             infoWin.Content = null;
             grid.Children.Add(consoleContent);
 

@@ -294,10 +294,9 @@ namespace RalviTix
                         // This ensures PositionRank >= 100 and stable ChassisBin values
                         // so the sort places each drive directly in its final bin on the
                         // first pass, preventing LV1↔LV2 thrash and the visible flash.
-                        var snapshotDrives = drivesSnapshot;
                         // LoadPersistedSettings runs on every drive before the single sort, so
                         // each drive is placed in its final position on the first pass.
-                        foreach (var sd in snapshotDrives)
+                        foreach (var sd in drivesSnapshot)
                             sd.LoadPersistedSettings();
                         SortDriveList();
                     });
