@@ -166,7 +166,7 @@ namespace RalviTix
         private void SetActiveCardBorder(string? metric)
         {
             // 0x0F alpha, about 6%, gives a faint tint; the bar uses the same blue fully opaque,
-            // which is the colour line 172 tests for.
+            // which is the colour the bar loop below tests for.
             var activeBg  = HexBrush("#0F0078D4");
             var clearBg   = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
             var activeBrd = HexBrush("#FF0078D4");
