@@ -13,9 +13,8 @@ namespace RalviTix;
 
 public sealed partial class MainWindow : Window
 {
-    #region Ltfsck Command Moved Here 
+    #region Ltfsck commands
 
-    // === Ltfsck Command Moved Here ===
     private async void OnUpdateIndexClicked(object sender, RoutedEventArgs e)
     {
         var drive = SelectedDrive();
