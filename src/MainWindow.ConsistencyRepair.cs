@@ -197,7 +197,7 @@ namespace RalviTix
                 FontStyle    = Windows.UI.Text.FontStyle.Italic,
                 TextWrapping = TextWrapping.NoWrap
             };
-            // isReady is computed from HasIssues, not from the inconsistency count. A result with
+            // isReady is computed from IsConsistent, not from the inconsistency count. A result with
             // entries but no issues still ends the flow before the recovery dialog is shown.
             bool isReady = r.IsConsistent;
             // errsInit counts only entries with IsError set. Warnings are left out of the header

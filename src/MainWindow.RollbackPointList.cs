@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Runs ltfsck --list-rollback-points against the drive and shows results
     /// in a dialog. Saves the full output to the tape log folder. Deep/full
-    /// recovery is handled separately via InitiateForceRecovery.
+    /// recovery is handled separately via RunDeepRecoveryAsync and RunFullRecoveryAsync.
     /// </summary>
     private async Task CheckDriveAsync(TapeDrive drive)
     {
