@@ -184,9 +184,9 @@ namespace RalviTix
 
             // Phase 2: recovery options dialog
             var r    = checkResult;
-            // n is never zero past the early return above.
-            int n    = r.Inconsistencies.Count;
-            int k    = r.Generations.Count;
+            // issueCount is never zero past the early return above.
+            int issueCount      = r.Inconsistencies.Count;
+            int generationCount = r.Generations.Count;
             const double fontSize = 14.0;
 
             // Header: analysis result
@@ -200,9 +200,9 @@ namespace RalviTix
             // isReady is computed from IsConsistent, not from the inconsistency count. A result with
             // entries but no issues still ends the flow before the recovery dialog is shown.
             bool isReady = r.IsConsistent;
-            // errsInit counts only entries with IsError set. Warnings are left out of the header
+            // errorCount counts only entries with IsError set. Warnings are left out of the header
             // total.
-            int  errsInit = r.Inconsistencies.Count(i => i.IsError);
+            int  errorCount = r.Inconsistencies.Count(i => i.IsError);
             // The callout is attached with the "ready" text first. The header text is then
             // replaced when issues exist, while the callout stays the same.
             AttachCallout(headerTb,
@@ -212,8 +212,8 @@ namespace RalviTix
             if (!r.IsConsistent)
             {
                 var analysisText = Loc.Format("ConsistencyCheckFound2",
-                    new FormatArg("errors",      errsInit),
-                    new FormatArg("generations", k));
+                    new FormatArg("errors",      errorCount),
+                    new FormatArg("generations", generationCount));
                 headerTb.Text = analysisText;
             }
             else
@@ -252,16 +252,16 @@ namespace RalviTix
                 var issue = r.Inconsistencies[idx];
                 // Warnings are skipped here and listed separately in the warnings section.
                 if (issue.IsWarning) continue;
-                var errSb = new TextBlock
+                var issueTb = new TextBlock
                 {
                     TextWrapping = TextWrapping.Wrap,
                     Margin = new Thickness(0, 0, 0, 6), FontSize = fontSize
                 };
-                errSb.Inlines.Add(new Run { Text = issue.Description, Foreground = errBrush });
-                errorsPanel.Children.Add(errSb);
+                issueTb.Inlines.Add(new Run { Text = issue.Description, Foreground = errBrush });
+                errorsPanel.Children.Add(issueTb);
                 // The trailing space run is added after the block is already in the panel. It
                 // still renders because Inlines are live.
-                errSb.Inlines.Add(new Run { Text = " " });
+                issueTb.Inlines.Add(new Run { Text = " " });
                 var recPanel = new StackPanel();
                 // Radio choices appear only when there is more than one recommendation. A single
                 // recommendation is shown as plain text, and none adds no panel.
@@ -276,8 +276,8 @@ namespace RalviTix
                         var dot  = new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 10, Height = 10, Fill = new SolidColorBrush(light ? Windows.UI.Color.FromArgb(255, 0, 0, 0) : Windows.UI.Color.FromArgb(255, 255, 255, 255)), Margin = new Thickness(0, 0, 2, 0), VerticalAlignment = VerticalAlignment.Center };
                         // The ring is drawn over the dot in one Grid cell, so the two overlap as a
                         // single marker.
-                        var hole = GetAttentionRing(10, Windows.UI.Color.FromArgb(255, 255, 255, 255));
-                        pan.Children.Add(new Grid() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 0), Children = { dot, hole } });
+                        var ring = GetAttentionRing(10, Windows.UI.Color.FromArgb(255, 255, 255, 255));
+                        pan.Children.Add(new Grid() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 0), Children = { dot, ring } });
                         pan.Children.Add(new TextBlock
                         {
                             Text = rec, TextWrapping = TextWrapping.Wrap,
@@ -322,14 +322,14 @@ namespace RalviTix
             };
             // Warnings are collected into their own list so the callout can flag issues only when
             // at least one exists.
-            var warnIssuesCheck = r.Inconsistencies.Where(i => i.IsWarning).ToList();
+            var warnIssues = r.Inconsistencies.Where(i => i.IsWarning).ToList();
             AttachCallout(warnTb,
                 Loc.Get("ConsistencyCheckWarnings"),
                 Loc.Get("ConsistencyCheckWarningsCallout"),
-                hasIssues: warnIssuesCheck.Count > 0);
+                hasIssues: warnIssues.Count > 0);
 
             var warningsPanel = new StackPanel();
-            foreach (var issue in warnIssuesCheck)
+            foreach (var issue in warnIssues)
             {
                 var tb = new TextBlock
                 {
@@ -344,9 +344,9 @@ namespace RalviTix
             // Scrollable content panel
             var scrollPanel = new StackPanel { Spacing = 4 };
             scrollPanel.Children.Add(headerTb);
-            // n is always above zero here, so the errors heading and panel are always added.
-            if (n > 0) scrollPanel.Children.Add(errTb);
-            if (n > 0) scrollPanel.Children.Add(errorsPanel);
+            // issueCount is always above zero here, so the errors heading and panel are always added.
+            if (issueCount > 0) scrollPanel.Children.Add(errTb);
+            if (issueCount > 0) scrollPanel.Children.Add(errorsPanel);
             scrollPanel.Children.Add(warnTb);
             scrollPanel.Children.Add(warningsPanel);
 
@@ -692,7 +692,7 @@ namespace RalviTix
             }
             else
             {
-                bool showDoResetDrive = true;
+                bool resetDrive = true;
                 var  okDialog = new ContentDialog
                 {
                     Title           = Loc.Get("RepairSuccess"),
@@ -703,11 +703,11 @@ namespace RalviTix
                 };
                 // Only the primary button cancels the reset. Close, Escape or any other dismissal
                 // leaves the flag true, so the drive is reset.
-                okDialog.PrimaryButtonClick += (s, a) => { showDoResetDrive = false; };
+                okDialog.PrimaryButtonClick += (s, a) => { resetDrive = false; };
 
                 await okDialog.ShowAsync();
                 
-                if (showDoResetDrive)
+                if (resetDrive)
                 {
                     // The empty success and failure messages and the "ref" tag are passed through
                     // to RunCheckRepairAsync for the reset step.
