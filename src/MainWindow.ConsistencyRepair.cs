@@ -225,13 +225,13 @@ namespace RalviTix
                 FontSize = fontSize, Margin = new Thickness(0, 20, 0, 4),
                 FontWeight = Microsoft.UI.Text.FontWeights.Normal
             };
-            // The errors callout receives the full check output as its part defaults.
+            // The errors callout receives the full check output as its details.
             AttachCallout(errTb,
                 Loc.Get("ConsistencyCheckErrors"),
                 Loc.Get("ConsistencyCheckErrorsCallout"),
                 hasIssues:    !r.IsConsistent,
-                isParts:      true,
-                partDefaults: r.Output);
+                withDetails:  true,
+                details:      r.Output);
 
             // Errors use high-contrast text, adapted to the current app theme (light/dark)
             // so they stand out against the dialog background in both modes.
@@ -777,17 +777,17 @@ namespace RalviTix
         }
 
         /// <summary>
-        /// Sets a section heading's text and hangs its explanation on it as a tooltip. Parts
-        /// headings also carry the text they refer to (the ltfsck output) under the explanation;
+        /// Sets a section heading's text and hangs its explanation on it as a tooltip. Headings
+        /// with details also carry the text they refer to (the ltfsck output) under the explanation;
         /// a heading with issues is drawn semibold.
         /// </summary>
         private static void AttachCallout(TextBlock target, string text, string callout, bool hasIssues,
-                                          bool isParts = false, string? partDefaults = null)
+                                          bool withDetails = false, string? details = null)
         {
             target.Text = text;
             if (hasIssues) target.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
             ToolTipService.SetToolTip(target,
-                isParts && !string.IsNullOrWhiteSpace(partDefaults) ? $"{callout}\n\n{partDefaults.Trim()}" : callout);
+                withDetails && !string.IsNullOrWhiteSpace(details) ? $"{callout}\n\n{details.Trim()}" : callout);
         }
 
         /// <summary>A ring of the given diameter and colour, drawn over a dot to mark it.</summary>
