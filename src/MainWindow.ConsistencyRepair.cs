@@ -524,16 +524,15 @@ namespace RalviTix
                 string dateStr     = "-";
                 // The generation's commit message, when ltfsck lists one, stands beside it.
                 string versionStr  = "";
-                var dtItem  = point;
                 // If the time does not parse, the date stays "-".
-                if (dtItem != null)
+                if (point != null)
                 {
                     // DateTime.TryParse follows the current culture, so the accepted time formats
                     // depend on the machine's locale.
-                    if (DateTime.TryParse(dtItem.DateTime, out var dt))
+                    if (DateTime.TryParse(point.DateTime, out var dt))
                         dateStr = dt.ToString("yyyy-MM-dd HH:mm");
-                    if (!string.IsNullOrWhiteSpace(dtItem.CommitMessage))
-                        versionStr = dtItem.CommitMessage;
+                    if (!string.IsNullOrWhiteSpace(point.CommitMessage))
+                        versionStr = point.CommitMessage;
                 }
 
                 // Label built from individual runs — partition and version in normal weight, generation and date in bold

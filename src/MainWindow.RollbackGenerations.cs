@@ -395,8 +395,7 @@ public sealed partial class MainWindow : Window
                     // Check whether the rollback has been completed
                     try
                     {
-                        bool done = rollbackDone.Task.IsCompleted;
-                        if (done)
+                        if (rollbackDone.Task.IsCompleted)
                         {
                             break;
                         }
