@@ -288,7 +288,7 @@ public sealed partial class MainWindow : Window
         if (drive.MountedDriveLetter is not string driveLetter)
         {
             await Task.Delay(1);
-            ContentDialog daOnlyDlg = new()
+            ContentDialog driveNotAvailableDlg = new()
             {
                 Title = Loc.Get("DriveNotAvailableTitle"),
                 Content = Loc.Get("DriveNotAvailableDesc"),
@@ -296,7 +296,7 @@ public sealed partial class MainWindow : Window
                 DefaultButton = ContentDialogButton.Close,
                 XamlRoot = Content.XamlRoot
             };
-            await daOnlyDlg.ShowAsync();
+            await driveNotAvailableDlg.ShowAsync();
             return;
         }
 
