@@ -58,14 +58,14 @@ namespace RalviTix
 
             var confirmCheck = new CheckBox
             {
-                Content = RalviTix.Services.Loc.Get("EraseHistory"),
+                Content = Loc.Get("EraseHistory"),
                 IsChecked = false,
                 Margin = new Thickness(0, 8, 0, 0),
             };
 
             var eraseWarning = new TextBlock
             {
-                Text = RalviTix.Services.Loc.Get("OlderRollbackPointsWillBePreserved"),
+                Text = Loc.Get("OlderRollbackPointsWillBePreserved"),
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
@@ -76,19 +76,19 @@ namespace RalviTix
             // before confirming.
             confirmCheck.Checked += (_, _) =>
             {
-                eraseWarning.Text = string.Format(RalviTix.Services.Loc.Get("EraseHistoryWarningFormat"), gen);
+                eraseWarning.Text = string.Format(Loc.Get("EraseHistoryWarningFormat"), gen);
                 eraseWarning.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0xFF, 0x8C, 0x00));
             };
             confirmCheck.Unchecked += (_, _) =>
             {
-                eraseWarning.Text = RalviTix.Services.Loc.Get("OlderRollbackPointsWillBePreserved");
+                eraseWarning.Text = Loc.Get("OlderRollbackPointsWillBePreserved");
                 eraseWarning.Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["TextFillColorSecondaryBrush"];
             };
 
             var confirmBody = new StackPanel { Spacing = 4 };
             confirmBody.Children.Add(new TextBlock
             {
-                Text = string.Format(RalviTix.Services.Loc.Get("RollbackConfirmBodyFormat"), gen),
+                Text = string.Format(Loc.Get("RollbackConfirmBodyFormat"), gen),
                 FontSize = 13,
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["TextFillColorSecondaryBrush"]
@@ -98,10 +98,10 @@ namespace RalviTix
 
             var rollbackConfirmDialog = new ContentDialog
             {
-                Title = string.Format(RalviTix.Services.Loc.Get("RollbackConfirmTitleFormat"), gen),
+                Title = string.Format(Loc.Get("RollbackConfirmTitleFormat"), gen),
                 Content = confirmBody,
-                PrimaryButtonText = RalviTix.Services.Loc.Get("Rollback"),
-                CloseButtonText = RalviTix.Services.Loc.Get("Cancel"),
+                PrimaryButtonText = Loc.Get("Rollback"),
+                CloseButtonText = Loc.Get("Cancel"),
                 DefaultButton = ContentDialogButton.Close,
                 XamlRoot = Content.XamlRoot,
             };
@@ -115,9 +115,9 @@ namespace RalviTix
             // opens.
             await Task.Delay(1);
             await RunCheckRepairAsync(drive, () => LTFSService.RollbackToGenerationAsync(drive, gen, eraseHistory, line => AppendLog(line), default),
-                string.Format(RalviTix.Services.Loc.Get("RollingBackToGenerationFormat"), gen),
-                string.Format(RalviTix.Services.Loc.Get("RollbackSuccessFormat"), gen),
-                string.Format(RalviTix.Services.Loc.Get("RollbackFailedFormat"), gen),
+                string.Format(Loc.Get("RollingBackToGenerationFormat"), gen),
+                string.Format(Loc.Get("RollbackSuccessFormat"), gen),
+                string.Format(Loc.Get("RollbackFailedFormat"), gen),
                 $"rollback_gen{gen}");
         }
 
@@ -132,10 +132,10 @@ namespace RalviTix
 
             var confirmDialog = new ContentDialog
             {
-                Title = RalviTix.Services.Loc.Get("DeepRecovery2"),
-                Content = RalviTix.Services.Loc.Get("DeepRecoveryExplanationB"),
-                PrimaryButtonText = RalviTix.Services.Loc.Get("Recover"),
-                CloseButtonText = RalviTix.Services.Loc.Get("Cancel"),
+                Title = Loc.Get("DeepRecovery2"),
+                Content = Loc.Get("DeepRecoveryExplanationB"),
+                PrimaryButtonText = Loc.Get("Recover"),
+                CloseButtonText = Loc.Get("Cancel"),
                 DefaultButton = ContentDialogButton.Close,
                 XamlRoot = Content.XamlRoot
             };
@@ -145,9 +145,9 @@ namespace RalviTix
             await Task.Delay(1);
             await RunCheckRepairAsync(drive,
                 () => LTFSService.DeepRecoveryAsync(drive, line => AppendLog(line), default),
-                RalviTix.Services.Loc.Get("RunningDeepRecovery"),
-                RalviTix.Services.Loc.Get("DeepRecoverySuccessMsg"),
-                RalviTix.Services.Loc.Get("DeepRecoveryFailureMsg"),
+                Loc.Get("RunningDeepRecovery"),
+                Loc.Get("DeepRecoverySuccessMsg"),
+                Loc.Get("DeepRecoveryFailureMsg"),
                 "deep_recovery");
         }
 
@@ -162,10 +162,10 @@ namespace RalviTix
 
             var confirmDialog = new ContentDialog
             {
-                Title = RalviTix.Services.Loc.Get("FullRecovery2"),
-                Content = RalviTix.Services.Loc.Get("FullRecoveryExplanationB"),
-                PrimaryButtonText = RalviTix.Services.Loc.Get("Recover"),
-                CloseButtonText = RalviTix.Services.Loc.Get("Cancel"),
+                Title = Loc.Get("FullRecovery2"),
+                Content = Loc.Get("FullRecoveryExplanationB"),
+                PrimaryButtonText = Loc.Get("Recover"),
+                CloseButtonText = Loc.Get("Cancel"),
                 DefaultButton = ContentDialogButton.Close,
                 XamlRoot = Content.XamlRoot
             };
@@ -175,9 +175,9 @@ namespace RalviTix
             await Task.Delay(1);
             await RunCheckRepairAsync(drive,
                 () => LTFSService.FullRecoveryAsync(drive, line => AppendLog(line), default),
-                RalviTix.Services.Loc.Get("RunningFullRecovery"),
-                RalviTix.Services.Loc.Get("FullRecoverySuccessMsg"),
-                RalviTix.Services.Loc.Get("FullRecoveryFailureMsg"),
+                Loc.Get("RunningFullRecovery"),
+                Loc.Get("FullRecoverySuccessMsg"),
+                Loc.Get("FullRecoveryFailureMsg"),
                 "full_recovery");
         }
 
@@ -221,9 +221,9 @@ namespace RalviTix
 
             progressDialog = new ContentDialog
             {
-                Title = RalviTix.Services.Loc.Get("Working"),
+                Title = Loc.Get("Working"),
                 Content = title,
-                CloseButtonText = RalviTix.Services.Loc.Get("Cancel"),
+                CloseButtonText = Loc.Get("Cancel"),
                 XamlRoot = Content.XamlRoot
             };
             // If the action already completed before this dialog appeared, hide it immediately.
