@@ -21,7 +21,7 @@ namespace RalviTix
 {
     public sealed partial class MainWindow : Window
     {
-        // The dialog's handlers belong to its state: SupportButton_Click (MainWindow.27) builds the
+        // The dialog's handlers belong to its state: SupportButton_Click (MainWindow.SupportRequestDialog) builds the
         // form, fills a SupportDialogState with its controls and subscribes these handlers.
         private sealed partial class SupportDialogState
         {

@@ -362,7 +362,7 @@ public sealed partial class MainWindow : Window
             XamlRoot = Content.XamlRoot
         };
 
-        // The state holds the form's controls for its handlers (MainWindow.12).
+        // The state holds the form's controls for its handlers (MainWindow.SupportDialogHandlers).
         state.newTicketFields = newTicketFields;
         state.existingTicketFields = existingTicketFields;
         state.destNewButton = destNewButton;
@@ -690,7 +690,7 @@ public sealed partial class MainWindow : Window
         };
 
         // The size estimate and the result buttons run through SupportDialogState's handlers
-        // (MainWindow.12), which read these controls.
+        // (MainWindow.SupportDialogHandlers), which read these controls.
         var state = new SupportDialogState
         {
             owner = this, service = service, sizeEstimateText = sizeEstimateText,
