@@ -164,14 +164,14 @@ public sealed partial class MainWindow : Window
             });
             AppendLog("[SUPPORT] Submission failed: " + ex.Message);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
             _ = base.DispatcherQueue.TryEnqueue(delegate
             {
-                statusText.Text = string.Format(Loc.Get("UnexpectedErrorFormat"), ex2.Message);
+                statusText.Text = string.Format(Loc.Get("UnexpectedErrorFormat"), ex.Message);
                 statusText.Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"];
             });
-            AppendLog($"[SUPPORT] Unexpected error: {ex2}");
+            AppendLog($"[SUPPORT] Unexpected error: {ex}");
         }
     }
 
@@ -193,18 +193,18 @@ public sealed partial class MainWindow : Window
             });
             AppendLog("[SUPPORT] Retry failed: " + ex.Message);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
             _ = base.DispatcherQueue.TryEnqueue(delegate
             {
-                statusText.Text = string.Format(Loc.Get("UnexpectedErrorFormat"), ex2.Message);
+                statusText.Text = string.Format(Loc.Get("UnexpectedErrorFormat"), ex.Message);
                 statusText.Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"];
             });
-            AppendLog($"[SUPPORT] Unexpected retry error: {ex2}");
+            AppendLog($"[SUPPORT] Unexpected retry error: {ex}");
         }
     }
 
-    private static void AddLatestSubfolderIfExists(List<string> urls, string category)
+    private static void AddLatestSubfolderIfExists(List<string> paths, string category)
     {
         string path = Path.Combine(LogManager.LogDirectory, category);
         if (!Directory.Exists(path))
@@ -216,10 +216,10 @@ public sealed partial class MainWindow : Window
             // Picks the subfolder with the newest last-write time; adds nothing when there are
             // none, and any enumeration error is swallowed so a missing latest folder never stops
             // the caller.
-            string text = Directory.EnumerateDirectories(path).OrderByDescending((string d) => new DirectoryInfo(d).LastWriteTimeUtc).FirstOrDefault();
-            if (text != null)
+            string latest = Directory.EnumerateDirectories(path).OrderByDescending((string d) => new DirectoryInfo(d).LastWriteTimeUtc).FirstOrDefault();
+            if (latest != null)
             {
-                urls.Add(text);
+                paths.Add(latest);
             }
         }
         catch
@@ -243,19 +243,19 @@ public sealed partial class MainWindow : Window
             {
                 return 0L;
             }
-            long num = 0L;
+            long total = 0L;
             string[] files = Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).ToArray();
-            foreach (string path2 in files)
+            foreach (string file in files)
             {
                 try
                 {
-                    num += new FileInfo(path2).Length;
+                    total += new FileInfo(file).Length;
                 }
                 catch
                 {
                 }
             }
-            return num;
+            return total;
         }
         catch
         {
