@@ -237,7 +237,7 @@ public sealed partial class MainWindow
         // flag in open.
         var renderState = new DriveInfoRenderState
         {
-            rootPanel = rootPanel, drive = drive, h = health, open = open,
+            rootPanel = rootPanel, drive = drive, health = health, open = open,
             diYesText = diYesText, diNoText = diNoText, diNoneText = diNoneText,
         };
 

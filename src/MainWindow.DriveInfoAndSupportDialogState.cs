@@ -13,7 +13,7 @@ namespace RalviTix
         {
             public StackPanel rootPanel;
             public TapeDrive drive;
-            public DriveHealthData? h;
+            public DriveHealthData? health;
             public bool[] open;
             public string diYesText;
             public string diNoText;
@@ -58,21 +58,21 @@ namespace RalviTix
                 // Only the part of PohDisplay before the first '·' is kept, so the summary and the
                 // Power-on hours row show the same leading figure; the guard checks PowerOnHours,
                 // not PohDisplay.
-                if (h?.PowerOnHours != null) usageParts.Add(h.PohDisplay.Split('·')[0].Trim());
-                if (h?.LoadCount != null) usageParts.Add(string.Format(Loc.Get("LoadsCountFormat"), h.LoadCount.Value.ToString("N0")));
-                if (h?.TempC != null) usageParts.Add($"{h.TempC.Value}°C");
+                if (health?.PowerOnHours != null) usageParts.Add(health.PohDisplay.Split('·')[0].Trim());
+                if (health?.LoadCount != null) usageParts.Add(string.Format(Loc.Get("LoadsCountFormat"), health.LoadCount.Value.ToString("N0")));
+                if (health?.TempC != null) usageParts.Add($"{health.TempC.Value}°C");
                 string usageSummary = usageParts.Count > 0 ? string.Join(" · ", usageParts) : "–";
 
                 var usageRows = new List<(string, string)>
                 {
-                    (Loc.Get("DiPowerOnHours"), h?.PohDisplay.Split('·')[0].Trim() ?? "–"),
-                    (Loc.Get("DiDriveLoadsTitle"), Count(h?.LoadCount)),
-                    (Loc.Get("DiPowerCyclesTitle"), Count(h?.LifetimePowerCycles)),
-                    (Loc.Get("DiTemperatureTitle"), h?.TempDisplay ?? "–"),
-                    (Loc.Get("DiHumidityTitle"), h?.HumidityDisplay ?? "–"),
+                    (Loc.Get("DiPowerOnHours"), health?.PohDisplay.Split('·')[0].Trim() ?? "–"),
+                    (Loc.Get("DiDriveLoadsTitle"), Count(health?.LoadCount)),
+                    (Loc.Get("DiPowerCyclesTitle"), Count(health?.LifetimePowerCycles)),
+                    (Loc.Get("DiTemperatureTitle"), health?.TempDisplay ?? "–"),
+                    (Loc.Get("DiHumidityTitle"), health?.HumidityDisplay ?? "–"),
                 };
                 // The raw seconds row appears only when the drive reports that counter.
-                if (h?.LifetimePowerOnSeconds is { } powerOnSeconds)
+                if (health?.LifetimePowerOnSeconds is { } powerOnSeconds)
                     usageRows.Add((Loc.Get("DiPohSeconds"), $"{powerOnSeconds:N0}"));
                 rootPanel.Children.Add(BuildInfoGroup(Loc.Get("DiGroupUsage"), usageSummary, usageRows, open, 1, Render));
 
@@ -80,31 +80,31 @@ namespace RalviTix
                 string cleaningSummary;
                 // A cleaning-required flag wins over the lifetime count in the summary; with
                 // neither value the no-data text is shown.
-                if (h?.CleaningRequired == true)
+                if (health?.CleaningRequired == true)
                     cleaningSummary = Loc.Get("DiCleaningRequiredSummary");
-                else if (h?.LifetimeCleaningOps is uint cleaningOps)
+                else if (health?.LifetimeCleaningOps is uint cleaningOps)
                     cleaningSummary = string.Format(Loc.Get("CleaningOpsCountFormat"), cleaningOps);
                 else
                     cleaningSummary = Loc.Get("DiNoCleaningData");
 
                 var cleaningRows = new List<(string, string)>
                 {
-                    (Loc.Get("DiRequiredTitle"), h?.CleaningRequired == true ? diYesText : diNoText),
-                    (Loc.Get("DiOpsLifetimeTitle"), Count(h?.LifetimeCleaningOps)),
-                    (Loc.Get("DiCleaningTapeLoads"), Count(h?.CleanLifetimeMounts)),
-                    (Loc.Get("DiLoadsSinceCleanTitle"), Count(h?.MountsSinceClean)),
-                    (Loc.Get("DiWrittenSinceCleanTitle"), h?.MBWrittenSinceClean is { } writtenSinceClean ? DriveHealthData.FormatNativeMBStatic(writtenSinceClean) : "–"),
-                    (Loc.Get("DiReadSinceCleanTitle"), h?.MBReadSinceClean is { } readSinceClean ? DriveHealthData.FormatNativeMBStatic(readSinceClean) : "–"),
-                    (Loc.Get("DiMmhSinceCleanTitle"), h?.MmhSinceLastClean is uint mmh ? $"{mmh}h" : "–"),
+                    (Loc.Get("DiRequiredTitle"), health?.CleaningRequired == true ? diYesText : diNoText),
+                    (Loc.Get("DiOpsLifetimeTitle"), Count(health?.LifetimeCleaningOps)),
+                    (Loc.Get("DiCleaningTapeLoads"), Count(health?.CleanLifetimeMounts)),
+                    (Loc.Get("DiLoadsSinceCleanTitle"), Count(health?.MountsSinceClean)),
+                    (Loc.Get("DiWrittenSinceCleanTitle"), health?.MBWrittenSinceClean is { } writtenSinceClean ? DriveHealthData.FormatNativeMBStatic(writtenSinceClean) : "–"),
+                    (Loc.Get("DiReadSinceCleanTitle"), health?.MBReadSinceClean is { } readSinceClean ? DriveHealthData.FormatNativeMBStatic(readSinceClean) : "–"),
+                    (Loc.Get("DiMmhSinceCleanTitle"), health?.MmhSinceLastClean is uint mmh ? $"{mmh}h" : "–"),
                 };
                 rootPanel.Children.Add(BuildInfoGroup(Loc.Get("DiGroupCleaning"), cleaningSummary, cleaningRows, open, 2, Render));
 
                 // ---- Errors ----
-                uint writePerms = h?.DriveLifetimeWritePerms ?? 0;
-                uint readPerms = h?.DriveLifetimeReadPerms ?? 0;
-                uint writeTemps = h?.DriveLifetimeWriteTemps ?? 0;
-                uint readTemps = h?.DriveLifetimeReadTemps ?? 0;
-                int alertCount = h?.TapeAlertCodes?.Count ?? 0;
+                uint writePerms = health?.DriveLifetimeWritePerms ?? 0;
+                uint readPerms = health?.DriveLifetimeReadPerms ?? 0;
+                uint writeTemps = health?.DriveLifetimeWriteTemps ?? 0;
+                uint readTemps = health?.DriveLifetimeReadTemps ?? 0;
+                int alertCount = health?.TapeAlertCodes?.Count ?? 0;
 
                 // The four counters are summed as uint and cast to int before adding alertCount;
                 // any non-zero error counter or any tape alert shows the counts format, and the
@@ -115,22 +115,22 @@ namespace RalviTix
 
                 var errorRows = new List<(string, string)>
                 {
-                    (Loc.Get("DiWritePermsHard"), Count(h?.DriveLifetimeWritePerms)),
-                    (Loc.Get("DiReadPermsHard"), Count(h?.DriveLifetimeReadPerms)),
-                    (Loc.Get("DiLoadPerms"), Count(h?.DriveLifetimeLoadPerms)),
-                    (Loc.Get("DiUnloadPerms"), Count(h?.DriveLifetimeUnloadPerms)),
-                    (Loc.Get("DiWriteTempsRecv"), Count(h?.DriveLifetimeWriteTemps)),
-                    (Loc.Get("DiReadTempsRecv"), Count(h?.DriveLifetimeReadTemps)),
-                    (Loc.Get("DiWrServoPermSession"), h?.WriteServoPerms > 0 ? $"{h!.WriteServoPerms} ⚠" : "0"),
-                    (Loc.Get("DiRdServoPermSession"), h?.ReadServoPerms > 0 ? $"{h!.ReadServoPerms} ⚠" : "0"),
-                    (Loc.Get("DiNonMediumErrors"), h != null ? $"{h.NonMediumErrors:N0}" : "–"),
-                    (Loc.Get("DiHeadElementFaultTitle"), h?.HasHeadFault == true ? diYesText : diNoText),
+                    (Loc.Get("DiWritePermsHard"), Count(health?.DriveLifetimeWritePerms)),
+                    (Loc.Get("DiReadPermsHard"), Count(health?.DriveLifetimeReadPerms)),
+                    (Loc.Get("DiLoadPerms"), Count(health?.DriveLifetimeLoadPerms)),
+                    (Loc.Get("DiUnloadPerms"), Count(health?.DriveLifetimeUnloadPerms)),
+                    (Loc.Get("DiWriteTempsRecv"), Count(health?.DriveLifetimeWriteTemps)),
+                    (Loc.Get("DiReadTempsRecv"), Count(health?.DriveLifetimeReadTemps)),
+                    (Loc.Get("DiWrServoPermSession"), health?.WriteServoPerms > 0 ? $"{health!.WriteServoPerms} ⚠" : "0"),
+                    (Loc.Get("DiRdServoPermSession"), health?.ReadServoPerms > 0 ? $"{health!.ReadServoPerms} ⚠" : "0"),
+                    (Loc.Get("DiNonMediumErrors"), health != null ? $"{health.NonMediumErrors:N0}" : "–"),
+                    (Loc.Get("DiHeadElementFaultTitle"), health?.HasHeadFault == true ? diYesText : diNoText),
                 };
                 // Each tape alert code gets its own row; with no codes, or no health data, a
                 // single none row is added instead.
-                if (alertCount > 0 && h != null)
+                if (alertCount > 0 && health != null)
                 {
-                    foreach (ushort code in h.TapeAlertCodes)
+                    foreach (ushort code in health.TapeAlertCodes)
                         errorRows.Add((Loc.Get("DiTapeAlertTitle"), "• " + DriveHealthData.TapeAlertLabel(code)));
                 }
                 else
@@ -145,23 +145,23 @@ namespace RalviTix
                     (Loc.Get("DiConnection"), drive.ConnectionDisplay),
                     (Loc.Get("DiHbtlItdt"), drive.HbtlAddress ?? "–"),
                     (Loc.Get("DiTapeIndexSpti"), $"tape{drive.TapeIndex}"),
-                    (Loc.Get("DiHostRecovPort0"), FormatHostRecovery(h?.HostRecoveriesPort0)),
-                    (Loc.Get("DiHostRecovPort1"), FormatHostRecovery(h?.HostRecoveriesPort1)),
+                    (Loc.Get("DiHostRecovPort0"), FormatHostRecovery(health?.HostRecoveriesPort0)),
+                    (Loc.Get("DiHostRecovPort1"), FormatHostRecovery(health?.HostRecoveriesPort1)),
                 };
                 // The connectivity summary is the connection text itself rather than a derived
                 // count.
                 rootPanel.Children.Add(BuildInfoGroup(Loc.Get("DiGroupConnectivity"), drive.ConnectionDisplay, connectivityRows, open, 4, Render));
 
                 // ---- Throughput ----
-                string throughputSummary = h?.DriveLifetimeMBWritten is { } lifetimeWritten
+                string throughputSummary = health?.DriveLifetimeMBWritten is { } lifetimeWritten
                     ? string.Format(Loc.Get("WrittenLifetimeSuffixFormat"), DriveHealthData.FormatNativeMBStatic(lifetimeWritten))
                     : "–";
 
                 var throughputRows = new List<(string, string)>
                 {
-                    (Loc.Get("DiWrittenLifetime"), h?.DriveLifetimeMBWritten is { } written ? DriveHealthData.FormatNativeMBStatic(written) : "–"),
-                    (Loc.Get("DiReadLifetime"), h?.DriveLifetimeMBRead is { } read ? DriveHealthData.FormatNativeMBStatic(read) : "–"),
-                    (Loc.Get("DiDriveMotionLifetime"), h?.DriveLifetimeMotionMeters is uint meters ? $"{meters / 1000d:F1} km" : "–"),
+                    (Loc.Get("DiWrittenLifetime"), health?.DriveLifetimeMBWritten is { } written ? DriveHealthData.FormatNativeMBStatic(written) : "–"),
+                    (Loc.Get("DiReadLifetime"), health?.DriveLifetimeMBRead is { } read ? DriveHealthData.FormatNativeMBStatic(read) : "–"),
+                    (Loc.Get("DiDriveMotionLifetime"), health?.DriveLifetimeMotionMeters is uint meters ? $"{meters / 1000d:F1} km" : "–"),
                 };
                 rootPanel.Children.Add(BuildInfoGroup(Loc.Get("DiGroupThroughput"), throughputSummary, throughputRows, open, 5, Render));
             }
