@@ -258,11 +258,11 @@ public sealed partial class MainWindow : Window
         // Fallback text shown when no drive is selected.
         var selectedDriveText = selectedDrive?.DisplayName ?? "None";
         var selectedSerialText = selectedDrive?.SerialNumber ?? "Unknown";
-        var taskState = selectedDrive?.StatusText ?? "Unknown";
+        var tapeStatusText = selectedDrive?.StatusText ?? "Unknown";
 
         contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelSelectedDrive"), selectedDriveText));
         contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelDriveSerial"), selectedSerialText));
-        contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelTapeStatus"), taskState));
+        contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelTapeStatus"), tapeStatusText));
 
         var statusSpinner = new ProgressRing
         {
@@ -740,11 +740,11 @@ public sealed partial class MainWindow : Window
         // Fallback text shown when no drive is selected.
         var selectedDriveText = selectedDrive?.DisplayName ?? "None";
         var selectedSerialText = selectedDrive?.SerialNumber ?? "Unknown";
-        var taskState = selectedDrive?.StatusText ?? "Unknown";
+        var tapeStatusText = selectedDrive?.StatusText ?? "Unknown";
 
         contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelSelectedDrive"), selectedDriveText));
         contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelDriveSerial"), selectedSerialText));
-        contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelTapeStatus"), taskState));
+        contextPanel.Children.Add(MakeInfoRow(Loc.Get("InfoLabelTapeStatus"), tapeStatusText));
 
         var statusSpinner = new ProgressRing
         {
@@ -998,8 +998,8 @@ public sealed partial class MainWindow : Window
 
             // The drive is read again at submit time, so support context matches the current
             // selection. The serial used for tool logs comes from when the dialog opened.
-            var driv = SelectedDrive();
-            var ctx = BuildSupportContextParameters(driv);
+            var drive = SelectedDrive();
+            var ctx = BuildSupportContextParameters(drive);
 
             if (destinationSelectedIndex != 1 && string.IsNullOrWhiteSpace(subjectBox.Text))
             {
