@@ -386,7 +386,7 @@ namespace RalviTix
                     verifyFeedback.Text = subject.Length > 0
                         ? string.Format(Loc.Get("TicketVerifiedWithSubjectFormat"), tid, subject)
                         : string.Format(Loc.Get("TicketVerifiedFormat"), tid);
-                    verifyFeedback.Foreground = (Brush)new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.LightGreen);
+                    verifyFeedback.Foreground = new SolidColorBrush(Colors.LightGreen);
                 }
                 else
                 {
@@ -399,7 +399,7 @@ namespace RalviTix
                         "no_requester_email" => string.Format(Loc.Get("TicketNoRequesterEmailFormat"), tid),
                         _ => string.Format(Loc.Get("TicketVerifyFailedFormat"), tid),
                     };
-                    verifyFeedback.Foreground = (Brush)new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Salmon);
+                    verifyFeedback.Foreground = new SolidColorBrush(Colors.Salmon);
                 }
             }
             catch (Exception ex)
@@ -407,7 +407,7 @@ namespace RalviTix
                 ticketVerified = false;
                 // Network or parse errors show their raw message and leave the ticket unverified.
                 verifyFeedback.Text = ex.Message;
-                verifyFeedback.Foreground = (Brush)new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Salmon);
+                verifyFeedback.Foreground = new SolidColorBrush(Colors.Salmon);
             }
             finally
             {

@@ -1057,7 +1057,7 @@ public sealed partial class MainWindow : Window
                                 || (runTestToggle.IsChecked == true && runTestHasLogs)
                                 || (fullWriteToggle.IsChecked == true && fullWriteHasLogs)
                                 || (firmwareUpgradeToggle.IsChecked == true && firmwareUpgradeHasLogs),
-                ToolLogCategories: (IReadOnlyList<string>?)BuildSelectedToolLogCategories(
+                ToolLogCategories: BuildSelectedToolLogCategories(
                     retrieveLogToggle, retrieveLogHasLogs,
                     hostValidationToggle, hostValidationHasLogs,
                     runTestToggle, runTestHasLogs,
