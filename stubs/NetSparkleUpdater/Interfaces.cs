@@ -1,5 +1,5 @@
 // Stand-in for the NetSparkleUpdater package, which is not served here: the interfaces
-// AppUpdater (src/Services/AppUpdaterCs.cs) implements or hands to SparkleUpdater.
+// AppUpdater (src/Services/AppUpdater.cs) implements or hands to SparkleUpdater.
 namespace NetSparkleUpdater.Interfaces;
 
 /// <summary>Receives the updater's log lines.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for the NetSparkleUpdater package, which is not served here: the updater AppUpdater
-// (src/Services/AppUpdaterCs.cs) builds, with the members it and UpdateService call. It reads a
+// (src/Services/AppUpdater.cs) builds, with the members it and UpdateService call. It reads a
 // Sparkle appcast over HTTP, offers the items newer than the running program, downloads an item
 // and refuses it unless its Ed25519 signature checks out, and starts the installer.
 using System.Diagnostics;
