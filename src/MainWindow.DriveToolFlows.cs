@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
 {
 
     // Applies a tinted action-face + animated busy glyph to the matching
-    // toolbar/card buttons (B1.1/B1.2).
+    // toolbar/card buttons.
     private void UpdateButtonSpinners(TapeDrive? drive)
     {
         // With no drive, or a drive that is not busy, the operation is None, so every flag below
@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
                 // NOTE: Do not call VisualStateManager here. WinUI's VSM does a
                 // cross-namespace static type-name lookup when the lookup target is an
                 // instance object; that crashes on Galaxy Book4 / DCH with E_FAIL
-                // 0x80004005 (Tune 204). Plain Visibility assignment is equivalent for
+                // 0x80004005. Plain Visibility assignment is equivalent for
                 // the two-state busy glyph ↔ icon swap.
                 busyIcon.Visibility = isActive ? Visibility.Visible : Visibility.Collapsed;
                 // The icon is only swapped when a busy glyph exists. A button without a spinner
@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
     {
         // NOTE: Do not call VisualStateManager.GoToState here — WinUI VSM crashes with
         // a cross-namespace static type-name lookup on this Window (E_FAIL 0x80004005,
-        // Galaxy Book4 / DCH, Tune 204).
+        // Galaxy Book4 / DCH).
         ScanButton.IsEnabled = !busy;
 
         // A null status changes only the Scan button and writes nothing to the log.
@@ -379,7 +379,7 @@ public sealed partial class MainWindow : Window
         await FlashFirmwareFile(drive, picked);
     }
 
-    // Async helper (B3.9): dispatches the firmware flash operation off-thread.
+    // Async helper: dispatches the firmware flash operation off-thread.
     private async Task FlashFirmwareFile(TapeDrive drive, string firmwarePath)
     {
         // The check runs before SetBusy, so an early return leaves no busy state to undo.
@@ -666,7 +666,7 @@ public sealed partial class MainWindow : Window
     }
 
     // ============================================================================
-    // RETRIEVE LOG — 3-button dialog (OK / Open Folder or Copy / Close). Markdown body (B1.7).
+    // RETRIEVE LOG — 3-button dialog (OK / Open Folder or Copy / Close). Markdown body.
     // ============================================================================
     private async void RetrieveLogButton_Click(object sender, RoutedEventArgs e)
     {
@@ -802,7 +802,7 @@ public sealed partial class MainWindow : Window
     }
 
     // ============================================================================
-    // DRIVE TESTS — Wipe + Test combined in one RunDiagAsync per plan §3.9.
+    // DRIVE TESTS — Wipe + Test combined in one RunDiagAsync.
     // ============================================================================
     private async void FullWriteButton_Click(object sender, RoutedEventArgs e)
     {
