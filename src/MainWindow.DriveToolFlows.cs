@@ -627,7 +627,7 @@ public sealed partial class MainWindow : Window
             // The reset counts as completed if the exit code was 0 or the log contains the
             // localized completion text, matched ignoring case. A null log counts as not
             // completed.
-            bool bainComplete = ltfsDidReset || (result.LogText?.Contains(Loc.Get("ResetTdsComplete"), StringComparison.OrdinalIgnoreCase) ?? false);
+            bool tdsResetComplete = ltfsDidReset || (result.LogText?.Contains(Loc.Get("ResetTdsComplete"), StringComparison.OrdinalIgnoreCase) ?? false);
             var displayMarkdown = Loc.BuildDisplayLogMarkdown("ResetTds", drive.DisplayName, drive.VolumeLabel, drive.TapeLoaded ? "Loaded" : "Unloaded");
             if (ltfsDidReset && preBackup is not null)
             {
@@ -637,7 +637,7 @@ public sealed partial class MainWindow : Window
 
             // A completed reset with a nonzero exit code gets a short explanatory text instead of
             // the full markdown report.
-            if (!ltfsDidReset && bainComplete)
+            if (!ltfsDidReset && tdsResetComplete)
             {
                 dialog.Content = EnrichText(Loc.Format("ResetTdsCompleteWithLtfsFail", drive.DisplayName, result.ExitCode));
             }

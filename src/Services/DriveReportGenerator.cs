@@ -186,10 +186,10 @@ namespace RalviTix.Services
                     && h.TotalNativeCapacityMB.Value > 0)
                 {
                     ulong total     = h.TotalNativeCapacityMB.Value;
-                    ulong used2     = h.UsedNativeCapacityMB.Value;
+                    ulong used      = h.UsedNativeCapacityMB.Value;
                     // Used can exceed total if the drive reports inconsistent values. Remaining is
                     // clamped to 0 so the unsigned subtraction cannot wrap to a huge number.
-                    ulong remaining = total > used2 ? total - used2 : 0;
+                    ulong remaining = total > used ? total - used : 0;
                     // The cast to double happens before the division. Without it, integer division
                     // would truncate every result below 1 to 0%.
                     double pct      = (double)remaining / total * 100.0;
