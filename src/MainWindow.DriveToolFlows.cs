@@ -468,7 +468,7 @@ public sealed partial class MainWindow : Window
                 Content = new ScrollViewer
                 {
                     MaxHeight = 380,
-                    Content = ((UIElement)MakeMarkdownReport(displayMarkdown).DialogContent()),
+                    Content = MakeMarkdownReport(displayMarkdown).DialogContent(),
                 },
                 PrimaryButtonText = Loc.Get("OK"),
                 SecondaryButtonText = "Export Log",
@@ -646,7 +646,7 @@ public sealed partial class MainWindow : Window
                 dialog.Content = new ScrollViewer
                 {
                     MaxHeight = 380,
-                    Content = ((UIElement)MakeMarkdownReport(displayMarkdown).DialogContent())
+                    Content = MakeMarkdownReport(displayMarkdown).DialogContent()
                 };
             }
 
@@ -742,7 +742,7 @@ public sealed partial class MainWindow : Window
             Content = new ScrollViewer
             {
                 MaxHeight = 380,
-                Content = ((UIElement)MakeMarkdownReport(string.Join(Environment.NewLine + Environment.NewLine, lines)).DialogContent()),
+                Content = MakeMarkdownReport(string.Join(Environment.NewLine + Environment.NewLine, lines)).DialogContent(),
             },
             PrimaryButtonText = buttons[0],
             SecondaryButtonText = bundleOk ? buttons[1] : Loc.Get("InfoCopy"),

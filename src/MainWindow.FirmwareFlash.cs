@@ -19,7 +19,7 @@ namespace RalviTix
         /// <summary>Firmware flash for a single drive with a chosen firmware file. Shows the drive
         /// and file details, blocks files that do not fit the drive, warns when the drive already
         /// runs the file's version, then runs the flash and reports the outcome.</summary>
-        private async Task RunFirmwareFlashAsync(RalviTix.Models.TapeDrive drive, string firmwarePath)
+        private async Task RunFirmwareFlashAsync(TapeDrive drive, string firmwarePath)
         {
             FirmwareFileInfo? fileInfo = FirmwareFileInfo.Parse(firmwarePath);
             // Null means the file fits the drive, or the filename could not be parsed. An
