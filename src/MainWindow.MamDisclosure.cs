@@ -17,7 +17,7 @@ namespace RalviTix
 {
     public sealed partial class MainWindow : Window
     {
-        #region - Private Methods (cont.) -
+        #region - Private Methods -
 
         private void UpdateMamDisclosure(TapeDrive? drive)
         {
