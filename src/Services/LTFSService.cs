@@ -308,8 +308,8 @@ public static class LTFSService
             }
             elapsed += pollIntervalMs;
 
-            var (drives2, _) = await GetDrivesAsync(null, cancellationToken);
-            var confirmed = drives2.FirstOrDefault(d =>
+            var (listed, _) = await GetDrivesAsync(null, cancellationToken);
+            var confirmed = listed.FirstOrDefault(d =>
                 d.Serial.Trim().Equals(
                     drive.SerialNumber.Trim(), StringComparison.OrdinalIgnoreCase));
 
@@ -833,13 +833,13 @@ public static class LTFSService
             return (exit, ParseLtfsckListOutput(output, usedSalvage: false), output);
 
         onLine?.Invoke($"[CHECK] Standard listing failed (exit {exit}), retrying with --salvage-rollback-points");
-        var (exit2, output2) = await DiagProcess.RunAsync(
+        var (salvageExit, salvageOutput) = await DiagProcess.RunAsync(
             CmdLtfsck, $"--salvage-rollback-points {addr}", onLine, ct,
             timeoutMs: 600_000, workingDir: LtfsDir);
 
         // The result is non-null even when salvage also fails, so callers should check exitCode
         // and UsedSalvage.
-        return (exit2, ParseLtfsckListOutput(output2, usedSalvage: true), output2);
+        return (salvageExit, ParseLtfsckListOutput(salvageOutput, usedSalvage: true), salvageOutput);
     }
 
     /// <summary>
